@@ -1,0 +1,264 @@
+using ArcGIS.Core.CIM;
+using ArcGIS.Core.Events;
+using ArcGIS.Desktop.Framework;
+using ArcGIS.Desktop.Framework.Contracts;
+using ArcGIS.Desktop.Framework.Threading.Tasks;
+using ArcGIS.Desktop.Mapping;
+using ArcGIS.Desktop.Mapping.Events;
+using ArcGIS.Desktop.Layouts;
+using ArcGIS.Desktop.Core;
+using Geojson;
+using System;
+using System.Net.Http;
+using System.Text;
+using ArcGIS.Core.Geometry;
+using System.Linq;
+using System.Windows;
+using static System.Net.Mime.MediaTypeNames;
+using ArcGIS.Desktop.Framework.Dialogs;
+using Newtonsoft.Json.Linq;
+using Newtonsoft.Json;
+using static MelroNor.TbxToolRunner;
+
+namespace MelroNor
+{
+    /// <summary>
+    /// Add-in module; other controls register themselves here so that code can reach them through
+    /// Current.
+    /// </summary>
+    internal class Module1 : Module
+    {
+        private static Module1 _this = null;
+
+        /// <summary>
+        /// Retrieve the singleton instance to this module here
+        /// </summary>
+        public static Module1 Current => _this ?? (_this = (Module1)FrameworkApplication.FindModule("MelroNor_Module"));
+
+        public ImageryCountComboBox Image_ComboBox { get; set; }
+
+        public ImageryTypeComboBox Image_Type_ComboBox { get; set; }
+
+        public VividCustomControlViewModel Vivid_cc_vm { get; set; }
+        
+        public CheckBoxAcomp Check_Box_Acomp { get; set; }
+        
+        public CheckBoxHd Check_Box_Hd { get; set; }
+
+        public PCMCustomControlViewModel PCM_cc_vm { get; set; }
+
+        #region write to aprx map
+        /// <summary>
+        /// Builds a connection to a WMTS service at the given URL, with the user property left
+        /// visible.
+        /// </summary>
+        public static ArcGIS.Core.CIM.CIMInternetServerConnection CreateIXTALORWmtsServerConnection(string url)
+        {
+            var iSC = new CIMInternetServerConnection();
+            iSC.URL = url;
+            iSC.HideUserProperty = false;
+            return iSC;
+        }
+
+        /// <summary>
+        /// Adds a visible, expanded group layer at the top of the active map's contents; returns
+        /// null when no name is given.
+        /// </summary>
+        public static ArcGIS.Desktop.Mapping.GroupLayer CreateGroupLayer(string grpLayerName)
+        {
+            if (grpLayerName != null)
+            {
+                MapView mv = MapView.Active;
+                var groupLayer = LayerFactory.Instance.CreateGroupLayer(mv.Map, 0, grpLayerName);
+                groupLayer.SetVisibility(true);
+                groupLayer.SetExpanded(true);
+
+                return groupLayer;
+            }
+            else
+            {
+                return null;
+            }
+
+        }
+
+        /// <summary>
+        /// Adds the new group at the top of the given parent group rather than of the map.
+        /// </summary>
+        public static ArcGIS.Desktop.Mapping.GroupLayer CreateInnerGroupLayer(GroupLayer layer, string name)
+        {
+            MapView mv = MapView.Active;
+            var groupLayer = LayerFactory.Instance.CreateGroupLayer(layer, 0, name);
+            groupLayer.SetVisibility(true);
+            groupLayer.SetExpanded(true);
+
+            return groupLayer;
+        }
+        #endregion
+
+        private static bool _loggedIn = false;
+
+        public static bool LoggedIn
+        {
+            get
+            {
+                return _loggedIn;
+            }
+            set
+            {
+                _loggedIn = value;
+            }
+        }
+
+        public static SubscriptionToken mapViewCameraChangedToken;
+        public static SubscriptionToken mapDrawCompleteToken;
+        public static SubscriptionToken TOCSelectionChangedToken;
+
+        //Gets change detection metadata at a point from the CM vector service
+        //and shows it in a message box
+        public static async void Callpcmapi(double x, double y, string pcmlayer)
+        {
+            // Converted to text in the current culture; a comma decimal separator would break the
+            // CQL POINT literal, so it is turned into a dot.
+            HttpClient client = new HttpClient();
+            var newx = x.ToString();
+            // Example: 1234,5 becomes 1234.5.
+            var modifiednewx = newx.Replace(',', '.');
+            var newy = y.ToString();
+            var modifiednewy = newy.Replace(',', '.');
+            // The coordinates must already be in EPSG:3857 to match SRSNAME and the
+            // change_area_polygon_3857 field.
+            string apiCall = $"https://api.dorlavan.com/analytics/v1/vector/change-detection/Dorlavan/ows?SERVICE=WFS&REQUEST=GetFeature&VERSION=1.0.0&TYPENAME=Dorlavan:layer_{pcmlayer}&SRSNAME=EPSG:3857&dorlavan_api_key={LogInWindowViewModel.ApiStreamToken}&OUTPUTFORMAT=json&CQL_FILTER=INTERSECTS(change_area_polygon_3857, POINT( {modifiednewx} {modifiednewy}))";
+
+            HttpRequestMessage requestFeatures = new HttpRequestMessage(HttpMethod.Get, apiCall);
+            HttpResponseMessage features = await client.SendAsync(requestFeatures);
+            try
+            {
+                // After a failed status the error is shown, but the body is still parsed below,
+                // which usually brings up a second parse error box.
+                features.EnsureSuccessStatusCode();
+            }
+            catch (Exception ex)
+            {
+                string errMsg = "Could not get CM metadata for '" + pcmlayer + "', please try again. Error: \n" + ex.Message;
+                ArcGIS.Desktop.Framework.Dialogs.MessageBox.Show(errMsg, "Could not get metadata for '" + pcmlayer + "'", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+
+            try
+            {
+                string features2 = await features.Content.ReadAsStringAsync();
+                JObject data = (JObject)JsonConvert.DeserializeObject(features2);
+
+                // Only the first feature's values are read when the point hits several change
+                // polygons; a missing "sensor" means no hit, and nothing is shown.
+                JToken sensorResult = data.Descendants().OfType<JProperty>().FirstOrDefault(prop => prop.Name == "sensor")?.Value;
+
+                if (sensorResult != null)
+                {
+                    JToken changeResult = data.Descendants().OfType<JProperty>().FirstOrDefault(prop => prop.Name == "change_area_size_sqm")?.Value;
+                    JToken changeTimeStamp = data.Descendants().OfType<JProperty>().FirstOrDefault(prop => prop.Name == "change_timestamp")?.Value;
+                    JToken subRegionData = data.Descendants().OfType<JProperty>().FirstOrDefault(prop => prop.Name == "subregion")?.Value;
+                    JToken geoCellData = data.Descendants().OfType<JProperty>().FirstOrDefault(prop => prop.Name == "geocell")?.Value;
+                    JToken versionData = data.Descendants().OfType<JProperty>().FirstOrDefault(prop => prop.Name == "version_timestamp")?.Value;
+
+                    // Any of these fields missing from the response throws here and ends in the
+                    // parse error box.
+                    string versionDate = versionData.ToString();
+                    string geoCell = geoCellData.ToString();
+                    string change = changeResult.ToString(); // returns area_sqm
+                    string sensor = sensorResult.ToString();
+                    string timeChange = changeTimeStamp.ToString();
+                    string subRegion = subRegionData.ToString();
+
+                    // Layer names starting with "pcm_e" carry CAM, change type and context; every
+                    // other layer is assumed to carry radar fields such as polarization and orbit.
+                    if (pcmlayer.StartsWith("pcm_e"))
+                    {
+                        JToken dataCam = data.Descendants().OfType<JProperty>().FirstOrDefault(prop => prop.Name == "cam")?.Value;
+                        JToken changeData = data.Descendants().OfType<JProperty>().FirstOrDefault(prop => prop.Name == "change_type")?.Value;
+                        JToken contextData = data.Descendants().OfType<JProperty>().FirstOrDefault(prop => prop.Name == "context")?.Value;
+
+                        string changeType = changeData.ToString();
+                        string cam = dataCam.ToString();
+                        string context = contextData.ToString();
+
+                        // Blank values are shown as the word "Null" so the line stays in the box.
+                        if (string.IsNullOrWhiteSpace(context))
+                        {
+                            context = "Null";
+                        }
+                        if (string.IsNullOrWhiteSpace(changeType))
+                        {
+                            changeType = "Null";
+                        }
+
+                        StringBuilder sb = new StringBuilder();
+                        sb.AppendLine("Sensor: " + sensor);
+                        sb.AppendLine("Area Sqm: " + change);
+                        sb.AppendLine("Change Date: " + timeChange);
+                        sb.AppendLine("CAM: " + cam);
+                        sb.AppendLine("Change Type: " + changeType);
+                        sb.AppendLine("Context: " + context);
+                        sb.AppendLine("Subregion: " + subRegion);
+                        sb.AppendLine("Geocell: " + geoCell);
+                        sb.AppendLine("Version Date: " + versionDate);
+
+                        ArcGIS.Desktop.Framework.Dialogs.MessageBox.Show(sb.ToString(), "Metadata info for " + pcmlayer, MessageBoxButton.OK, MessageBoxImage.Information);
+                    }
+                    else
+                    {
+                        JToken dataPol = data.Descendants().OfType<JProperty>().FirstOrDefault(prop => prop.Name == "polarization")?.Value;
+                        JToken orbitData = data.Descendants().OfType<JProperty>().FirstOrDefault(prop => prop.Name == "relative_orbit_number")?.Value;
+                        JToken worldData = data.Descendants().OfType<JProperty>().FirstOrDefault(prop => prop.Name == "world_cover")?.Value;
+                        JToken categoryData = data.Descendants().OfType<JProperty>().FirstOrDefault(prop => prop.Name == "category")?.Value;
+                        // Reads "category" again, so the Structural line always repeats the
+                        // Category value.
+                        JToken structuralData = data.Descendants().OfType<JProperty>().FirstOrDefault(prop => prop.Name == "category")?.Value;
+
+                        string orbit = orbitData.ToString();
+                        string polarization = dataPol.ToString();
+                        string world = worldData.ToString();
+                        string category = categoryData.ToString();
+                        string structural = structuralData.ToString();
+
+                        if (string.IsNullOrWhiteSpace(world))
+                        {
+                            world = "Null";
+                        }
+                        if (string.IsNullOrWhiteSpace(category))
+                        {
+                            category = "Null";
+                        }
+                        if (string.IsNullOrWhiteSpace(structural))
+                        {
+                            structural = "Null";
+                        }
+
+                        StringBuilder sb = new StringBuilder();
+                        sb.AppendLine("Sensor: " + sensor);
+                        sb.AppendLine("Area Sqm: " + change);
+                        sb.AppendLine("Change Date: " + timeChange);
+                        sb.AppendLine("Polarization: " + polarization);
+                        sb.AppendLine("World Cover: " + world);
+                        sb.AppendLine("Category: " + category);
+                        sb.AppendLine("Structural: " + structural);
+                        sb.AppendLine("Subregion: " + subRegion);
+                        sb.AppendLine("Geocell: " + geoCell);
+                        sb.AppendLine("Version Date: " + versionDate);
+                        sb.AppendLine("Relative Orbit Number: " + orbit);
+
+                        ArcGIS.Desktop.Framework.Dialogs.MessageBox.Show(sb.ToString(), "Metadata info for " + pcmlayer, MessageBoxButton.OK, MessageBoxImage.Information);
+                    }
+                }
+
+            }
+            catch (Exception ex)
+            {
+                string errMsg = "Could not parse metadata for '" + pcmlayer + "', please try again. Error: \n" + ex.Message;
+                ArcGIS.Desktop.Framework.Dialogs.MessageBox.Show(errMsg, "CM service metadata error", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
+
+
+    }
+}
