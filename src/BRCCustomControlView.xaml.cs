@@ -1,4 +1,3 @@
-using ActiproSoftware.Windows.Controls.Docking;
 using ArcGIS.Desktop.Framework.Contracts;
 using System.Windows;
 using System.Windows.Controls;

@@ -825,7 +825,7 @@ namespace MelroNor
                    $"&limit={PageSize}" +
                    $"&page={page}" +
                    $"&datetime={end}/{start}" +
-                   $"&maxar_api_key={apiToken}" +
+                   $"&dorlavan_api_key={apiToken}" +
                    $"&{bbox}";
         }
 
@@ -1013,11 +1013,11 @@ namespace MelroNor
         {
             return $"{baseUrl}/streaming/v1/ogc/wfs" +
                    $"?service=WFS&request=GetFeature&version=2.0.0" +
-                   $"&typename=Maxar:FinishedFeature" +
+                   $"&typename=Dorlavan:FinishedFeature" +
                    $"&outputFormat=application/json" +
                    $"&count={OnlinePageSize}" +
                    $"&startIndex={startIndex}" +
-                   $"&maxar_api_key={apiToken}" +
+                   $"&dorlavan_api_key={apiToken}" +
                    $"&{bbox}";
         }
 

@@ -1,23 +1,17 @@
 #region "Imports" Environment Settings and System Imports
-using ActiproSoftware.Windows.Controls.Docking;
 using ArcGIS.Core.CIM;
 using ArcGIS.Core.Geometry;
 using ArcGIS.Desktop.Core;
-using ArcGIS.Desktop.Core.Services;
-using ArcGIS.Desktop.Catalog;
-using ArcGIS.Desktop.Catalog.Controls;
 using ArcGIS.Desktop.Framework;
 using ArcGIS.Desktop.Framework.Dialogs;
 using ArcGIS.Desktop.Framework.Contracts;
 using ArcGIS.Desktop.Framework.Threading.Tasks;
-using ArcGIS.Desktop.Layouts;
 using ArcGIS.Desktop.Mapping;
 using Microsoft.CSharp.RuntimeBinder;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using GeoJSON.Net.Geometry;
 using Microsoft.Win32;
-using OSGeo.OGR;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -32,23 +26,11 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media.Media3D;
-using tiffImage;
 using Window = System.Windows.Window;
 using MessageBox = System.Windows.MessageBox;
-using static GeoJSON.Net.GeoJSONObjectType;
-using static OSGeo.OGR.ogr;
-using static MelroNor.Utils;
-using static MelroNor.MapViewModel;
-using static MelroNor.GetFootprintsInPoly;
-using static MelroNor.GetMapData;
 using System.Windows.Shell;
 using static System.Net.WebRequestMethods;
-using ArcGIS.Core.Internal.CIM;
 using ArcGIS.Desktop.Framework.Controls;
-using Xceed.Wpf.Toolkit.PropertyGrid;
-using MelroNor.Models;
-using MelroNor.Services;
-using MelroNor.Configuration;
 #endregion
 namespace MelroNor
 {

@@ -4,7 +4,6 @@ using System.Web;
 using System.Windows;
 using System.Windows.Controls;
 using ArcGIS.Desktop.Framework.Contracts;
-using ActiproSoftware.Windows.Controls.Docking;
 
 
 namespace MelroNor

@@ -16,7 +16,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Windows;
 using ArcGIS.Desktop.Framework.Dialogs;
-using ArcGIS.Desktop.Catalog;
 using MessageBox = ArcGIS.Desktop.Framework.Dialogs.MessageBox;
 
 

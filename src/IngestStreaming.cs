@@ -1,7 +1,6 @@
 using ArcGIS.Desktop.Core.Geoprocessing;
 using ArcGIS.Desktop.Framework.Contracts;
 using ArcGIS.Desktop.Framework.Dialogs;
-using MelroNor.Models;
 using Newtonsoft.Json;
 using System;
 using System.Net.Http;

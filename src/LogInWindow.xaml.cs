@@ -1,8 +1,7 @@
 using Microsoft.Win32;
-using ActiproSoftware.Windows.Controls.Docking;
-using MelroNor.Models;
 using ArcGIS.Desktop.Framework.Controls;
 using ArcGIS.Desktop.Mapping;
+using System.Windows;
 using System.Windows.Controls;
 
 namespace MelroNor
@@ -24,6 +23,15 @@ namespace MelroNor
                 vm.CloseAction = () => this.Close();
             }
 
+        }
+
+        /// <summary>
+        /// A PasswordBox's Password cannot be bound, so every change is copied into the static
+        /// LogInWindowViewModel.Password here, which APIconn reads when OK is clicked.
+        /// </summary>
+        private void PasswordBox_PasswordChanged(object sender, RoutedEventArgs e)
+        {
+            LogInWindowViewModel.Password = ((PasswordBox)sender).Password;
         }
     }
 }

@@ -34,10 +34,11 @@ namespace MelroNor
 
         /// <summary>
         /// These are the values APIconn copies into BaseURL, JWTAcctURL and ClientID. The setters
-        /// are private, so only this class can change them.
+        /// are private, so only this class can change them. The two URLs are taken from the
+        /// MELRONOR_BASE_URL and MELRONOR_ACCOUNT_URL environment variables when they are set.
         /// </summary>
-        public static string EnvironmentBaseURL { get; private set; } = ProdBaseURL;
-        public static string EnvironmentJWTAcctURL { get; private set; } = ProdJWTAcctURL;
+        public static string EnvironmentBaseURL { get; private set; } = Environment.GetEnvironmentVariable("MELRONOR_BASE_URL") is { Length: > 0 } baseUrl ? baseUrl : ProdBaseURL;
+        public static string EnvironmentJWTAcctURL { get; private set; } = Environment.GetEnvironmentVariable("MELRONOR_ACCOUNT_URL") is { Length: > 0 } acctUrl ? acctUrl : ProdJWTAcctURL;
         public static string EnvironmentClientID { get; private set; } = ProdClientID;
 
         public static string ApiStreamToken;

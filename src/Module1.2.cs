@@ -5,9 +5,7 @@ using ArcGIS.Desktop.Framework.Contracts;
 using ArcGIS.Desktop.Framework.Threading.Tasks;
 using ArcGIS.Desktop.Mapping;
 using ArcGIS.Desktop.Mapping.Events;
-using ArcGIS.Desktop.Layouts;
 using ArcGIS.Desktop.Core;
-using Geojson;
 using System;
 using System.Net.Http;
 using System.Text;
@@ -26,94 +24,8 @@ namespace MelroNor
     /// Add-in module; other controls register themselves here so that code can reach them through
     /// Current.
     /// </summary>
-    internal class Module1 : Module
+    internal partial class Module1 : Module
     {
-        private static Module1 _this = null;
-
-        /// <summary>
-        /// Retrieve the singleton instance to this module here
-        /// </summary>
-        public static Module1 Current => _this ?? (_this = (Module1)FrameworkApplication.FindModule("MelroNor_Module"));
-
-        public ImageryCountComboBox Image_ComboBox { get; set; }
-
-        public ImageryTypeComboBox Image_Type_ComboBox { get; set; }
-
-        public VividCustomControlViewModel Vivid_cc_vm { get; set; }
-        
-        public CheckBoxAcomp Check_Box_Acomp { get; set; }
-        
-        public CheckBoxHd Check_Box_Hd { get; set; }
-
-        public PCMCustomControlViewModel PCM_cc_vm { get; set; }
-
-        #region write to aprx map
-        /// <summary>
-        /// Builds a connection to a WMTS service at the given URL, with the user property left
-        /// visible.
-        /// </summary>
-        public static ArcGIS.Core.CIM.CIMInternetServerConnection CreateIXTALORWmtsServerConnection(string url)
-        {
-            var iSC = new CIMInternetServerConnection();
-            iSC.URL = url;
-            iSC.HideUserProperty = false;
-            return iSC;
-        }
-
-        /// <summary>
-        /// Adds a visible, expanded group layer at the top of the active map's contents; returns
-        /// null when no name is given.
-        /// </summary>
-        public static ArcGIS.Desktop.Mapping.GroupLayer CreateGroupLayer(string grpLayerName)
-        {
-            if (grpLayerName != null)
-            {
-                MapView mv = MapView.Active;
-                var groupLayer = LayerFactory.Instance.CreateGroupLayer(mv.Map, 0, grpLayerName);
-                groupLayer.SetVisibility(true);
-                groupLayer.SetExpanded(true);
-
-                return groupLayer;
-            }
-            else
-            {
-                return null;
-            }
-
-        }
-
-        /// <summary>
-        /// Adds the new group at the top of the given parent group rather than of the map.
-        /// </summary>
-        public static ArcGIS.Desktop.Mapping.GroupLayer CreateInnerGroupLayer(GroupLayer layer, string name)
-        {
-            MapView mv = MapView.Active;
-            var groupLayer = LayerFactory.Instance.CreateGroupLayer(layer, 0, name);
-            groupLayer.SetVisibility(true);
-            groupLayer.SetExpanded(true);
-
-            return groupLayer;
-        }
-        #endregion
-
-        private static bool _loggedIn = false;
-
-        public static bool LoggedIn
-        {
-            get
-            {
-                return _loggedIn;
-            }
-            set
-            {
-                _loggedIn = value;
-            }
-        }
-
-        public static SubscriptionToken mapViewCameraChangedToken;
-        public static SubscriptionToken mapDrawCompleteToken;
-        public static SubscriptionToken TOCSelectionChangedToken;
-
         //Gets change detection metadata at a point from the CM vector service
         //and shows it in a message box
         public static async void Callpcmapi(double x, double y, string pcmlayer)
@@ -128,7 +40,7 @@ namespace MelroNor
             var modifiednewy = newy.Replace(',', '.');
             // The coordinates must already be in EPSG:3857 to match SRSNAME and the
             // change_area_polygon_3857 field.
-            string apiCall = $"https://api.dorlavan.com/analytics/v1/vector/change-detection/Dorlavan/ows?SERVICE=WFS&REQUEST=GetFeature&VERSION=1.0.0&TYPENAME=Dorlavan:layer_{pcmlayer}&SRSNAME=EPSG:3857&dorlavan_api_key={LogInWindowViewModel.ApiStreamToken}&OUTPUTFORMAT=json&CQL_FILTER=INTERSECTS(change_area_polygon_3857, POINT( {modifiednewx} {modifiednewy}))";
+            string apiCall = $"{LogInWindowViewModel.BaseURL}/analytics/v1/vector/change-detection/Dorlavan/ows?SERVICE=WFS&REQUEST=GetFeature&VERSION=1.0.0&TYPENAME=Dorlavan:layer_{pcmlayer}&SRSNAME=EPSG:3857&dorlavan_api_key={LogInWindowViewModel.ApiStreamToken}&OUTPUTFORMAT=json&CQL_FILTER=INTERSECTS(change_area_polygon_3857, POINT( {modifiednewx} {modifiednewy}))";
 
             HttpRequestMessage requestFeatures = new HttpRequestMessage(HttpMethod.Get, apiCall);
             HttpResponseMessage features = await client.SendAsync(requestFeatures);

@@ -3,12 +3,10 @@ using ArcGIS.Desktop.Framework.Contracts;
 using ArcGIS.Desktop.Mapping;
 using ArcGIS.Core.CIM;
 using ArcGIS.Desktop.Core;
-using MelroNor.Models;
 using ArcGIS.Core.Events;
 using System.Net.Http;
 using System.Text.Json;
 using ArcGIS.Desktop.Core.Geoprocessing;
-using ArcGIS.Desktop.Catalog;
 
 namespace MelroNor
 {
@@ -16,7 +14,7 @@ namespace MelroNor
     /// Add-in module. Ribbon controls store themselves here from their constructors, and it also
     /// holds the login flag and map helper methods.
     /// </summary>
-    internal class Module1 : Module
+    internal partial class Module1 : Module
     {
         private QuanetiaCommandFilter _commandFilter;
 

@@ -11,7 +11,6 @@ using System.Windows;
 using System.Windows.Input;
 using ArcGIS.Core.Geometry;
 using System.Net.Http;
-using ArcGIS.Desktop.Catalog;
 using Newtonsoft.Json.Linq;
 using System.Threading.Tasks;
 
@@ -31,7 +30,7 @@ namespace MelroNor
         /// Scale denominator; identify only runs when the map is zoomed in to 1:100,000 or closer.
         /// </summary>
         public const double PCMIdentifyScaleThreshold = 100000;
-        public static string pcmBaseURL = "https://api.dorlavan.com/analytics/v1/vector/change-detection/Dorlavan/ows?";
+        public static string pcmBaseURL => LogInWindowViewModel.BaseURL + "/analytics/v1/vector/change-detection/Dorlavan/ows?";
         public static string pcmLayerName = "";
 
         /// <summary>

@@ -376,7 +376,7 @@ namespace MelroNor
             
             var httpClient = new System.Net.Http.HttpClient();
             
-            var requestUrlWFS = LogInWindowViewModel.BaseURL + "/discovery/v1/search?maxar_api_key=" + LogInWindowViewModel.ApiStreamToken;
+            var requestUrlWFS = LogInWindowViewModel.BaseURL + "/discovery/v1/search?dorlavan_api_key=" + LogInWindowViewModel.ApiStreamToken;
             var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post,requestUrlWFS);
             
             var content = new System.Net.Http.FormUrlEncodedContent(new List<System.Collections.Generic.KeyValuePair<string, string>>
