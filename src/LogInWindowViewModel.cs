@@ -576,6 +576,7 @@ namespace MelroNor
                 ArcGIS.Desktop.Framework.Dialogs.MessageBox.Show("Please enter a Username and Password.", "Enter IXTALOR Creds",
                                                                 System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
 
+                Mouse.OverrideCursor = null;
                 return;
             }
             // Cleared first so that a failed token flow leaves it null and the check below stops
@@ -585,6 +586,7 @@ namespace MelroNor
 
             if (ApiStreamToken == null)
             {
+                Mouse.OverrideCursor = null;
                 return;
             }
 
@@ -626,9 +628,11 @@ namespace MelroNor
             // login state already switched on.
             if (!await imageStream.Init(ApiStreamToken))
             {
+                Mouse.OverrideCursor = null;
                 return;
             }
 
+            Mouse.OverrideCursor = null;
             CloseAction.Invoke();
 
 

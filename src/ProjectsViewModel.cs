@@ -178,6 +178,7 @@ namespace MelroNor
             {
                 MessageBox.Show($"No Projects found for your account please create one first", "Projects failure");
             }
+            Mouse.OverrideCursor = null;
         }
 
         //method for reading the stream feature ids of the selected project from its JSON response
@@ -317,7 +318,7 @@ namespace MelroNor
                         var buildStatus = schemaBuilder.ErrorMessages;
                         if (!isBuildSucessful)
                         {
-                            System.Windows.MessageBox.Show("Unable to create Comment FeatureClass " + featureClassName + Environment.NewLine + schemaBuilder.ErrorMessages);
+                            System.Windows.MessageBox.Show("Unable to create Comment FeatureClass " + featureClassName + Environment.NewLine + string.Join(Environment.NewLine, schemaBuilder.ErrorMessages));
                             return;
                         }
                     }
@@ -347,7 +348,7 @@ namespace MelroNor
                         var buildStatus = schemaBuilder.ErrorMessages;
                         if (!isBuildSucessful)
                         {
-                            System.Windows.MessageBox.Show("Unable to create AOI FeatureClass " + featureClassName + Environment.NewLine + schemaBuilder.ErrorMessages);
+                            System.Windows.MessageBox.Show("Unable to create AOI FeatureClass " + featureClassName + Environment.NewLine + string.Join(Environment.NewLine, schemaBuilder.ErrorMessages));
                             return;
                         }
 
@@ -883,7 +884,7 @@ namespace MelroNor
                 if (!success)
                 {
                     var buildStatus = schemaBuilder.ErrorMessages;
-                    System.Windows.MessageBox.Show("Unable to delete FeatureClass " + featureClassName + Environment.NewLine + schemaBuilder.ErrorMessages);
+                    System.Windows.MessageBox.Show("Unable to delete FeatureClass " + featureClassName + Environment.NewLine + string.Join(Environment.NewLine, schemaBuilder.ErrorMessages));
                 }
             });
         }

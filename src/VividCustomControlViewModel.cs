@@ -119,9 +119,17 @@ namespace MelroNor
             }
             catch (Exception ex)
             {
-                ArcGIS.Desktop.Framework.Dialogs.MessageBox.Show("Could not load '" + groupLayer.Name + "' data, please try again. Error: \n" + ex.Message, "Vivid service load error",
-                    MessageBoxButton.OK, MessageBoxImage.Error);
+                ShowLoadError(groupLayer.Name, ex);
             }
+        }
+
+        /// <summary>
+        /// Tells the user that a Vivid group could not be filled.
+        /// </summary>
+        private static void ShowLoadError(string groupLayerName, Exception ex)
+        {
+            ArcGIS.Desktop.Framework.Dialogs.MessageBox.Show("Could not load '" + groupLayerName + "' data, please try again. Error: \n" + ex.Message, "Vivid service load error",
+                MessageBoxButton.OK, MessageBoxImage.Error);
         }
 
         /// <summary>
