@@ -9,6 +9,7 @@ namespace MelroNor.Tests
     /// <summary>
     /// The add-in as the host starts it: from the declarations in Config.daml.
     /// </summary>
+    [Collection("Platform")]
     public class StartTests
     {
         [Fact]
