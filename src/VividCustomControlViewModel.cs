@@ -4,7 +4,6 @@ using ArcGIS.Desktop.Framework.Threading.Tasks;
 using ArcGIS.Desktop.Mapping;
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Windows;
 
 namespace MelroNor
@@ -133,20 +132,14 @@ namespace MelroNor
         }
 
         /// <summary>
-        /// Searches nested groups too, through the flattened list. Returns the last group whose
-        /// name is exactly groupLayerName, or null when there is none or no active map view.
+        /// The group whose name is exactly groupLayerName, found as GetPCMGroupLayer finds it
+        /// (nested groups too, the last match); null when there is none or no active map view.
         /// </summary>
         public static GroupLayer GetVividGroupLayer(string groupLayerName)
         {
             if (MapView.Active == null)
                 return null;
-
-            GroupLayer getGroupLayer = null;
-            foreach (GroupLayer layer in MapView.Active.Map.GetLayersAsFlattenedList().OfType<GroupLayer>().ToList())
-            {
-                if (layer.Name == groupLayerName) getGroupLayer = layer;
-            }
-            return getGroupLayer;
+            return PCMCustomControlViewModel.GetPCMGroupLayer(groupLayerName);
         }
 
         /// <summary>
