@@ -127,14 +127,14 @@ namespace ArcGIS.Desktop.Framework
         /// <summary>The id of the tool the user last made current.</summary>
         public static string CurrentTool { get; set; }
 
-        /// <summary>The registered customization filters, asked before a command runs.</summary>
-        public static IReadOnlyList<CustomizationFilter> CustomizationFilters => _filters;
-
         public static void AddNotification(Notification notification) => Notifications.Add(notification);
 
         public static void RegisterCustomizationFilter(CustomizationFilter filter) => _filters.Add(filter);
 
         public static void UnregisterCustomizationFilter(CustomizationFilter filter) => _filters.Remove(filter);
+
+        /// <summary>Asks the registered filters, as the host does before it runs a command.</summary>
+        public static bool CanExecuteCommand(string cmdID, string moduleID = null) => _filters.All(f => f.OnCanExecuteCommand(cmdID, moduleID));
 
         /// <summary>
         /// The module declared under that id in the add-in's Config.daml, created (and initialized)

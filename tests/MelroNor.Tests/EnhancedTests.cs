@@ -1,0 +1,52 @@
+using ArcGIS.Desktop.Mapping;
+using MelroNor;
+using Xunit;
+
+namespace MelroNor.Tests
+{
+    /// <summary>
+    /// Enhanced options: the ACOMP check box removes the group of the selected enhanced type.
+    /// </summary>
+    [Collection("Platform")]
+    public class EnhancedTests : IDisposable
+    {
+        private readonly MapView _activeView = MapView.Active;
+
+        public void Dispose() => MapView.Active = _activeView;
+
+        private static string[] GroupNames(Map map) => map.Layers.Select(l => l.Name).ToArray();
+
+        [Fact]
+        public void ClickingAcompRemovesTheGroupOfTheSelectedEnhancedTypeOnly()
+        {
+            Map map = TestMap.Open();
+            Module1.CreateGroupLayer("Enhanced Accuracy");
+            Module1.CreateGroupLayer("Enhanced HD");
+            ImageryTypeComboBox combo = RibbonControls.TypeCombo();
+            try
+            {
+                combo.Select(RibbonControls.Item(combo, "Enhanced HD"));
+                RibbonControls.Click("MelroNor_CheckBoxAcomp");
+
+                Assert.Equal(new[] { "Enhanced Accuracy" }, GroupNames(map));
+            }
+            finally
+            {
+                RibbonControls.ResetType(combo);
+            }
+        }
+
+        [Fact]
+        public void StandardTypeRemovesNoGroup()
+        {
+            Map map = TestMap.Open();
+            Module1.CreateGroupLayer("Enhanced Accuracy");
+            Module1.CreateGroupLayer("Enhanced HD");
+            RibbonControls.ResetType(RibbonControls.TypeCombo());
+
+            CheckBoxAcomp.DeleteGroupLayer();
+
+            Assert.Equal(new[] { "Enhanced HD", "Enhanced Accuracy" }, GroupNames(map));
+        }
+    }
+}
