@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Net.Http;
@@ -74,7 +75,11 @@ namespace MelroNor
             if (!response.IsSuccessStatusCode)
                 return null;
 
-            JArray features = (JArray)JObject.Parse(await response.Content.ReadAsStringAsync())["features"];
+            // Dates stay the text the platform sent; the callers parse them with the invariant
+            // culture.
+            JObject collection = JsonConvert.DeserializeObject<JObject>(await response.Content.ReadAsStringAsync(),
+                new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
+            JArray features = (JArray)collection["features"];
             if (features == null || features.Count == 0)
                 return null;
 
