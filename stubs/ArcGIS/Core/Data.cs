@@ -188,8 +188,6 @@ namespace ArcGIS.Core.Data
         public string GetName() => Store.Name;
 
         public IReadOnlyList<Field> GetFields() => Store.Fields;
-
-        public string GetObjectIDField() => Store.ObjectIdField;
     }
 
     public class FeatureClassDefinition : TableDefinition
@@ -202,8 +200,6 @@ namespace ArcGIS.Core.Data
         public string GetShapeField() => Store.ShapeField;
 
         public GeometryType GetShapeType() => Store.ShapeType;
-
-        public SpatialReference GetSpatialReference() => Store.SpatialReference;
 
         /// <summary>The field a file geodatabase adds to polygon classes; null for other shapes.</summary>
         public string GetAreaField() => Store.ShapeType == GeometryType.Polygon ? "Shape_Area" : null;

@@ -28,7 +28,6 @@ namespace ArcGIS.Core.Geometry
 
         public int Wkid { get; }
         public int LatestWkid => Wkid;
-        public bool IsGeographic => Wkid == 4326;
 
         public static bool AreEqual(SpatialReference sr1, SpatialReference sr2, bool compareVerticalCoordinateSystems = true, bool compareTolerances = false)
         {
@@ -101,7 +100,6 @@ namespace ArcGIS.Core.Geometry
 
         public double X { get; }
         public double Y { get; }
-        public Coordinate2D Coordinate2D => new Coordinate2D(X, Y);
         public override GeometryType GeometryType => GeometryType.Point;
         public override Envelope Extent => new Envelope(X, Y, X, Y, SpatialReference);
         internal override IEnumerable<MapPoint> Vertices => new[] { this };
@@ -126,7 +124,6 @@ namespace ArcGIS.Core.Geometry
         public double YMax { get; }
         public double Width => XMax - XMin;
         public double Height => YMax - YMin;
-        public MapPoint Center => new MapPoint((XMin + XMax) / 2, (YMin + YMax) / 2, SpatialReference);
         public override GeometryType GeometryType => GeometryType.Envelope;
         public override Envelope Extent => this;
 
@@ -160,7 +157,6 @@ namespace ArcGIS.Core.Geometry
 
         public IReadOnlyList<IReadOnlyList<MapPoint>> Parts { get; }
         public IReadOnlyList<MapPoint> Points => Parts.SelectMany(p => p).ToList();
-        public int PointCount => Points.Count;
         public override Envelope Extent => ExtentOf(Points, SpatialReference);
         internal override IEnumerable<MapPoint> Vertices => Points;
 

@@ -35,8 +35,6 @@ namespace ArcGIS.Core.Events
             foreach (var subscriber in _subscribers.ToList())
                 subscriber.Action(args);
         }
-
-        public int Count => _subscribers.Count;
     }
 }
 

@@ -407,8 +407,6 @@ namespace ArcGIS.Desktop.Framework.Contracts
             set => SetProperty(ref _isVisible, value);
         }
 
-        public void Activate(bool focus = false) => IsVisible = true;
-
         public void Hide() => IsVisible = false;
     }
 
