@@ -795,12 +795,12 @@ namespace MelroNor
                 // The extent is projected to WGS84 whatever the map's spatial reference is,
                 // because both services take degrees.
                 var extent = (Envelope)GeometryEngine.Instance.Project(MapView.Active.Extent, wgs84);
-                // Decimal commas from the current culture are replaced with points, so the bbox
-                // numbers always use '.' as the separator.
-                string xMin = extent.XMin.ToString().Replace(',', '.');
-                string yMin = extent.YMin.ToString().Replace(',', '.');
-                string xMax = extent.XMax.ToString().Replace(',', '.');
-                string yMax = extent.YMax.ToString().Replace(',', '.');
+                // Written in the invariant culture, so the bbox numbers always use '.' as the
+                // separator and '-' as the minus sign.
+                string xMin = extent.XMin.ToString(CultureInfo.InvariantCulture).Replace(',', '.');
+                string yMin = extent.YMin.ToString(CultureInfo.InvariantCulture).Replace(',', '.');
+                string xMax = extent.XMax.ToString(CultureInfo.InvariantCulture).Replace(',', '.');
+                string yMax = extent.YMax.ToString(CultureInfo.InvariantCulture).Replace(',', '.');
                 if (latLonOrder)
                     return $"bbox={yMin},{xMin},{yMax},{xMax}";
                 return $"bbox={xMin},{yMin},{xMax},{yMax}";
@@ -816,8 +816,8 @@ namespace MelroNor
             DateTime utcStart = utcNow.AddHours(-hours);
             // The interval is written oldest/newest. With hours = 24 and now at 12:00 UTC, the
             // range runs from 12:00 the previous day to 12:00 today.
-            string end = utcStart.ToString("yyyy-MM-ddTHH:mm:ssZ");
-            string start = utcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+            string end = utcStart.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
+            string start = utcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
             // The API key is passed in the query string. The bbox value already carries its own
             // "bbox=" prefix.
             return $"{baseUrl}/discovery/v1/search?" +
@@ -1460,7 +1460,7 @@ namespace MelroNor
                                     feature.Properties.TryGetValue(info.PropertyKey, out object raw))
                                 {
                                     // Archive identities live inside the "title" text
-                                    // as "Image <id> with ...". Store the ID alone so
+                                    // as "Image <sensor> ... <id>". Store the ID alone so
                                     // the attribute table shows a tidy identifier instead of a
                                     // long descriptive string.
                                     if (string.Equals(info.PropertyKey, "title", StringComparison.OrdinalIgnoreCase))
@@ -1510,15 +1510,15 @@ namespace MelroNor
             if (string.IsNullOrWhiteSpace(title))
                 return title; 
 
-            // For a title such as "Image ABC123 with cloud cover", the result is "ABC123". Without
-            // the marker, the first word of the trimmed title is returned.
+            // For a title such as "Image WV02 ... ABC123", the result is "ABC123". Without
+            // the marker, the last word of the trimmed title is returned.
             int marker = title.IndexOf("Image ", StringComparison.OrdinalIgnoreCase);
             string afterMarker = marker >= 0
                 ? title.Substring(marker + "Image ".Length).Trim()
                 : title.Trim();
 
-            int space = afterMarker.IndexOf(' ');
-            return space >= 0 ? afterMarker.Substring(0, space) : afterMarker;
+            int space = afterMarker.LastIndexOf(' ');
+            return space >= 0 ? afterMarker.Substring(space + 1) : afterMarker;
         }
         
         // Converts a JSON property value into something the geodatabase will

@@ -72,7 +72,7 @@ namespace MelroNor
             }
 
             //Check to see if any filter boxes have been selected
-            if (ImageLoaderViewModel.dateSelected || ImageLoaderViewModel.cloudSelected || ImageLoaderViewModel.imagesSelected || ImageLoaderViewModel.onaSelected|| ImageLoaderViewModel.sunElSelected )
+            if (ImageLoaderViewModel.dateSelected || ImageLoaderViewModel.cloudSelected || ImageLoaderViewModel.imagesSelected || ImageLoaderViewModel.onaSelected|| ImageLoaderViewModel.sunElSelected || ImageLoaderViewModel.timeOfDaySelected )
             {
                 // Prompts only when a filter is active; answering No cancels the close and keeps
                 // the filters.
@@ -89,6 +89,7 @@ namespace MelroNor
                     ImageLoaderViewModel.imagesSelected = false;
                     ImageLoaderViewModel.onaSelected = false;
                     ImageLoaderViewModel.sunElSelected = false;
+                    ImageLoaderViewModel.timeOfDaySelected = false;
                 }
             }
         }

@@ -124,8 +124,6 @@ namespace MelroNor
                 String layerName = (string)jsonParse["layerName"];
                 String source = (string)jsonParse["workspaceConnectionString"];
 
-                // A layer name matching none of the three leaves the pane and the exploit button
-                // unchanged.
                 if (layerName != null)
                 {
                     if (layerName.Equals("Dorlavan:Imagery"))
@@ -150,7 +148,6 @@ namespace MelroNor
                         return;
                     }
                 }
-                else
                 {
                     // Check if using Archive_PNG_DIR or Archive_Search_PNG_DIR
                     if (source != null)

@@ -403,12 +403,12 @@ namespace MelroNor
                 var outSR = SpatialReferenceBuilder.CreateSpatialReference(4326);
                 return (Envelope)GeometryEngine.Instance.Project(mapView.Extent, outSR);
             });
-            // Replacing commas keeps the numbers valid in the URL under locales that use a decimal
-            // comma.
-            string modifiedYMin = gl.YMin.ToString().Replace(',', '.');
-            string modifiedXMin = gl.XMin.ToString().Replace(',', '.');
-            string modifiedYMax = gl.YMax.ToString().Replace(',', '.');
-            string modifiedXMax = gl.XMax.ToString().Replace(',', '.');
+            // Written in the invariant culture, so the numbers stay valid in the URL under any
+            // locale.
+            string modifiedYMin = gl.YMin.ToString(System.Globalization.CultureInfo.InvariantCulture).Replace(',', '.');
+            string modifiedXMin = gl.XMin.ToString(System.Globalization.CultureInfo.InvariantCulture).Replace(',', '.');
+            string modifiedYMax = gl.YMax.ToString(System.Globalization.CultureInfo.InvariantCulture).Replace(',', '.');
+            string modifiedXMax = gl.XMax.ToString(System.Globalization.CultureInfo.InvariantCulture).Replace(',', '.');
 
             if (apiToken == null)
                 apiToken = LogInWindowViewModel.ApiStreamToken;

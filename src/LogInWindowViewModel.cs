@@ -545,6 +545,7 @@ namespace MelroNor
                 ImageLoaderViewModel.imagesSelected = false;
                 ImageLoaderViewModel.onaSelected = false;
                 ImageLoaderViewModel.sunElSelected = false;
+                ImageLoaderViewModel.timeOfDaySelected = false;
                 // Set before Close so the flag is already in place while the window closes.
                 ImageLoader.LoggingOut = true;
                 imageLoaderWindow.Close();
@@ -592,12 +593,7 @@ namespace MelroNor
 
             ToggleLoginState(true);
 
-            // Enhanced is only ever set to true here and is not reset on logout, so a later login
-            // without enhanced access keeps the earlier value.
-            if (await EnhancedEnabledCheck())
-            {
-                Enhanced = true;
-            }
+            Enhanced = await EnhancedEnabledCheck();
             if (Enhanced)
             {
                 ToggleRibbonState("enhanced_group_state");

@@ -30,13 +30,13 @@ namespace MelroNor
         //and shows it in a message box
         public static async void Callpcmapi(double x, double y, string pcmlayer)
         {
-            // Converted to text in the current culture; a comma decimal separator would break the
-            // CQL POINT literal, so it is turned into a dot.
+            // Converted to text in the invariant culture, so the CQL POINT literal is valid under
+            // any locale.
             HttpClient client = new HttpClient();
-            var newx = x.ToString();
+            var newx = x.ToString(System.Globalization.CultureInfo.InvariantCulture);
             // Example: 1234,5 becomes 1234.5.
             var modifiednewx = newx.Replace(',', '.');
-            var newy = y.ToString();
+            var newy = y.ToString(System.Globalization.CultureInfo.InvariantCulture);
             var modifiednewy = newy.Replace(',', '.');
             // The coordinates must already be in EPSG:3857 to match SRSNAME and the
             // change_area_polygon_3857 field.
@@ -123,9 +123,7 @@ namespace MelroNor
                         JToken orbitData = data.Descendants().OfType<JProperty>().FirstOrDefault(prop => prop.Name == "relative_orbit_number")?.Value;
                         JToken worldData = data.Descendants().OfType<JProperty>().FirstOrDefault(prop => prop.Name == "world_cover")?.Value;
                         JToken categoryData = data.Descendants().OfType<JProperty>().FirstOrDefault(prop => prop.Name == "category")?.Value;
-                        // Reads "category" again, so the Structural line always repeats the
-                        // Category value.
-                        JToken structuralData = data.Descendants().OfType<JProperty>().FirstOrDefault(prop => prop.Name == "category")?.Value;
+                        JToken structuralData = data.Descendants().OfType<JProperty>().FirstOrDefault(prop => prop.Name == "structural")?.Value;
 
                         string orbit = orbitData.ToString();
                         string polarization = dataPol.ToString();

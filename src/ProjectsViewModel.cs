@@ -163,7 +163,7 @@ namespace MelroNor
                         row["Name"] = project["name"].ToString();
                         // Invariant culture keeps date parsing independent of the user's regional
                         // settings.
-                        row["Updated Date"] = DateTime.Parse(project["updated_date"].ToString(), System.Globalization.CultureInfo.InvariantCulture);
+                        row["Updated Date"] = DateTime.Parse((string)project["updated_date"], System.Globalization.CultureInfo.InvariantCulture);
                         row["Project ID"] = project["project_id"].ToString();
                         _projectsTable.Rows.Add(row);
                     }
@@ -222,7 +222,7 @@ namespace MelroNor
                                 // current culture's short date pattern. The identifier text
                                 // therefore differs between machines with different culture
                                 // settings.
-                                DateTime acqDate = DateTime.Parse(metaDataJson["acquisition_date"]?.ToString(), System.Globalization.CultureInfo.InvariantCulture);
+                                DateTime acqDate = DateTime.Parse((string)metaDataJson["acquisition_date"], System.Globalization.CultureInfo.InvariantCulture);
                                 acqDate = acqDate.Date;
                                 string acqDateStr = acqDate.ToShortDateString();
 
@@ -635,10 +635,7 @@ namespace MelroNor
                 {
                     projectNameFix = projectNameFix.Replace(" ", "_");
                 }
-                // The count includes every ingredient across all cells, including repeats of the
-                // same image. A project with 150 distinct images that each appear twice therefore
-                // reaches 300 and is refused.
-                if (featureIdStackingIndexList.Count > 200)
+                if (featureIdStackingIndexList.Select(f => f[0]).Distinct().Count() > 200)
                 {
                     MessageBox.Show($"{projectNameFix} project has over 200 unique images please limit project size to 200 or less.");
                     return;

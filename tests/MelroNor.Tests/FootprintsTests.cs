@@ -1,14 +1,18 @@
 using System.ComponentModel;
+using System.Globalization;
+using ArcGIS.Core.Data;
+using ArcGIS.Desktop.Core;
 using ArcGIS.Desktop.Framework;
+using ArcGIS.Desktop.Mapping;
 using MelroNor;
 using Xunit;
 
 namespace MelroNor.Tests
 {
     /// <summary>
-    /// The footprints control's sensor filter, ticked through its options as the view's check boxes
-    /// tick them: ALL excludes the single sensors, the choice is never empty, and the summary the
-    /// view shows follows.
+    /// The footprints control: a time window loaded from the platform into a layer, and its sensor
+    /// filter, ticked through its options as the view's check boxes tick them: ALL excludes the
+    /// single sensors, the choice is never empty, and the summary the view shows follows.
     /// </summary>
     [Collection("Platform")]
     public class FootprintsTests
@@ -28,6 +32,47 @@ namespace MelroNor.Tests
         private static void Reset(FootprintsCustomControlViewModel viewModel)
         {
             Option(viewModel, "ALL").IsSelected = true;
+        }
+
+        private static async Task<FeatureLayer> WaitForLayer(string name, bool present)
+        {
+            for (int i = 0; i < 100 && MapView.Active.Map.GetLayersAsFlattenedList().Any(l => l.Name == name) != present; i++)
+                await Task.Delay(50);
+            return MapView.Active.Map.GetLayersAsFlattenedList().OfType<FeatureLayer>().FirstOrDefault(l => l.Name == name);
+        }
+
+        [Fact]
+        public async Task ALoadedWindowHoldsItsArchiveImagesByIdUnderAnyCultureAndNoneRemovesIt()
+        {
+            Map map = TestMap.Open();
+            MapView.Active.Camera = new Camera(-11697000, 4858500, 100000, map.SpatialReference);
+            FootprintsCustomControlViewModel viewModel = ViewModel();
+            ImageryTypeComboBox combo = RibbonControls.TypeCombo();
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            Module1.LoggedIn = true;
+            try
+            {
+                combo.Select(RibbonControls.Item(combo, "Archive Imagery"));
+                // Minus signs and time separators of their own: the requests must still be read.
+                CultureInfo.CurrentCulture = new CultureInfo("fi-FI");
+                viewModel.SelectedFootprint = "Last 24 Hours";
+                CultureInfo.CurrentCulture = culture;
+
+                Assert.NotNull(await WaitForLayer("Last 24 Hours", true));
+                var fgdb = new Geodatabase(new FileGeodatabaseConnectionPath(new Uri(Project.Current.DefaultGeodatabasePath)));
+                var rows = fgdb.OpenDataset<FeatureClass>("footprints_24hour").Store.Rows;
+                Assert.Equal(new[] { "10300100F1A2B301" }, rows.Select(r => r["image_identifier"]));
+
+                viewModel.SelectedFootprint = "None";
+                Assert.Null(await WaitForLayer("Last 24 Hours", false));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+                Module1.LoggedIn = false;
+                viewModel.SelectedFootprint = "None";
+                RibbonControls.ResetType(combo);
+            }
         }
 
         [Fact]
