@@ -14,8 +14,8 @@ namespace MelroNor
         /// </summary>
         public ProjectsWindow()
         {
-            InitializeComponent();
             DataContext = new ProjectsViewModel();
+            InitializeComponent();
         }
     }
 }

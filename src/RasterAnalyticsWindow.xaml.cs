@@ -9,8 +9,7 @@ namespace MelroNor
     public partial class RasterAnalyticsWindow : ProWindow
     {
         /// <summary>
-        /// Set by RasterAnalyticsViewModel.CloseExploitForm before a logout close; the Closing
-        /// handler clears it.
+        /// Set by RasterAnalyticsViewModel.CloseExploitForm before a logout close.
         /// </summary>
         public static bool LoggingOut = false;
 
@@ -20,15 +19,6 @@ namespace MelroNor
             // as the XAML loads.
             DataContext = new RasterAnalyticsViewModel();
             InitializeComponent();
-        }
-
-        /// <summary>
-        /// A logout close clears the flag, so later closes start without it, as
-        /// ImageLoader.FilterFormClosing does.
-        /// </summary>
-        public void RasterAnalyticsFormClosing(object sender, System.ComponentModel.CancelEventArgs e)
-        {
-            LoggingOut = false;
         }
     }
 }

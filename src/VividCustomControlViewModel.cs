@@ -16,7 +16,7 @@ namespace MelroNor
     class VividCustomControlViewModel : CustomControl
     {
         /// <summary>
-        /// The group names Logout removes.
+        /// The group each toggle adds; Logout's own list of group names holds the same texts.
         /// </summary>
         public const string VividStandardGroupName = "Vivid Standard";
         public const string VividAdvancedGroupName = "Vivid Advanced (15 cm HD)";

@@ -31,7 +31,6 @@ namespace GeoJSON.Net.Geometry
     [JsonConverter(typeof(GeometryConverter))]
     public interface IGeometryObject
     {
-        string Type { get; }
     }
 
     public class LineString : IGeometryObject
@@ -41,7 +40,6 @@ namespace GeoJSON.Net.Geometry
             Coordinates = new ReadOnlyCollection<IPosition>(coordinates.ToList());
         }
 
-        public string Type => "LineString";
         public ReadOnlyCollection<IPosition> Coordinates { get; }
     }
 
@@ -52,7 +50,6 @@ namespace GeoJSON.Net.Geometry
             Coordinates = new ReadOnlyCollection<LineString>(coordinates.ToList());
         }
 
-        public string Type => "Polygon";
         public ReadOnlyCollection<LineString> Coordinates { get; }
     }
 
@@ -63,13 +60,11 @@ namespace GeoJSON.Net.Geometry
             Coordinates = new ReadOnlyCollection<Polygon>(polygons.ToList());
         }
 
-        public string Type => "MultiPolygon";
         public ReadOnlyCollection<Polygon> Coordinates { get; }
     }
 
     /// <summary>
-    /// Reads a GeoJSON geometry object into LineString, Polygon or MultiPolygon; any other type
-    /// reads as null.
+    /// Reads a GeoJSON geometry object into Polygon or MultiPolygon; any other type reads as null.
     /// </summary>
     public class GeometryConverter : JsonConverter
     {
@@ -83,8 +78,6 @@ namespace GeoJSON.Net.Geometry
             JToken coordinates = geometry["coordinates"];
             switch ((string)geometry["type"])
             {
-                case "LineString":
-                    return ReadLine(coordinates);
                 case "Polygon":
                     return ReadPolygon(coordinates);
                 case "MultiPolygon":

@@ -12,8 +12,8 @@ using System.Windows.Markup;
 namespace Xceed.Wpf.Toolkit
 {
     /// <summary>
-    /// A date and time field: its template is a TextBox whose text is Value in the Format given
-    /// (the current culture's long time by default), parsed back on edit.
+    /// A date and time field: its template is a TextBox whose text is Value in the culture's long
+    /// time format, parsed back on edit.
     /// </summary>
     public class DateTimeUpDown : Control
     {
@@ -21,19 +21,10 @@ namespace Xceed.Wpf.Toolkit
             nameof(Value), typeof(DateTime?), typeof(DateTimeUpDown),
             new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
 
-        public static readonly DependencyProperty FormatStringProperty = DependencyProperty.Register(
-            nameof(FormatString), typeof(string), typeof(DateTimeUpDown), new PropertyMetadata("T"));
-
         public DateTime? Value
         {
             get => (DateTime?)GetValue(ValueProperty);
             set => SetValue(ValueProperty, value);
-        }
-
-        public string FormatString
-        {
-            get => (string)GetValue(FormatStringProperty);
-            set => SetValue(FormatStringProperty, value);
         }
 
         public DateTimeUpDown()
@@ -43,23 +34,16 @@ namespace Xceed.Wpf.Toolkit
             {
                 RelativeSource = RelativeSource.TemplatedParent,
                 Mode = BindingMode.TwoWay,
-                Converter = new DateTimeTextConverter(this),
+                Converter = new DateTimeTextConverter(),
             });
             Template = new ControlTemplate(typeof(DateTimeUpDown)) { VisualTree = textBox };
         }
 
         private sealed class DateTimeTextConverter : IValueConverter
         {
-            private readonly DateTimeUpDown _owner;
-
-            public DateTimeTextConverter(DateTimeUpDown owner)
-            {
-                _owner = owner;
-            }
-
             public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
             {
-                return value is DateTime dateTime ? dateTime.ToString(_owner.FormatString, culture) : string.Empty;
+                return value is DateTime dateTime ? dateTime.ToString("T", culture) : string.Empty;
             }
 
             public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

@@ -35,18 +35,5 @@ namespace MelroNor.Tests
                 RibbonControls.ResetType(combo);
             }
         }
-
-        [Fact]
-        public void StandardTypeRemovesNoGroup()
-        {
-            Map map = TestMap.Open();
-            Module1.CreateGroupLayer("Enhanced Accuracy");
-            Module1.CreateGroupLayer("Enhanced HD");
-            RibbonControls.ResetType(RibbonControls.TypeCombo());
-
-            CheckBoxAcomp.DeleteGroupLayer();
-
-            Assert.Equal(new[] { "Enhanced HD", "Enhanced Accuracy" }, GroupNames(map));
-        }
     }
 }

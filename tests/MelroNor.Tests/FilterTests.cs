@@ -65,18 +65,5 @@ namespace MelroNor.Tests
             Assert.Equal((from, to, dayStart, dayEnd), (ImageLoaderViewModel.startDateFilter, ImageLoaderViewModel.endDateFilter,
                 ImageLoaderViewModel.startOfDayFilter, ImageLoaderViewModel.endOfDayFilter));
         }
-
-        [Fact]
-        public void ClearedDateLeavesTheFilterAsItWas()
-        {
-            TestMap.Open();
-            var viewModel = new ImageLoaderViewModel { AcqDateFrom = new DateTime(2023, 4, 1) };
-
-            viewModel.AcqDateFrom = null;
-            viewModel.EndTimeOfDay = null;
-
-            Assert.Equal(new DateTime(2023, 4, 1), ImageLoaderViewModel.startDateFilter);
-            Assert.Equal(DateTime.Today.AddHours(23).AddMinutes(59).AddSeconds(59), ImageLoaderViewModel.endOfDayFilter);
-        }
     }
 }

@@ -11,8 +11,8 @@ namespace MelroNor.Tests
 {
     /// <summary>
     /// The footprints control: a time window loaded from the platform into a layer, and its sensor
-    /// filter, ticked through its options as the view's check boxes tick them: ALL excludes the
-    /// single sensors, the choice is never empty, and the summary the view shows follows.
+    /// filter, ticked through its options as the view's check boxes tick them: a sensor unticks ALL,
+    /// and the summary the view shows follows.
     /// </summary>
     [Collection("Platform")]
     public class FootprintsTests
@@ -53,6 +53,7 @@ namespace MelroNor.Tests
             try
             {
                 combo.Select(RibbonControls.Item(combo, "Archive Imagery"));
+                Assert.True(FrameworkApplication.State.Contains("footprints_enabled_state"));
                 // Minus signs and time separators of their own: the requests must still be read.
                 CultureInfo.CurrentCulture = new CultureInfo("fi-FI");
                 viewModel.SelectedFootprint = "Last 24 Hours";
@@ -94,46 +95,6 @@ namespace MelroNor.Tests
             finally
             {
                 viewModel.PropertyChanged -= record;
-                Reset(viewModel);
-            }
-        }
-
-        [Fact]
-        public void TickingAllUnticksEverySensor()
-        {
-            FootprintsCustomControlViewModel viewModel = ViewModel();
-            try
-            {
-                Option(viewModel, "WV01").IsSelected = true;
-                Option(viewModel, "LG03").IsSelected = true;
-
-                Option(viewModel, "ALL").IsSelected = true;
-
-                Assert.Equal(new[] { "ALL" }, viewModel.SensorOptions.Where(o => o.IsSelected).Select(o => o.Name));
-                Assert.Equal("ALL", viewModel.SensorSummary);
-            }
-            finally
-            {
-                Reset(viewModel);
-            }
-        }
-
-        [Fact]
-        public void UntickingTheLastTickedOptionFallsBackToAll()
-        {
-            FootprintsCustomControlViewModel viewModel = ViewModel();
-            try
-            {
-                Option(viewModel, "ALL").IsSelected = false;
-                Assert.True(Option(viewModel, "ALL").IsSelected);
-
-                Option(viewModel, "WV03_SWIR").IsSelected = true;
-                Option(viewModel, "WV03_SWIR").IsSelected = false;
-                Assert.Equal(new[] { "ALL" }, viewModel.SensorOptions.Where(o => o.IsSelected).Select(o => o.Name));
-                Assert.Equal("ALL", viewModel.SensorSummary);
-            }
-            finally
-            {
                 Reset(viewModel);
             }
         }

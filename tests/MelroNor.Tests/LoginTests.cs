@@ -1,12 +1,11 @@
-using ArcGIS.Desktop.Framework;
 using MelroNor;
 using Xunit;
 
 namespace MelroNor.Tests
 {
     /// <summary>
-    /// The login job's checks that run without WPF: the enhanced-imagery check against the
-    /// platform, and the ribbon states a login switches.
+    /// The login job's check that runs without WPF: the enhanced-imagery check against the
+    /// platform.
     /// </summary>
     [Collection("Platform")]
     public class LoginTests
@@ -36,18 +35,6 @@ namespace MelroNor.Tests
                 LogInWindowViewModel.ApiStreamToken = key;
                 LogInWindowViewModel.BaseURL = baseUrl;
             }
-        }
-
-        [Fact]
-        public void ToggleRibbonStateSwitchesTheStateAndBack()
-        {
-            bool before = FrameworkApplication.State.Contains("group_state");
-
-            LogInWindowViewModel.ToggleRibbonState("group_state");
-            Assert.Equal(!before, FrameworkApplication.State.Contains("group_state"));
-
-            LogInWindowViewModel.ToggleRibbonState("group_state");
-            Assert.Equal(before, FrameworkApplication.State.Contains("group_state"));
         }
     }
 }

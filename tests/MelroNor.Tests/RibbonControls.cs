@@ -31,10 +31,10 @@ namespace MelroNor.Tests
             return Module1.Current.Image_Type_ComboBox;
         }
 
-        /// <summary>The combo's item of that text (made if the combo was built before an enhanced login).</summary>
+        /// <summary>The combo's item of that text; throws when the combo has none.</summary>
         public static ComboBoxItem Item(ComboBox combo, string text)
         {
-            return combo.ItemCollection.OfType<ComboBoxItem>().FirstOrDefault(i => i.Text == text) ?? new ComboBoxItem(text);
+            return combo.ItemCollection.OfType<ComboBoxItem>().Single(i => i.Text == text);
         }
 
         /// <summary>Puts the type combo and both check boxes back as they are built.</summary>

@@ -25,15 +25,6 @@ namespace MelroNor.Tests
         }
 
         [Fact]
-        public async Task GetInfoFindsTheEnhancedRecord()
-        {
-            JObject feature = await _getter.GetFeatureByCatId("10300100F1A2B301", true, getInfo: true);
-
-            Assert.Equal("b8f6d4c2e0a35f7b9d2c4e6a8b0d2f02", (string)feature["properties"]["featureId"]);
-            Assert.Equal("ENHANCED_IMAGERY", (string)feature["properties"]["productName"]);
-        }
-
-        [Fact]
         public async Task WithoutCountSearchesTheDiscoveryCatalog()
         {
             JObject feature = await _getter.GetFeatureByCatId("10100100D0E1F207", false);

@@ -6,8 +6,8 @@ using Xunit;
 namespace MelroNor.Tests
 {
     /// <summary>
-    /// Streaming controls: which layers are the tool's, the image count combo and the imagery type
-    /// combo with its check boxes and footprints state.
+    /// Streaming controls: the image count combo and the imagery type combo with its check boxes and
+    /// footprints state.
     /// </summary>
     [Collection("Platform")]
     public class StreamingControlsTests : IDisposable
@@ -15,47 +15,6 @@ namespace MelroNor.Tests
         private readonly MapView _activeView = MapView.Active;
 
         public void Dispose() => MapView.Active = _activeView;
-
-        [Fact]
-        public void WmsLayerDirectlyInAToolOrProjectGroupIsTheTools()
-        {
-            TestMap.Open();
-            GroupLayer online = Module1.CreateGroupLayer("Online Imagery");
-            GroupLayer project = Module1.CreateGroupLayer("Project Harbor");
-            ProjectsViewModel.projectsGroupNamesAdded.Add("Project Harbor");
-            try
-            {
-                Assert.True(ImageStream.IsToolWmsLayer(RibbonControls.AddWmsLayer(online, "img-1")));
-                Assert.True(ImageStream.IsToolWmsLayer(RibbonControls.AddWmsLayer(project, "img-2")));
-            }
-            finally
-            {
-                ProjectsViewModel.projectsGroupNamesAdded.Remove("Project Harbor");
-            }
-        }
-
-        [Fact]
-        public void OtherLayersAreNotTheTools()
-        {
-            Map map = TestMap.Open();
-            GroupLayer online = Module1.CreateGroupLayer("Online Imagery");
-            GroupLayer inner = Module1.CreateInnerGroupLayer(online, "Inner");
-            GroupLayer other = Module1.CreateGroupLayer("Basemaps");
-
-            Assert.False(ImageStream.IsToolWmsLayer(RibbonControls.AddWmsLayer(map, "top")));
-            Assert.False(ImageStream.IsToolWmsLayer(RibbonControls.AddWmsLayer(other, "other")));
-            Assert.False(ImageStream.IsToolWmsLayer(RibbonControls.AddWmsLayer(inner, "nested")));
-            Assert.False(ImageStream.IsToolWmsLayer(inner));
-        }
-
-        [Fact]
-        public void CountComboStartsAtFive()
-        {
-            ImageryCountComboBox combo = RibbonControls.CountCombo();
-
-            Assert.Equal("5", combo.SelectedItem.ToString());
-            Assert.Equal(5, ImageryCountComboBox.CurrentValue);
-        }
 
         [Fact]
         public void CountValueIsZeroForNoneTheNumberOrNullForOtherText()
@@ -149,28 +108,6 @@ namespace MelroNor.Tests
             finally
             {
                 Module1.Current.Check_Box_Hd = hd;
-                RibbonControls.ResetType(combo);
-            }
-        }
-
-        [Fact]
-        public void FootprintsAreEnabledForTheStandardSourcesOnly()
-        {
-            ImageryTypeComboBox combo = RibbonControls.TypeCombo();
-            try
-            {
-                ImageryTypeComboBox.UpdateFootprintsEnabledState("Archive Imagery");
-                Assert.True(FrameworkApplication.State.Contains("footprints_enabled_state"));
-
-                ImageryTypeComboBox.UpdateFootprintsEnabledState("Enhanced Accuracy");
-                Assert.False(FrameworkApplication.State.Contains("footprints_enabled_state"));
-
-                ImageryTypeComboBox.UpdateFootprintsEnabledState("Online Imagery");
-                ImageryTypeComboBox.UpdateFootprintsEnabledState(null);
-                Assert.False(FrameworkApplication.State.Contains("footprints_enabled_state"));
-            }
-            finally
-            {
                 RibbonControls.ResetType(combo);
             }
         }

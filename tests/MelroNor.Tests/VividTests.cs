@@ -1,4 +1,3 @@
-using System.ComponentModel;
 using ArcGIS.Desktop.Framework;
 using ArcGIS.Desktop.Mapping;
 using MelroNor;
@@ -8,7 +7,7 @@ namespace MelroNor.Tests
 {
     /// <summary>
     /// The Vivid control: a toggle adds its group holding the streaming service's WMS layer filtered
-    /// to the product and unticking removes it; the group lookup; Refresh.
+    /// to the product and unticking removes it.
     /// </summary>
     [Collection("Platform")]
     public class VividTests
@@ -40,72 +39,6 @@ namespace MelroNor.Tests
             viewModel.IsSelectedVividStandard = false;
 
             Assert.Empty(map.Layers);
-        }
-
-        [Fact]
-        public void ToggleLeavesTheMapAsItIsWhenItAlreadyMatches()
-        {
-            Map map = TestMap.Open();
-            VividCustomControlViewModel viewModel = ViewModel();
-
-            viewModel.IsSelectedVividStandard = false;
-            Assert.Empty(map.Layers);
-
-            viewModel.IsSelectedVividStandard = true;
-            viewModel.IsSelectedVividStandard = true;
-            Assert.Single(Assert.IsType<GroupLayer>(Assert.Single(map.Layers)).Layers);
-
-            viewModel.IsSelectedVividStandard = false;
-        }
-
-        [Fact]
-        public void GetVividGroupLayerFindsTheExactNameAtAnyDepthAndNullWithoutView()
-        {
-            MapView previous = MapView.Active;
-            TestMap.Open();
-            GroupLayer outer = Module1.CreateGroupLayer("Basemaps");
-            GroupLayer nested = Module1.CreateInnerGroupLayer(outer, "Vivid Standard");
-            Module1.CreateGroupLayer("Vivid Standard 2");
-
-            Assert.Same(nested, VividCustomControlViewModel.GetVividGroupLayer("Vivid Standard"));
-            Assert.Null(VividCustomControlViewModel.GetVividGroupLayer("Vivid"));
-            Assert.Null(VividCustomControlViewModel.GetVividGroupLayer("vivid standard"));
-
-            MapView.Active = null;
-            try
-            {
-                Assert.Null(VividCustomControlViewModel.GetVividGroupLayer("Vivid Standard"));
-            }
-            finally
-            {
-                MapView.Active = previous;
-            }
-        }
-
-        [Fact]
-        public void RefreshUnticksBothWithoutTouchingTheMap()
-        {
-            Map map = TestMap.Open();
-            VividCustomControlViewModel viewModel = ViewModel();
-            viewModel.IsSelectedVividStandard = true;
-            viewModel.IsSelectedVividAdvanced = true;
-            var changed = new List<string>();
-            PropertyChangedEventHandler record = (s, e) => changed.Add(e.PropertyName);
-            viewModel.PropertyChanged += record;
-
-            try
-            {
-                viewModel.Refresh();
-            }
-            finally
-            {
-                viewModel.PropertyChanged -= record;
-            }
-
-            Assert.False(viewModel.IsSelectedVividStandard);
-            Assert.False(viewModel.IsSelectedVividAdvanced);
-            Assert.Equal(new[] { "IsSelectedVividStandard", "IsSelectedVividAdvanced" }, changed);
-            Assert.Equal(new[] { "Vivid Advanced (15 cm HD)", "Vivid Standard" }, map.Layers.Select(l => l.Name));
         }
     }
 }

@@ -11,27 +11,18 @@ namespace ArcGIS.Core.Data
 {
     public enum FieldType
     {
-        SmallInteger,
         Integer,
-        Single,
         Double,
         String,
         Date,
         OID,
         Geometry,
-        Blob,
-        Raster,
-        GUID,
-        GlobalID,
-        XML
+        GlobalID
     }
 
     public enum SpatialRelationship
     {
-        Undefined,
-        Intersects,
-        Contains,
-        Within
+        Intersects
     }
 
     public class Field
@@ -60,7 +51,6 @@ namespace ArcGIS.Core.Data
 
     public class QueryFilter
     {
-        public string WhereClause { get; set; }
     }
 
     public class SpatialQueryFilter : QueryFilter
@@ -119,24 +109,8 @@ namespace ArcGIS.Core.Data
         private FeatureClassStore Find(string name)
         {
             if (!FeatureClasses.TryGetValue(name, out FeatureClassStore store))
-                throw new GeodatabaseTableException("The table " + name + " was not found.");
+                throw new ArgumentException("The table " + name + " was not found.");
             return store;
-        }
-    }
-
-    public class GeodatabaseException : Exception
-    {
-        public GeodatabaseException(string message)
-            : base(message)
-        {
-        }
-    }
-
-    public class GeodatabaseTableException : GeodatabaseException
-    {
-        public GeodatabaseTableException(string message)
-            : base(message)
-        {
         }
     }
 
@@ -219,8 +193,6 @@ namespace ArcGIS.Core.Data
 
         public RowBuffer CreateRowBuffer() => new RowBuffer(Store);
 
-        public Row CreateRow(RowBuffer rowBuffer) => new Feature(Insert(rowBuffer));
-
         public InsertCursor CreateInsertCursor() => new InsertCursor(this);
 
         /// <summary>How many rows match the filter: a spatial filter counts the rows whose shape's extent meets the filter geometry's.</summary>
@@ -268,7 +240,7 @@ namespace ArcGIS.Core.Data
 
         public FeatureClassDefinition GetDefinition() => new FeatureClassDefinition(Store);
 
-        public new Feature CreateRow(RowBuffer rowBuffer) => new Feature(Insert(rowBuffer));
+        public Feature CreateRow(RowBuffer rowBuffer) => new Feature(Insert(rowBuffer));
     }
 
     /// <summary>The values of a row to be written, by field name (case-insensitive).</summary>

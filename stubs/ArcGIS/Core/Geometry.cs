@@ -14,9 +14,7 @@ namespace ArcGIS.Core.Geometry
         Envelope,
         Multipoint,
         Polyline,
-        Polygon,
-        Multipatch,
-        GeometryBag
+        Polygon
     }
 
     public class SpatialReference
@@ -50,7 +48,6 @@ namespace ArcGIS.Core.Geometry
                 case 4326:
                     return SpatialReferences.WGS84;
                 case 3857:
-                case 102100:
                     return SpatialReferences.WebMercator;
                 case 3395:
                     return new SpatialReference(3395);

@@ -33,7 +33,6 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
     [Flags]
     public enum GPExecuteToolFlags
     {
-        None = 0,
         AddOutputsToMap = 1,
         AddToHistory = 2,
         RefreshProjectItems = 4,

@@ -52,13 +52,10 @@ namespace ArcGIS.Desktop.Mapping.Events
 
     public class MapViewCameraChangedEventArgs : MapViewEventArgs
     {
-        public MapViewCameraChangedEventArgs(MapView mapView, Camera currentCamera)
+        public MapViewCameraChangedEventArgs(MapView mapView)
             : base(mapView)
         {
-            CurrentCamera = currentCamera;
         }
-
-        public Camera CurrentCamera { get; }
     }
 
     public static class MapViewCameraChangedEvent

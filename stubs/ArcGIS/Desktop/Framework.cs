@@ -18,7 +18,6 @@ namespace ArcGIS.Desktop.Framework
 {
     public enum ApplicationTheme
     {
-        Default,
         Light,
         Dark,
         HighContrast
@@ -41,12 +40,10 @@ namespace ArcGIS.Desktop.Framework
     {
         string ID { get; }
         string Caption { get; set; }
-        bool Enabled { get; }
     }
 
     /// <summary>
-    /// The wrapper of a button, check box or tool: executing it clicks the button or makes the tool
-    /// the current one.
+    /// The wrapper of a button, check box or tool: executing it clicks the button or the check box.
     /// </summary>
     internal class PlugInWrapper : IPlugInWrapper, ICommand, INotifyPropertyChanged
     {
@@ -89,9 +86,6 @@ namespace ArcGIS.Desktop.Framework
                     checkBox.IsChecked = !(checkBox.IsChecked ?? false);
                     checkBox.Click();
                     break;
-                default:
-                    FrameworkApplication.CurrentTool = ID;
-                    break;
             }
         }
     }
@@ -122,12 +116,11 @@ namespace ArcGIS.Desktop.Framework
         public static ApplicationTheme ApplicationTheme { get; set; } = ApplicationTheme.Light;
         public static DockPaneManager DockPaneManager { get; } = new DockPaneManager();
         public static PaneCollection Panes { get; } = new PaneCollection();
-        public static List<Notification> Notifications { get; } = new List<Notification>();
 
-        /// <summary>The id of the tool the user last made current.</summary>
-        public static string CurrentTool { get; set; }
-
-        public static void AddNotification(Notification notification) => Notifications.Add(notification);
+        /// <summary>Nothing is shown here.</summary>
+        public static void AddNotification(Notification notification)
+        {
+        }
 
         public static void RegisterCustomizationFilter(CustomizationFilter filter) => _filters.Add(filter);
 

@@ -533,7 +533,7 @@ namespace ArcGIS.Desktop.Mapping
             set
             {
                 _camera = value;
-                MapViewCameraChangedEvent.Publish(new MapViewCameraChangedEventArgs(this, value));
+                MapViewCameraChangedEvent.Publish(new MapViewCameraChangedEventArgs(this));
                 DrawCompleteEvent.Publish(new MapViewEventArgs(this));
             }
         }

@@ -1,7 +1,6 @@
 // Stand-in for the ArcGIS Pro host (ArcGIS.Desktop.Framework.Threading.Tasks), which can't be had
 // here: QueuedTask runs the delegate on the calling thread, and progress dialogs show nothing.
 using System;
-using System.Threading;
 using System.Threading.Tasks;
 
 namespace ArcGIS.Desktop.Framework.Threading.Tasks
@@ -58,7 +57,7 @@ namespace ArcGIS.Desktop.Framework.Threading.Tasks
         }
     }
 
-    /// <summary>The host's progress dialog: it only records whether it is shown.</summary>
+    /// <summary>The host's progress dialog: nothing is shown here.</summary>
     public class ProgressDialog : IDisposable
     {
         public ProgressDialog(string message, bool hideUntilShown = false)
@@ -68,36 +67,28 @@ namespace ArcGIS.Desktop.Framework.Threading.Tasks
 
         public ProgressDialog(string message, string cancelText, bool hideUntilShown = false)
         {
-            Message = message;
         }
 
-        public string Message { get; }
-        public bool IsShown { get; private set; }
+        public void Show()
+        {
+        }
 
-        public void Show() => IsShown = true;
-
-        public void Hide() => IsShown = false;
+        public void Hide()
+        {
+        }
 
         public void Dispose() => Hide();
     }
 
     public class CancelableProgressor
     {
-        internal CancelableProgressor(CancellationToken token)
-        {
-            CancellationToken = token;
-        }
-
-        public CancellationToken CancellationToken { get; }
     }
 
     public class CancelableProgressorSource
     {
-        private readonly CancellationTokenSource _source = new CancellationTokenSource();
-
         public CancelableProgressorSource(ProgressDialog progressDialog)
         {
-            Progressor = new CancelableProgressor(_source.Token);
+            Progressor = new CancelableProgressor();
         }
 
         public CancelableProgressor Progressor { get; }
