@@ -30,13 +30,13 @@ namespace MelroNor.Tests
         [Fact]
         public void IdentifyRunsOnlyAtOneTo100000OrCloser()
         {
-            Map map = TestMap.Open();
+            TestMap.Open();
             var tool = new PCMIdentify();
 
-            MapView.Active.Camera = new Camera(-11700000, 4860000, 100000, map.SpatialReference);
+            MapView.Active.Camera = new Camera(-11700000, 4860000, 100000);
             Assert.True(tool.projectionMapScale());
 
-            MapView.Active.Camera = new Camera(-11700000, 4860000, 100001, map.SpatialReference);
+            MapView.Active.Camera = new Camera(-11700000, 4860000, 100001);
             Assert.False(tool.projectionMapScale());
         }
     }

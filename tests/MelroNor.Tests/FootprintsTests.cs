@@ -44,8 +44,8 @@ namespace MelroNor.Tests
         [Fact]
         public async Task ALoadedWindowHoldsItsArchiveImagesByIdUnderAnyCultureAndNoneRemovesIt()
         {
-            Map map = TestMap.Open();
-            MapView.Active.Camera = new Camera(-11697000, 4858500, 100000, map.SpatialReference);
+            TestMap.Open();
+            MapView.Active.Camera = new Camera(-11697000, 4858500, 100000);
             FootprintsCustomControlViewModel viewModel = ViewModel();
             ImageryTypeComboBox combo = RibbonControls.TypeCombo();
             CultureInfo culture = CultureInfo.CurrentCulture;

@@ -31,7 +31,6 @@ namespace ArcGIS.Core.CIM
     {
         public string Name { get; set; }
         public bool Visibility { get; set; }
-        public bool Expanded { get; set; }
         public CIMStringMap[] CustomProperties { get; set; }
 
         internal CIMBaseLayer MemberwiseCopy() => (CIMBaseLayer)MemberwiseClone();
@@ -44,7 +43,6 @@ namespace ArcGIS.Core.CIM
     public class CIMStandardDataConnection : CIMDataConnection
     {
         public string WorkspaceConnectionString { get; set; }
-        public string WorkspaceFactory { get; set; }
         public string Dataset { get; set; }
     }
 
@@ -91,28 +89,18 @@ namespace ArcGIS.Core.CIM
 
     public class CIMStroke : CIMObject
     {
-        public CIMColor Color { get; set; }
-        public double Width { get; set; }
-        public string LineStyle { get; set; }
     }
 
     public class CIMPolygonSymbol : CIMSymbol
     {
-        public CIMColor FillColor { get; set; }
-        public string FillStyle { get; set; }
-        public CIMStroke Outline { get; set; }
     }
 
     public class CIMLineSymbol : CIMSymbol
     {
-        public CIMStroke Stroke { get; set; }
     }
 
     public class CIMPointSymbol : CIMSymbol
     {
-        public CIMColor Color { get; set; }
-        public double Size { get; set; }
-        public string MarkerStyle { get; set; }
         public double HaloSize { get; set; }
         public CIMPolygonSymbol HaloSymbol { get; set; }
     }

@@ -17,49 +17,39 @@ namespace ArcGIS.Desktop.Mapping
     public enum LayerCacheType
     {
         None,
-        Session,
-        Permanent
+        Session
     }
 
     public enum MapType
     {
-        Map,
-        Scene
+        Map
     }
 
     public enum MapViewingMode
     {
-        Map,
-        SceneGlobal,
-        SceneLocal
+        Map
     }
 
     public enum Basemap
     {
-        None,
-        Streets,
-        Imagery
+        None
     }
 
     public enum SimpleFillStyle
     {
         Solid,
-        Null,
-        Cross
+        Null
     }
 
     public enum SimpleLineStyle
     {
         Solid,
-        Dash,
         Null
     }
 
     public enum SimpleMarkerStyle
     {
-        Circle,
-        Square,
-        Diamond
+        Circle
     }
 
     /// <summary>A map or a group layer: something that holds layers in order, top first.</summary>
@@ -132,7 +122,6 @@ namespace ArcGIS.Desktop.Mapping
     public abstract class MapMember
     {
         public string Name { get; internal set; }
-        public Map Map { get; internal set; }
     }
 
     public class Map : ILayerContainerEdit
@@ -158,7 +147,7 @@ namespace ArcGIS.Desktop.Mapping
             if (view?.Map == this && SpatialReference != null)
             {
                 MapPoint center = (MapPoint)GeometryEngine.Instance.Project(MapPointBuilderEx.CreateMapPoint(view.Camera.X, view.Camera.Y, SpatialReference), spatialReference);
-                view.Camera = new Camera(center.X, center.Y, view.Camera.Scale, spatialReference);
+                view.Camera = new Camera(center.X, center.Y, view.Camera.Scale);
             }
             SpatialReference = spatialReference;
         }
@@ -190,7 +179,6 @@ namespace ArcGIS.Desktop.Mapping
         /// <summary>The map or group layer that holds this layer.</summary>
         public ILayerContainer Parent { get; internal set; }
         public bool IsVisible { get; private set; } = true;
-        public bool IsExpanded { get; private set; }
         public LayerCacheType CacheOptions { get; private set; } = LayerCacheType.Session;
         internal CIMDataConnection DataConnection { get; }
 
@@ -200,10 +188,9 @@ namespace ArcGIS.Desktop.Mapping
             _definition.Visibility = visible;
         }
 
+        /// <summary>Nothing is drawn here, so the contents pane has nothing to expand.</summary>
         public void SetExpanded(bool expand)
         {
-            IsExpanded = expand;
-            _definition.Expanded = expand;
         }
 
         public void SetName(string name)
@@ -224,7 +211,6 @@ namespace ArcGIS.Desktop.Mapping
             _definition = (CIMBaseLayer)definition.MemberwiseCopy();
             Name = definition.Name;
             IsVisible = definition.Visibility;
-            IsExpanded = definition.Expanded;
         }
 
         /// <summary>The layer's full extent, or null when it has no known extent.</summary>
@@ -448,20 +434,20 @@ namespace ArcGIS.Desktop.Mapping
             string path = uri.IsFile ? uri.LocalPath : uri.OriginalString;
             if (!uri.IsFile)
             {
-                var service = new CIMStandardDataConnection { WorkspaceConnectionString = "URL=" + path, WorkspaceFactory = "FeatureService", Dataset = path.Substring(path.LastIndexOf('/') + 1) };
+                var service = new CIMStandardDataConnection { WorkspaceConnectionString = "URL=" + path, Dataset = path.Substring(path.LastIndexOf('/') + 1) };
                 return new FeatureLayer(string.IsNullOrEmpty(name) ? path : name, service);
             }
             string folder = Path.GetDirectoryName(path);
             string dataset = Path.GetFileName(path);
             if (folder.EndsWith(".gdb", StringComparison.OrdinalIgnoreCase))
             {
-                var gdb = new CIMStandardDataConnection { WorkspaceConnectionString = "DATABASE=" + folder, WorkspaceFactory = "FileGDB", Dataset = dataset };
+                var gdb = new CIMStandardDataConnection { WorkspaceConnectionString = "DATABASE=" + folder, Dataset = dataset };
                 new Geodatabase(new FileGeodatabaseConnectionPath(new Uri(folder))).OpenDataset<FeatureClass>(dataset);
                 return new FeatureLayer(string.IsNullOrEmpty(name) ? dataset : name, gdb);
             }
             if (!File.Exists(path))
                 throw new ArgumentException("The data source " + path + " does not exist.");
-            var raster = new CIMStandardDataConnection { WorkspaceConnectionString = "DATABASE=" + folder, WorkspaceFactory = "Raster", Dataset = dataset };
+            var raster = new CIMStandardDataConnection { WorkspaceConnectionString = "DATABASE=" + folder, Dataset = dataset };
             return new RasterLayer(string.IsNullOrEmpty(name) ? dataset : name, raster);
         }
 
@@ -469,7 +455,6 @@ namespace ArcGIS.Desktop.Mapping
         {
             if (container == null)
                 throw new ArgumentNullException(nameof(container));
-            layer.Map = container as Map ?? ((Layer)container).Map;
             if (container is Map map)
                 map.Insert(layer, index);
             else
@@ -490,18 +475,16 @@ namespace ArcGIS.Desktop.Mapping
 
     public class Camera
     {
-        public Camera(double x, double y, double scale, SpatialReference spatialReference = null)
+        public Camera(double x, double y, double scale)
         {
             X = x;
             Y = y;
             Scale = scale;
-            SpatialReference = spatialReference;
         }
 
         public double X { get; }
         public double Y { get; }
         public double Scale { get; }
-        public SpatialReference SpatialReference { get; }
     }
 
     /// <summary>
@@ -520,7 +503,7 @@ namespace ArcGIS.Desktop.Mapping
         public MapView(Map map)
         {
             Map = map;
-            _camera = new Camera(0, 0, 50000000, map.SpatialReference);
+            _camera = new Camera(0, 0, 50000000);
         }
 
         public static MapView Active { get; set; }
@@ -565,7 +548,7 @@ namespace ArcGIS.Desktop.Mapping
                 return false;
             Envelope extent = (Envelope)GeometryEngine.Instance.Project(geometry.Extent, Map.SpatialReference);
             double scale = Math.Max(extent.Width / (PixelWidth * MetersPerPixel), extent.Height / (PixelHeight * MetersPerPixel));
-            Camera = new Camera((extent.XMin + extent.XMax) / 2, (extent.YMin + extent.YMax) / 2, Math.Max(scale, 100), Map.SpatialReference);
+            Camera = new Camera((extent.XMin + extent.XMax) / 2, (extent.YMin + extent.YMax) / 2, Math.Max(scale, 100));
             return true;
         }
 
@@ -598,24 +581,10 @@ namespace ArcGIS.Desktop.Mapping
         }
 
         protected virtual Task HandleMouseDownAsync(MapViewMouseButtonEventArgs e) => Task.CompletedTask;
-
-        /// <summary>What the host does on a mouse press in the map while the tool is current.</summary>
-        public Task MouseDown(MapViewMouseButtonEventArgs e)
-        {
-            OnToolMouseDown(e);
-            return e.Handled ? HandleMouseDownAsync(e) : Task.CompletedTask;
-        }
     }
 
     public class MapViewMouseButtonEventArgs : EventArgs
     {
-        public MapViewMouseButtonEventArgs(MapView mapView, System.Windows.Point clientPoint, System.Windows.Input.MouseButton changedButton)
-        {
-            MapView = mapView;
-            ClientPoint = clientPoint;
-            ChangedButton = changedButton;
-        }
-
         public MapView MapView { get; }
         public System.Windows.Point ClientPoint { get; }
         public System.Windows.Input.MouseButton ChangedButton { get; }
@@ -635,28 +604,29 @@ namespace ArcGIS.Desktop.Mapping
         }
     }
 
+    /// <summary>Builds the symbols; nothing is drawn here, so they keep none of their values.</summary>
     public class SymbolFactory
     {
         public static SymbolFactory Instance { get; } = new SymbolFactory();
 
         public CIMStroke ConstructStroke(CIMColor color, double width, SimpleLineStyle lineStyle)
         {
-            return new CIMStroke { Color = color, Width = width, LineStyle = lineStyle.ToString() };
+            return new CIMStroke();
         }
 
         public CIMPolygonSymbol ConstructPolygonSymbol(CIMColor color, SimpleFillStyle fillStyle, CIMStroke outline)
         {
-            return new CIMPolygonSymbol { FillColor = color, FillStyle = fillStyle.ToString(), Outline = outline };
+            return new CIMPolygonSymbol();
         }
 
         public CIMLineSymbol ConstructLineSymbol(CIMColor color, double width, SimpleLineStyle lineStyle)
         {
-            return new CIMLineSymbol { Stroke = ConstructStroke(color, width, lineStyle) };
+            return new CIMLineSymbol();
         }
 
         public CIMPointSymbol ConstructPointSymbol(CIMColor color, double size, SimpleMarkerStyle markerStyle)
         {
-            return new CIMPointSymbol { Color = color, Size = size, MarkerStyle = markerStyle.ToString() };
+            return new CIMPointSymbol();
         }
     }
 
