@@ -5,8 +5,8 @@ using Xunit;
 namespace MelroNor.Tests
 {
     /// <summary>
-    /// Streaming: the footprint extents ImageStream fetches by legacy id from the streaming WFS,
-    /// in chunks of 25 ids.
+    /// Projects: the footprint extents ImageStream fetches by legacy id from the streaming WFS, in
+    /// chunks of 25 ids, for the images of a project being loaded.
     /// </summary>
     [Collection("Platform")]
     public class StreamingTests
