@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using ArcGIS.Core.CIM;
 using ArcGIS.Desktop.Framework;
 using ArcGIS.Desktop.Mapping;
 using MelroNor;
@@ -33,8 +34,9 @@ namespace MelroNor.Tests
             Assert.Equal("Vivid Standard", layer.Name);
             Assert.Equal(LogInWindowViewModel.BaseURL + "/streaming/v1/ogc/ows?request=getcapabilities", layer.URL);
             Assert.Equal("Dorlavan:Imagery", layer.Layers[0].Name);
-            Assert.Equal("productName='VIVID_STANDARD_30'", layer.ServiceCustomParameters["cql_filter"]);
-            Assert.Equal(PlatformFixture.ApiKey, layer.ServiceCustomParameters["dorlavan_api_key"]);
+            IDictionary<string, object> parameters = ((CIMWMSServiceConnection)layer.GetDataConnection()).CapabilitiesParameters;
+            Assert.Equal("productName='VIVID_STANDARD_30'", parameters["cql_filter"]);
+            Assert.Equal(PlatformFixture.ApiKey, parameters["dorlavan_api_key"]);
             Assert.Equal(LayerCacheType.None, layer.CacheOptions);
 
             viewModel.IsSelectedVividStandard = false;

@@ -1,6 +1,7 @@
 // Stand-in for the ArcGIS Pro SDK's cartographic information model (ArcGIS.Core.CIM), which can't
 // be had here: plain definition objects that serialize to CIM JSON (camelCase, with their type).
 using System.Collections.Generic;
+using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -63,6 +64,14 @@ namespace ArcGIS.Core.CIM
 
     public class CIMWMSServiceConnection : CIMServiceConnection
     {
+        /// <summary>The service custom parameters given at the layer's creation.</summary>
+        [JsonIgnore]
+        public IDictionary<string, object> CapabilitiesParameters { get; set; }
+
+        /// <summary>CIM JSON writes them as a property set: name, value, name, value...</summary>
+        [JsonInclude, JsonPropertyName("capabilitiesParameters")]
+        private object CapabilitiesParametersJson => CapabilitiesParameters == null ? null
+            : new { type = "PropertySet", propertySetItems = CapabilitiesParameters.SelectMany(p => new[] { p.Key, p.Value }) };
     }
 
     public class CIMWMTSServiceConnection : CIMServiceConnection

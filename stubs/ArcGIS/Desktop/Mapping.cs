@@ -282,16 +282,12 @@ namespace ArcGIS.Desktop.Mapping
     /// <summary>A layer drawn by a web service: its URL is the server connection's.</summary>
     public abstract class ServiceLayer : Layer
     {
-        internal ServiceLayer(string name, CIMServiceConnection connection, IDictionary<string, string> customParameters)
+        internal ServiceLayer(string name, CIMServiceConnection connection)
             : base(name, connection)
         {
-            ServiceCustomParameters = new Dictionary<string, string>(customParameters ?? new Dictionary<string, string>());
         }
 
         public string URL => ((CIMServiceConnection)DataConnection).ServerConnection?.URL;
-
-        /// <summary>The custom parameters sent with every request to the service.</summary>
-        public IReadOnlyDictionary<string, string> ServiceCustomParameters { get; }
     }
 
     /// <summary>One layer of a WMS service, named as the service names it.</summary>
@@ -305,9 +301,11 @@ namespace ArcGIS.Desktop.Mapping
 
     public class WMSLayer : ServiceLayer
     {
+        /// <summary>The custom parameters, sent with every request, are kept on the connection.</summary>
         internal WMSLayer(string name, CIMWMSServiceConnection connection, IDictionary<string, string> customParameters)
-            : base(name, connection, customParameters)
+            : base(name, connection)
         {
+            connection.CapabilitiesParameters = customParameters?.ToDictionary(p => p.Key, p => (object)p.Value);
             Layers = new Layer[] { new WMSSubLayer(connection.LayerName) };
         }
 
@@ -317,8 +315,8 @@ namespace ArcGIS.Desktop.Mapping
 
     public class TiledServiceLayer : ServiceLayer
     {
-        internal TiledServiceLayer(string name, CIMServiceConnection connection, IDictionary<string, string> customParameters)
-            : base(name, connection, customParameters)
+        internal TiledServiceLayer(string name, CIMServiceConnection connection)
+            : base(name, connection)
         {
         }
     }
@@ -425,7 +423,7 @@ namespace ArcGIS.Desktop.Mapping
             if (typeof(T) == typeof(WMSLayer))
                 layer = new WMSLayer(layerParams.Name, (CIMWMSServiceConnection)layerParams.DataConnection, layerParams.ServiceCustomParameters);
             else if (typeof(T) == typeof(TiledServiceLayer))
-                layer = new TiledServiceLayer(layerParams.Name, (CIMServiceConnection)layerParams.DataConnection, layerParams.ServiceCustomParameters);
+                layer = new TiledServiceLayer(layerParams.Name, (CIMServiceConnection)layerParams.DataConnection);
             else
                 layer = CreateFromUri(layerParams.Uri, layerParams.Name);
             if (layer is FeatureLayer featureLayer && layerParams is FeatureLayerCreationParams featureParams && featureParams.RendererDefinition != null)
