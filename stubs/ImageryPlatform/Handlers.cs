@@ -14,6 +14,7 @@ namespace ImageryPlatform
     public sealed partial class ImageryPlatformServer
     {
         private const string ProjectsPath = "/streaming/v1/projects";
+        private const string RasterAnalyticsPath = "/analytics/v1/raster/";
 
         /// <summary>
         /// The account paths check their own credentials (form or bearer token); every other path
@@ -53,6 +54,8 @@ namespace ImageryPlatform
                 case ProjectsPath:
                     return Projects;
             }
+            if (path.StartsWith(RasterAnalyticsPath, StringComparison.Ordinal))
+                return RasterAnalytics;
             return path.StartsWith(ProjectsPath + "/", StringComparison.Ordinal) ? Project : null;
         }
 
@@ -273,14 +276,36 @@ namespace ImageryPlatform
             });
         }
 
-        /// <summary>A small TIFF of an archive (discovery imagery) image, 404 for another id.</summary>
+        /// <summary>A small RGB GeoTIFF of an archive (discovery imagery) image, 404 for another id.</summary>
         private Reply Browse(Request r, JObject user)
         {
             RequireMethod(r, "GET");
             string imageId = r["image_id"];
-            if (!_catalog.Discovery["imagery"].Any(item => (string)item["id"] == imageId))
+            JObject image = _catalog.Discovery["imagery"].FirstOrDefault(item => (string)item["id"] == imageId);
+            if (image == null)
                 throw new PlatformException(404, "No browse image for image_id " + imageId);
-            return Reply.Bytes("image/tiff", BrowseTiff.Create(imageId));
+            return Reply.Bytes("image/tiff", BrowseTiff.Create(image, new[] { "red", "green", "blue" }));
+        }
+
+        /// <summary>
+        /// Raster analytics, {product}/{imageId}.tif?bands=a,b,c: a GeoTIFF of a cloud-optimized
+        /// archive image holding the bands named, in that order; 404 for another image, 400 for a
+        /// band the image's eo:bands don't name. resampling, crs, acomp and hd change nothing.
+        /// </summary>
+        private Reply RasterAnalytics(Request r, JObject user)
+        {
+            RequireMethod(r, "GET");
+            string file = r.Path.Substring(RasterAnalyticsPath.Length);
+            int slash = file.IndexOf('/');
+            string imageId = slash > 0 && file.EndsWith(".tif", StringComparison.Ordinal) ? Uri.UnescapeDataString(file.Substring(slash + 1, file.Length - slash - 5)) : null;
+            JObject image = _catalog.Discovery["cloud-optimized-archive"].FirstOrDefault(item => (string)item["id"] == imageId);
+            if (image == null)
+                throw new PlatformException(404, "No raster analytics image at " + r.Path);
+            string[] bands = (r["bands"] ?? "").Split(',');
+            string missing = bands.FirstOrDefault(band => !image["properties"]["eo:bands"].Any(b => (string)b["name"] == band));
+            if (missing != null)
+                throw new PlatformException(400, "Image " + imageId + " has no band '" + missing + "'.");
+            return Reply.Bytes("image/tiff", BrowseTiff.Create(image, bands));
         }
 
         /// <summary>

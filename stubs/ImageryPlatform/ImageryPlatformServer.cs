@@ -1,7 +1,7 @@
 // Replacement for the imagery platform, which can't be had here: a small HTTP server on
 // 127.0.0.1 answering the requests the add-in sends (account, streaming WFS, discovery, browse,
-// ordering, projects, change detection) from catalog.json. It runs in-process (tests) or from
-// Program (dotnet run).
+// ordering, projects, change detection, raster analytics) from catalog.json. It runs in-process
+// (tests) or from Program (dotnet run).
 using System;
 using System.Collections.Generic;
 using System.IO;
