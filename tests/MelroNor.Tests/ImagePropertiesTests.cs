@@ -21,7 +21,7 @@ namespace MelroNor.Tests
 
             Assert.Equal(((JObject)feature["properties"]).Count, props.Count);
             Assert.Equal("8b1d7c3e5f9a4b2c8d0e6f1a3b5c7d92", props["featureId"]);
-            Assert.Equal("WV03", props["source"]);
+            Assert.Equal("WV03_VNIR", props["source"]);
             Assert.Equal("0.18", props["cloudCover"]);
         }
 
