@@ -17,11 +17,12 @@ namespace MelroNor
             if (_rasterAnalyticsWindow != null || selectedLayers == null || selectedLayers.Count != 1)
                 return;
             _rasterAnalyticsWindow = new RasterAnalyticsWindow();
-            // The layer name is in the "source-date-id" form the view model parses.
-            ((RasterAnalyticsViewModel)_rasterAnalyticsWindow.DataContext).ImageName = selectedLayers[0].Name;
             _rasterAnalyticsWindow.Owner = FrameworkApplication.Current.MainWindow;
             _rasterAnalyticsWindow.Closed += (o, e) => { _rasterAnalyticsWindow = null; };
-            _rasterAnalyticsWindow.Show();
+            // The layer name is in the "source-date-id" form the view model parses. With no
+            // archive image found, the view model closes the window before it is shown.
+            ((RasterAnalyticsViewModel)_rasterAnalyticsWindow.DataContext).ImageName = selectedLayers[0].Name;
+            _rasterAnalyticsWindow?.Show();
         }
     }
 }
