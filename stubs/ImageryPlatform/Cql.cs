@@ -1,5 +1,5 @@
 // Replacement for the imagery platform, which can't be had here: the CQL filters its WFS takes
-// (comparisons, IN lists, BBOX and INTERSECTS with a POINT, joined by AND).
+// (= and < comparisons, IN lists, BBOX and INTERSECTS with a POINT, joined by AND).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -51,14 +51,6 @@ namespace ImageryPlatform
 
         private Func<JObject, bool> ParseTerm()
         {
-            if (Peek() == "(")
-            {
-                _position++;
-                Func<JObject, bool> inner = ParseAnd();
-                Expect(")");
-                return inner;
-            }
-
             string name = Next();
             if (!IsName(name))
                 throw Invalid("a property name was expected, not '" + name + "'");
@@ -83,7 +75,7 @@ namespace ImageryPlatform
             }
 
             string op = Next();
-            if (!new[] { "=", "<>", "<", ">", "<=", ">=" }.Contains(op))
+            if (op != "=" && op != "<")
                 throw Invalid("a comparison was expected after '" + name + "'");
             JValue literal = ParseLiteral();
             return feature => Compare(feature, name, op, literal);
@@ -102,11 +94,6 @@ namespace ImageryPlatform
             {
                 Expect(",");
                 numbers[i] = ParseNumber();
-            }
-            if (Peek() == ",")
-            {
-                _position++;
-                ParseLiteral();
             }
             Expect(")");
             List<List<double[][]>> box = _layer.BoxFromRequest(numbers);
@@ -159,15 +146,7 @@ namespace ImageryPlatform
                 order = string.CompareOrdinal(Convert.ToString(value.Value, CultureInfo.InvariantCulture), (string)literal);
             }
 
-            switch (op)
-            {
-                case "=": return order == 0;
-                case "<>": return order != 0;
-                case "<": return order < 0;
-                case ">": return order > 0;
-                case "<=": return order <= 0;
-                default: return order >= 0;
-            }
+            return op == "=" ? order == 0 : order < 0;
         }
 
         private JValue ParseLiteral()
@@ -219,7 +198,7 @@ namespace ImageryPlatform
 
         /// <summary>
         /// Splits into names (letters, digits, '_', ':', '.'), numbers, quoted texts (with ''
-        /// for a quote, kept with their quotes) and the symbols ( ) , = &lt; &gt; &lt;= &gt;= &lt;&gt;.
+        /// for a quote, kept with their quotes) and the symbols ( ) , = &lt;.
         /// </summary>
         private static List<string> Tokenize(string text)
         {
@@ -264,12 +243,7 @@ namespace ImageryPlatform
                         i++;
                     tokens.Add(text.Substring(start, i - start));
                 }
-                else if ((c == '<' || c == '>') && i + 1 < text.Length && (text[i + 1] == '=' || (c == '<' && text[i + 1] == '>')))
-                {
-                    tokens.Add(text.Substring(i, 2));
-                    i += 2;
-                }
-                else if ("(),=<>".IndexOf(c) >= 0)
+                else if ("(),=<".IndexOf(c) >= 0)
                 {
                     tokens.Add(c.ToString());
                     i++;

@@ -15,23 +15,12 @@ namespace ImageryPlatform
     {
         private const double EarthRadius = 6378137.0;
 
-        /// <summary>Reads a GeoJSON Point, Polygon or MultiPolygon; other types give no polygons.</summary>
+        /// <summary>Reads a GeoJSON Polygon; other types give no polygons.</summary>
         public static List<List<double[][]>> Read(JToken geometry)
         {
             var shape = new List<List<double[][]>>();
-            JToken coordinates = geometry?["coordinates"];
-            switch ((string)geometry?["type"])
-            {
-                case "Point":
-                    shape.Add(new List<double[][]> { new[] { ReadPoint(coordinates) } });
-                    break;
-                case "Polygon":
-                    shape.Add(ReadPolygon(coordinates));
-                    break;
-                case "MultiPolygon":
-                    shape.AddRange(coordinates.Select(ReadPolygon));
-                    break;
-            }
+            if ((string)geometry?["type"] == "Polygon")
+                shape.Add(ReadPolygon(geometry["coordinates"]));
             return shape;
         }
 

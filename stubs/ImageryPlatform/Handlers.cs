@@ -165,17 +165,14 @@ namespace ImageryPlatform
 
             List<JObject> all = matches.ToList();
             int startIndex = ParseInt(r["startIndex"], 0, "startIndex");
-            int count = ParseInt(r["count"] ?? r["maxFeatures"], int.MaxValue, "count");
+            int count = ParseInt(r["count"], int.MaxValue, "count");
             List<JObject> page = all.Skip(startIndex).Take(count).ToList();
 
             return Reply.Json(200, new JObject
             {
                 ["type"] = "FeatureCollection",
                 ["features"] = new JArray(page.Select(feature => feature.DeepClone())),
-                ["totalFeatures"] = all.Count,
-                ["numberMatched"] = all.Count,
-                ["numberReturned"] = page.Count,
-                ["timeStamp"] = Catalog.FormatDate(DateTime.UtcNow)
+                ["numberReturned"] = page.Count
             });
         }
 
@@ -219,16 +216,15 @@ namespace ImageryPlatform
         #region Discovery, browse, ordering
 
         /// <summary>
-        /// Discovery search over the named collections (comma-separated; all when absent): ids,
+        /// Discovery search over the named collections (comma-separated): ids,
         /// bbox (longitude first), datetime (an instant or start/end, matched against each
         /// item's collect_time_start..collect_time_end), limit (default 10) and page (from 1).
         /// </summary>
         private Reply Discovery(Request r, JObject user)
         {
             RequireMethod(r, "GET", "POST");
-            string collections = r["collections"];
             var items = new List<JObject>();
-            foreach (string name in string.IsNullOrEmpty(collections) ? _catalog.Discovery.Keys.ToArray() : collections.Split(','))
+            foreach (string name in (r["collections"] ?? "").Split(','))
             {
                 if (!_catalog.Discovery.TryGetValue(name.Trim(), out List<JObject> collection))
                     throw new PlatformException(404, "Unknown collection: " + name);
@@ -271,7 +267,6 @@ namespace ImageryPlatform
             {
                 ["type"] = "FeatureCollection",
                 ["features"] = new JArray(returned.Select(item => item.DeepClone())),
-                ["numberMatched"] = all.Count,
                 ["numberReturned"] = returned.Count
             });
         }
@@ -346,16 +341,15 @@ namespace ImageryPlatform
 
         #region Projects
 
-        /// <summary>The project list: total_count, page, page_size (default 10) and the page's projects.</summary>
+        /// <summary>The project list: total_count, page_size (default 10) and the first page_size projects.</summary>
         private Reply Projects(Request r, JObject user)
         {
             RequireMethod(r, "GET");
             int pageSize = ParseInt(r["page_size"], 10, "page_size");
-            int page = ParseInt(r["page"], 1, "page");
-            if (pageSize < 1 || page < 1)
-                throw new PlatformException(400, "page and page_size start at 1.");
+            if (pageSize < 1)
+                throw new PlatformException(400, "page_size starts at 1.");
 
-            IEnumerable<JObject> projects = _catalog.Projects.Skip((page - 1) * pageSize).Take(pageSize).Select(p => new JObject
+            IEnumerable<JObject> projects = _catalog.Projects.Take(pageSize).Select(p => new JObject
             {
                 ["project_id"] = p["project_id"],
                 ["name"] = p["name"],
@@ -366,7 +360,6 @@ namespace ImageryPlatform
             return Reply.Json(200, new JObject
             {
                 ["total_count"] = _catalog.Projects.Count,
-                ["page"] = page,
                 ["page_size"] = pageSize,
                 ["projects"] = new JArray(projects)
             });

@@ -28,12 +28,10 @@ namespace ImageryPlatform
         private ImageryPlatformServer(Catalog catalog, int port)
         {
             _catalog = catalog;
-            Port = port;
             BaseUrl = "http://127.0.0.1:" + port;
         }
 
         /// <summary>The port the server listens on.</summary>
-        public int Port { get; }
 
         /// <summary>http://127.0.0.1:PORT, with no trailing slash.</summary>
         public string BaseUrl { get; }

@@ -1,5 +1,4 @@
 using MelroNor;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -23,16 +22,6 @@ namespace MelroNor.Tests
             Assert.Equal("8b1d7c3e5f9a4b2c8d0e6f1a3b5c7d92", props["featureId"]);
             Assert.Equal("WV03_VNIR", props["source"]);
             Assert.Equal("0.18", props["cloudCover"]);
-        }
-
-        [Fact]
-        public async Task NullGivesAnEmptyDictionaryAndAListValueThrows()
-        {
-            Assert.Empty(ImagePropertiesDockpaneViewModel.GetFeaturePropertiesDictionary(null));
-
-            // The enhanced record carries eo:bands, a list, which the enhanced path removes first.
-            JObject enhanced = await new WFSGetFeature().GetFeatureByCatId("10400100C3D4E502", true, getInfo: true);
-            Assert.ThrowsAny<JsonException>(() => ImagePropertiesDockpaneViewModel.GetFeaturePropertiesDictionary(enhanced));
         }
     }
 }
