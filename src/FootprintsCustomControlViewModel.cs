@@ -797,10 +797,10 @@ namespace MelroNor
                 var extent = (Envelope)GeometryEngine.Instance.Project(MapView.Active.Extent, wgs84);
                 // Written in the invariant culture, so the bbox numbers always use '.' as the
                 // separator and '-' as the minus sign.
-                string xMin = extent.XMin.ToString(CultureInfo.InvariantCulture).Replace(',', '.');
-                string yMin = extent.YMin.ToString(CultureInfo.InvariantCulture).Replace(',', '.');
-                string xMax = extent.XMax.ToString(CultureInfo.InvariantCulture).Replace(',', '.');
-                string yMax = extent.YMax.ToString(CultureInfo.InvariantCulture).Replace(',', '.');
+                string xMin = extent.XMin.ToString(CultureInfo.InvariantCulture);
+                string yMin = extent.YMin.ToString(CultureInfo.InvariantCulture);
+                string xMax = extent.XMax.ToString(CultureInfo.InvariantCulture);
+                string yMax = extent.YMax.ToString(CultureInfo.InvariantCulture);
                 if (latLonOrder)
                     return $"bbox={yMin},{xMin},{yMax},{xMax}";
                 return $"bbox={xMin},{yMin},{xMax},{yMax}";

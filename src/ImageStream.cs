@@ -405,10 +405,10 @@ namespace MelroNor
             });
             // Written in the invariant culture, so the numbers stay valid in the URL under any
             // locale.
-            string modifiedYMin = gl.YMin.ToString(System.Globalization.CultureInfo.InvariantCulture).Replace(',', '.');
-            string modifiedXMin = gl.XMin.ToString(System.Globalization.CultureInfo.InvariantCulture).Replace(',', '.');
-            string modifiedYMax = gl.YMax.ToString(System.Globalization.CultureInfo.InvariantCulture).Replace(',', '.');
-            string modifiedXMax = gl.XMax.ToString(System.Globalization.CultureInfo.InvariantCulture).Replace(',', '.');
+            string modifiedYMin = gl.YMin.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            string modifiedXMin = gl.XMin.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            string modifiedYMax = gl.YMax.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            string modifiedXMax = gl.XMax.ToString(System.Globalization.CultureInfo.InvariantCulture);
 
             if (apiToken == null)
                 apiToken = LogInWindowViewModel.ApiStreamToken;

@@ -33,11 +33,8 @@ namespace MelroNor
             // Converted to text in the invariant culture, so the CQL POINT literal is valid under
             // any locale.
             HttpClient client = new HttpClient();
-            var newx = x.ToString(System.Globalization.CultureInfo.InvariantCulture);
-            // Example: 1234,5 becomes 1234.5.
-            var modifiednewx = newx.Replace(',', '.');
-            var newy = y.ToString(System.Globalization.CultureInfo.InvariantCulture);
-            var modifiednewy = newy.Replace(',', '.');
+            var modifiednewx = x.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            var modifiednewy = y.ToString(System.Globalization.CultureInfo.InvariantCulture);
             // The coordinates must already be in EPSG:3857 to match SRSNAME and the
             // change_area_polygon_3857 field.
             string apiCall = $"{LogInWindowViewModel.BaseURL}/analytics/v1/vector/change-detection/Dorlavan/ows?SERVICE=WFS&REQUEST=GetFeature&VERSION=1.0.0&TYPENAME=Dorlavan:layer_{pcmlayer}&SRSNAME=EPSG:3857&dorlavan_api_key={LogInWindowViewModel.ApiStreamToken}&OUTPUTFORMAT=json&CQL_FILTER=INTERSECTS(change_area_polygon_3857, POINT( {modifiednewx} {modifiednewy}))";
