@@ -58,7 +58,8 @@ namespace MelroNor
                 await ArcGIS.Desktop.Framework.Threading.Tasks.QueuedTask.Run(() =>
                 {
                     //finds the group layer not established from IXTALOR, but matching intentionally to the layer name.
-                    GroupLayer groupLayer = MapView.Active.Map.GetLayersAsFlattenedList()
+                    // With no active map view there is no group to remove.
+                    GroupLayer groupLayer = MapView.Active?.Map.GetLayersAsFlattenedList()
                                                             .OfType<GroupLayer>()
                                                             .FirstOrDefault(lyr => lyr.Name == groupLayerName);
                     //if not the group layer it will not be removed, if it is, then it will be removed.

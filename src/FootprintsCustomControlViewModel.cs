@@ -666,12 +666,12 @@ namespace MelroNor
                     // The streaming wfs endpoint wants lat,lon in the bbox
                     // (latLonOrder = true).
                     string onlineBbox = await GetExtentBbox(latLonOrder: true);
-                    featureCollection = await FetchOnlineFeatures(baseUrl, apiToken, onlineBbox);
+                    featureCollection = await FetchOnlineFeatures(baseUrl, apiToken, onlineBbox, silent);
                 }
                 else
                 {
                     string bboxFilter = await GetExtentBbox();
-                    featureCollection = await FetchFeatures(baseUrl, apiToken, bboxFilter, hours);
+                    featureCollection = await FetchFeatures(baseUrl, apiToken, bboxFilter, hours, silent);
                 }
 
                 if (featureCollection == null)
@@ -749,8 +749,10 @@ namespace MelroNor
                 _appliedSensorKey = SensorKey();
                 _appliedSource = source;
                 // This lets a later dropdown close with an unmoved view skip the reload, even when
-                // streaming is off.
-                _lastStreamCamera = MapView.Active?.Camera;
+                // streaming is off. A streaming load keeps the camera StreamReloadFootprints recorded
+                // for it, so a reload forced or a view moved during the load still follows it.
+                if (!silent)
+                    _lastStreamCamera = MapView.Active?.Camera;
             }
             catch (Exception ex)
             {
@@ -834,7 +836,7 @@ namespace MelroNor
         // everything (see PageSize). Pages are requested in batches of
         // PageBatchSize; merging stops at the first short or failed page but
         // keeps the pages before it.
-        private static async Task<FeatureCollection> FetchFeatures(string baseUrl, string apiToken, string bbox, int hours)
+        private static async Task<FeatureCollection> FetchFeatures(string baseUrl, string apiToken, string bbox, int hours, bool silent)
         {
             FeatureCollection aggregate = null;
             // This works out to 10000 / 100 = 100 pages. Batches start at pages 1, 9, 17 and so
@@ -852,7 +854,7 @@ namespace MelroNor
                 for (int i = 0; i < batch; i++)
                 {
                     string apiCall = BuildDiscoveryUrl(baseUrl, apiToken, bbox, hours, firstPage + i);
-                    pending[i] = FetchFeaturePage(apiCall, includeCollection: true);
+                    pending[i] = FetchFeaturePage(apiCall, silent, includeCollection: true);
                 }
 
                 // WhenAll preserves the order of its input, so merging in array
@@ -895,8 +897,8 @@ namespace MelroNor
         }
 
         // Fetches one page and deserializes its GeoJSON body. Returns null when
-        // the service answers with an error status.
-        private static async Task<FeatureCollection> FetchFeaturePage(string apiCall,
+        // the service answers with an error status, which is shown unless silent.
+        private static async Task<FeatureCollection> FetchFeaturePage(string apiCall, bool silent,
                                                                       bool includeCollection = false)
         {
             using var request = new HttpRequestMessage(HttpMethod.Get, apiCall);
@@ -908,7 +910,8 @@ namespace MelroNor
             }
             catch (Exception ex)
             {
-                ShowError("Unable to get footprints in extent. Error: \n" + ex.Message, "Footprints");
+                if (!silent)
+                    ShowError("Unable to get footprints in extent. Error: \n" + ex.Message, "Footprints");
                 return null;
             }
 
@@ -954,7 +957,7 @@ namespace MelroNor
         // Online source only: the Maxar Streaming API returns at most
         // OnlinePageSize features per WFS response. Request pages in parallel until one
         // comes back short, mirroring FetchFeatures for the archive source.
-        private static async Task<FeatureCollection> FetchOnlineFeatures(string baseUrl, string apiToken, string bbox)
+        private static async Task<FeatureCollection> FetchOnlineFeatures(string baseUrl, string apiToken, string bbox, bool silent)
         {
             FeatureCollection aggregate = null;
             int maxPages = 10;       // never request more than 10 pages
@@ -971,7 +974,7 @@ namespace MelroNor
                     // The WFS pages by record offset, not by page number. Page 3 starts at record
                     // 3 * 1000 = 3000.
                     string apiCall = BuildOnlineUrl(baseUrl, apiToken, bbox, (firstPage + i) * OnlinePageSize);
-                    pending[i] = FetchFeaturePage(apiCall);
+                    pending[i] = FetchFeaturePage(apiCall, silent);
                 }
 
                 // WhenAll preserves the input order, so merging in array order

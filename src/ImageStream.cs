@@ -129,14 +129,14 @@ namespace MelroNor
             switch (raw)
             {
                 case DateTime dt:
-                    return dt;
+                    return dt.Kind == DateTimeKind.Local ? dt.ToUniversalTime() : dt;
                 case DateTimeOffset dto:
                     return dto.UtcDateTime;
                 case JToken jt when jt.Type == JTokenType.Date:
                     return jt.Value<DateTime>();
                 default:
                     return DateTime.Parse(Convert.ToString(raw, System.Globalization.CultureInfo.InvariantCulture),
-                        System.Globalization.CultureInfo.InvariantCulture);
+                        System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AdjustToUniversal);
             }
         }
 
@@ -479,7 +479,7 @@ namespace MelroNor
         {
             // Fetching happens only at 1:50,000 or larger scales: 1:25,000 qualifies, 1:100,000
             // does not.
-            return mapView.Camera != null && mapView.Camera.Scale <= AdditionalImageryScaleThreshold;
+            return mapView?.Camera != null && mapView.Camera.Scale <= AdditionalImageryScaleThreshold;
         }
 
         /// <summary>
@@ -488,12 +488,13 @@ namespace MelroNor
         /// </summary>
         public static async void GetImagesInExtent(int? layerCount, string apiCall)
         {
-            HttpClient httpClient = new HttpClient();
-            HttpRequestMessage httpRequestMessage = new HttpRequestMessage(HttpMethod.Post, apiCall);
-            //execute API Call
-            HttpResponseMessage responsemessage = await httpClient.SendAsync(httpRequestMessage);
+            using HttpClient httpClient = new HttpClient();
+            using HttpRequestMessage httpRequestMessage = new HttpRequestMessage(HttpMethod.Post, apiCall);
+            HttpResponseMessage responsemessage;
             try
             {
+                //execute API Call
+                responsemessage = await httpClient.SendAsync(httpRequestMessage);
                 responsemessage.EnsureSuccessStatusCode();
             }
             catch (Exception ex)
@@ -678,6 +679,8 @@ namespace MelroNor
                 }
                 else
                 {
+                    // With no image left, the layers of the previous extent are removed.
+                    await QueuedTask.Run(() => CompareImages(catids));
                     // The no-results message appears only when a filter is on and no private
                     // feature was found either. An empty extent with no filters stays silent.
                     if (privateCatids.Count == 0 &&
@@ -703,7 +706,7 @@ namespace MelroNor
         public static async void GetArchiveImagesInExtent(string bbox, int? layerCount)
         {
             //Set up call
-            HttpClient httpClient = new HttpClient();
+            using HttpClient httpClient = new HttpClient();
             bool collectDateCheck = ImageLoaderViewModel.dateSelected;
             string apiCall = "";
             // The date range is applied by the service and checked again per feature below.
@@ -724,17 +727,19 @@ namespace MelroNor
                       $"&collections=imagery&limit=1000" +
                       $"&dorlavan_api_key={apiToken}&{bbox}";
             }
-            var httpRequestMessage = new HttpRequestMessage(HttpMethod.Get, apiCall);
-            //Execute API call
-            HttpResponseMessage responsemessage = await httpClient.SendAsync(httpRequestMessage);
+            using var httpRequestMessage = new HttpRequestMessage(HttpMethod.Get, apiCall);
+            HttpResponseMessage responsemessage;
             try
             {
+                //Execute API call
+                responsemessage = await httpClient.SendAsync(httpRequestMessage);
                 responsemessage.EnsureSuccessStatusCode();
             }
             catch (Exception ex)
             {
                 ArcGIS.Desktop.Framework.Dialogs.MessageBox.Show("Unable to get archive images in extent. Error: \n" + ex.Message, "Image extent error",
                         MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
             }
 
             try
@@ -880,6 +885,7 @@ namespace MelroNor
                 }
                 else
                 {
+                    await QueuedTask.Run(() => CompareImages(archiveCatIds));
                     // Shown whenever nothing passes, with or without filters, unlike the streaming
                     // search.
                     ArcGIS.Desktop.Framework.Dialogs.MessageBox.Show("Did not find any Archive Imagery with the filters you have applied", "Filter error", MessageBoxButton.OK, MessageBoxImage.Error);

@@ -49,11 +49,11 @@ namespace MelroNor
                 }
             };
             string jsonstreaming = JsonConvert.SerializeObject(requestData);
-            HttpClient streamapiorder = new HttpClient();
+            using HttpClient streamapiorder = new HttpClient();
             // A request running past fifty seconds ends in an exception, which the catch below
             // shows as a warning.
             streamapiorder.Timeout = TimeSpan.FromSeconds(50);
-            var content = new StringContent(jsonstreaming, Encoding.UTF8, "application/json");
+            using var content = new StringContent(jsonstreaming, Encoding.UTF8, "application/json");
             try
             {
                 HttpResponseMessage responseStreaming = await streamapiorder.PostAsync(LogInWindowViewModel.BaseURL + "/ordering/v1/pipelines/imagery/map-ready/order?dorlavan_api_key=" + apikey, content);

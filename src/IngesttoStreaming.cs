@@ -82,18 +82,21 @@ namespace MelroNor
             // An empty ID, from a non-raster layer or a missing connection, does nothing.
             if (catID != "")
             {
-                HttpClient client = new HttpClient();
+                using HttpClient client = new HttpClient();
 
                 // Single quotes are doubled for the CQL string literal before URL escaping, for
                 // example O'B becomes O''B.
-                HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, LogInWindowViewModel.BaseURL + "/streaming/v1/ogc/wfs?service=WFS&request=GetFeature&version=2.0.0&typename=Dorlavan:FinishedFeature&outputFormat=application/json&json&dorlavan_api_key=" + token + "&cql_filter=legacyIdentifier='" + Uri.EscapeDataString(catID.Replace("'", "''")) + "'");
-                HttpResponseMessage response = await client.SendAsync(request);
+                using HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, LogInWindowViewModel.BaseURL + "/streaming/v1/ogc/wfs?service=WFS&request=GetFeature&version=2.0.0&typename=Dorlavan:FinishedFeature&outputFormat=application/json&json&dorlavan_api_key=" + token + "&cql_filter=legacyIdentifier='" + Uri.EscapeDataString(catID.Replace("'", "''")) + "'");
+                HttpResponseMessage response;
                 try
                 {
+                    response = await client.SendAsync(request);
                     response.EnsureSuccessStatusCode();
                 }
                 catch (Exception ex)
                 {
+                    MessageBox.Show($"Could not look up image {catID} on the Hub online platform. Error: \n" + ex.Message);
+                    return;
                 }
                 string responseContent = await response.Content.ReadAsStringAsync();
                 dynamic jsondata = JsonConvert.DeserializeObject(responseContent);

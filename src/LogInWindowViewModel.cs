@@ -270,8 +270,8 @@ namespace MelroNor
 
         /// <summary>
         /// Returns the streaming key and also stores it in ApiStreamToken, which is what ClickOk
-        /// checks. Returns null only when APIconn gave back an empty string. A failed lookup,
-        /// create or delete shows a message but does not stop the flow.
+        /// checks. Returns null when APIconn gave back an empty string or a key lookup or create
+        /// failed; a failed delete shows a message but does not stop the flow.
         /// </summary>
         public async Task<string> GetApiStreamToken()
         {
@@ -294,6 +294,7 @@ namespace MelroNor
                 catch (Exception ex)
                 {
                     MessageBox.Show("API Login Failed: JWT expired. Error: \n" + ex.Message, "JWT expired", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return null;
                 }
                 // Get the content of the response
                 var api_key_lookup_string = await apikey_response.Content.ReadAsStringAsync();
@@ -316,6 +317,7 @@ namespace MelroNor
                     catch (Exception ex)
                     {
                         MessageBox.Show("API Login Failed: Could not create API Token. Error: \n" + ex.Message, "API Token failure", MessageBoxButton.OK, MessageBoxImage.Error);
+                        return null;
                     }
 
                     var apiKeyGenDeserial = Newtonsoft.Json.JsonConvert.DeserializeObject<dynamic>(await api_key_gen_response.Content.ReadAsStringAsync());
@@ -405,6 +407,7 @@ namespace MelroNor
                         catch (Exception ex)
                         {
                             MessageBox.Show("API Login Failed: Could not create API Token. Error: \n" + ex.Message, "API Token failure", MessageBoxButton.OK, MessageBoxImage.Error);
+                            return null;
                         }
 
                         var apiKeyGenDeserial = Newtonsoft.Json.JsonConvert.DeserializeObject<dynamic>(await api_key_gen_response.Content.ReadAsStringAsync());
@@ -440,12 +443,7 @@ namespace MelroNor
             
             Module1.Current.Footprints_cc_vm?.OnLoggedOut();
             
-            // With no active map, the method stops here. The login state, ribbon states, event
-            // subscriptions and open windows are then left as they are; only the stream token and
-            // the footprints view have been reset.
             var activeMap = MapView.Active?.Map;
-            if (activeMap == null)
-                return;
 
             var ixtalorGrpLryNames = new List<string> {
                 "Online Imagery",
@@ -474,6 +472,11 @@ namespace MelroNor
             // Gather all layers to remove
             await QueuedTask.Run(() =>
             {
+                // With no active map there are no layers to remove; the rest of the logout still
+                // runs.
+                if (activeMap == null)
+                    return;
+
                 // Remove only IXTALOR-specific group layers
                 var groupLayers = activeMap.Layers.OfType<GroupLayer>()
                     .Where(grpLyr => ixtalorGrpLryNames.Contains(grpLyr.Name))
@@ -583,10 +586,20 @@ namespace MelroNor
             // Cleared first so that a failed token flow leaves it null and the check below stops
             // the login.
             ApiStreamToken = null;
-            await GetApiStreamToken();
+            try
+            {
+                await GetApiStreamToken();
+            }
+            catch (Exception ex)
+            {
+                ArcGIS.Desktop.Framework.Dialogs.MessageBox.Show("Could not reach the login service. Error: \n" + ex.Message, "Login Failed",
+                                                                System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+            }
 
             if (ApiStreamToken == null)
             {
+                // APIconn may have switched the login state on before the key failed.
+                ToggleLoginState(false);
                 Mouse.OverrideCursor = null;
                 return;
             }
@@ -596,16 +609,16 @@ namespace MelroNor
             Enhanced = await EnhancedEnabledCheck();
             if (Enhanced)
             {
-                ToggleRibbonState("enhanced_group_state");
+                FrameworkApplication.State.Activate("enhanced_group_state");
             }
             else
             {
-                ToggleRibbonState("imagery_group_state");
+                FrameworkApplication.State.Activate("imagery_group_state");
             }
-            // The ribbon states are toggled, not set. Logout flips the same group_state and the
-            // same enhanced or imagery state, so these calls must stay paired with the ones in
-            // Logout.
-            ToggleRibbonState("group_state");
+            // The ribbon states are set, not toggled, so pressing OK again after a failed stream
+            // start leaves them on. Logout flips the same group_state and the same enhanced or
+            // imagery state off.
+            FrameworkApplication.State.Activate("group_state");
 
             // Old layers are removed before the projection is set and before ImageStream updates
             // the layers.
@@ -740,7 +753,7 @@ namespace MelroNor
 
             //Remove all PCM layers
 
-            layersToRemove = MapView.Active.Map.GetLayersAsFlattenedList().Where(l => l.Name.ToUpper().Contains("CM")).ToList();
+            layersToRemove = MapView.Active.Map.GetLayersAsFlattenedList().Where(l => l.Name.StartsWith("CM ")).ToList();
             foreach (Layer layer in layersToRemove)
             {
                 MapView.Active.Map.RemoveLayer(layer);

@@ -32,25 +32,26 @@ namespace MelroNor
         {
             // Converted to text in the invariant culture, so the CQL POINT literal is valid under
             // any locale.
-            HttpClient client = new HttpClient();
+            using HttpClient client = new HttpClient();
             var modifiednewx = x.ToString(System.Globalization.CultureInfo.InvariantCulture);
             var modifiednewy = y.ToString(System.Globalization.CultureInfo.InvariantCulture);
             // The coordinates must already be in EPSG:3857 to match SRSNAME and the
             // change_area_polygon_3857 field.
             string apiCall = $"{LogInWindowViewModel.BaseURL}/analytics/v1/vector/change-detection/Dorlavan/ows?SERVICE=WFS&REQUEST=GetFeature&VERSION=1.0.0&TYPENAME=Dorlavan:layer_{pcmlayer}&SRSNAME=EPSG:3857&dorlavan_api_key={LogInWindowViewModel.ApiStreamToken}&OUTPUTFORMAT=json&CQL_FILTER=INTERSECTS(change_area_polygon_3857, POINT( {modifiednewx} {modifiednewy}))";
 
-            HttpRequestMessage requestFeatures = new HttpRequestMessage(HttpMethod.Get, apiCall);
-            HttpResponseMessage features = await client.SendAsync(requestFeatures);
+            using HttpRequestMessage requestFeatures = new HttpRequestMessage(HttpMethod.Get, apiCall);
+            HttpResponseMessage features;
             try
             {
-                // After a failed status the error is shown, but the body is still parsed below,
-                // which usually brings up a second parse error box.
+                // A failed request or status is shown, and the body is not parsed.
+                features = await client.SendAsync(requestFeatures);
                 features.EnsureSuccessStatusCode();
             }
             catch (Exception ex)
             {
                 string errMsg = "Could not get CM metadata for '" + pcmlayer + "', please try again. Error: \n" + ex.Message;
                 ArcGIS.Desktop.Framework.Dialogs.MessageBox.Show(errMsg, "Could not get metadata for '" + pcmlayer + "'", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
             }
 
             try

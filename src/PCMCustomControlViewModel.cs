@@ -484,8 +484,8 @@ namespace MelroNor
         }
 
         /// <summary>
-        /// Adds the feature service at serviceURL as a new layer at the top (index 0) of a group
-        /// layer. groupLayerName is not used to pick that group.
+        /// Adds the feature service at serviceURL as a new layer at the top (index 0) of the
+        /// top-level group layer named groupLayerName, which unticking removes.
         /// </summary>
         public async Task addFirstLookFeatureService(string groupLayerName, string serviceURL)
         {
@@ -494,15 +494,14 @@ namespace MelroNor
                 string layerURL = serviceURL;
 
                 //Check if group exists:
-                var groupLayer = MapView.Active.Map.Layers.OfType<GroupLayer>().FirstOrDefault();
-                // Takes the first top-level group layer of any name, which may be a "CM ..." year
-                // group. Only when the map has no top-level group is a new "FirstLook" group
-                // created, at the top of the map.
+                var groupLayer = MapView.Active.Map.Layers.OfType<GroupLayer>().FirstOrDefault(g => g.Name == groupLayerName);
+                // PCMBaseLayer has created the group already; only when it is missing is it
+                // created here, at the top of the map.
                 if (groupLayer is null)
                 {
 
                     //CreateGroupLayer
-                    groupLayer = LayerFactory.Instance.CreateGroupLayer(MapView.Active.Map, 0, "FirstLook");
+                    groupLayer = LayerFactory.Instance.CreateGroupLayer(MapView.Active.Map, 0, groupLayerName);
 
                 }
                 Layer newLayer = LayerFactory.Instance.CreateLayer(new Uri(layerURL), groupLayer, 0, "");

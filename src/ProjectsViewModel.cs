@@ -117,6 +117,8 @@ namespace MelroNor
             {
                 System.Console.WriteLine(response.StatusCode);
                 MessageBox.Show(string.Format($"Received {response.StatusCode} response from API."));
+                // The callers read null as a failed call; the error body is not data.
+                return null;
             }
 
             //HTTP CONTENT
@@ -133,6 +135,11 @@ namespace MelroNor
 
             //call API and get response
             var apiResponse = await CallProjectsAPI(apiCallUrl);
+            if (apiResponse == null)
+            {
+                Mouse.OverrideCursor = null;
+                return;
+            }
             //get response count
             dynamic jsonResponse = JsonConvert.DeserializeObject(apiResponse);
             // The first request only supplies total_count. The list is then requested again with
@@ -152,6 +159,11 @@ namespace MelroNor
 
                 string updatedApiCallUrl = string.Format($"{apiCallUrl}&page_size={total_count}");
                 var apiResponse2 = await CallProjectsAPI(updatedApiCallUrl);
+                if (apiResponse2 == null)
+                {
+                    Mouse.OverrideCursor = null;
+                    return;
+                }
 
                 foreach (JObject project in JObject.Parse(apiResponse2)["projects"])
                 {
@@ -209,7 +221,7 @@ namespace MelroNor
                                 string meta = metadata?.Value<string>();
                                 // The metadata value is itself a JSON string, so it is parsed a
                                 // second time. A missing metadata value makes this throw, which
-                                // ends the whole parse.
+                                // refuses the whole project.
                                 JObject metaDataJson = JObject.Parse(meta);
 
                                 var catIdJ = metaDataJson["catId"];
@@ -240,6 +252,7 @@ namespace MelroNor
             {
                 System.Console.WriteLine("Error parsing JSON: " + ex.Message);
                 MessageBox.Show("Error parsing JSON for FeatureIds: " + ex.Message);
+                return null;
             }
 
             foreach (var item in featureIdStackingIndex)
@@ -428,7 +441,7 @@ namespace MelroNor
         public static async Task AddFeatureClassToMapAndZoom(string featureClassName, string groupLayerName, bool projectComments, string geomType)
         {
             // Will not add layer if the project already has been added to the map
-            if (CheckForLayerInMap(groupLayerName))
+            if (CheckForLayerInMap(featureClassName))
             {
                 MessageBox.Show($"Map already contains {featureClassName}.");
                 return;
@@ -611,8 +624,16 @@ namespace MelroNor
         {
             //getting the id associated with the selected row
             string apiCallUrl = $"{LogInWindowViewModel.BaseURL}/streaming/v1/projects/{projectId}?dorlavan_api_key={token}";
+            // The project's layers go into the active map.
+            if (MapView.Active == null)
+            {
+                MessageBox.Show("Please open a map to load the project into.");
+                return;
+            }
 
             var apiResponse = await CallProjectsAPI(apiCallUrl);
+            if (apiResponse == null)
+                return;
             dynamic projectResponse = JsonConvert.DeserializeObject(apiResponse); // json deseralize
             //get AOI from the json
             List<List<string>> featureIdStackingIndexList = await CheckProjectForFeatures(apiResponse);
@@ -643,15 +664,13 @@ namespace MelroNor
                 //reset the image combo box value when opening a new project
                 Module1.Current.Image_ComboBox?.SetNoneValue();
 
-                // The name is recorded before the group layer check below. A project that is
-                // already on the map is added to the list again even though loading stops there.
-                projectsGroupNamesAdded.Add(projectNameFix);
                 //Create the group layer
                 GroupLayer groupLayer = GetGroupLayer(projectNameFix);
                 // An existing group layer with this name is treated as the project already being
-                // loaded, and nothing else is done.
+                // loaded, and nothing else is done. Only a group added here is recorded.
                 if (groupLayer == null)
                 {
+                    projectsGroupNamesAdded.Add(projectNameFix);
                     groupLayer = await QueuedTask.Run(() => Module1.CreateGroupLayer(projectNameFix));
                 }
                 else
@@ -721,7 +740,8 @@ namespace MelroNor
                         // The comment is cut to 255 characters to fit the Comment field created
                         // with length 255.
                         var comment = commentInfo.Key.Substring(0, (commentInfo.Key.Length > len ? len : commentInfo.Key.Length));
-                        JObject commentGeometry = JObject.Parse(commentInfo.Value.Item2);
+                        // A thread without geometry reads as one of no type, and is skipped below.
+                        JObject commentGeometry = commentInfo.Value.Item2 == "" ? new JObject() : JObject.Parse(commentInfo.Value.Item2);
                         string commentGeomType = commentGeometry["type"]?.ToString();
                         JArray geometry = (JArray)commentGeometry["coordinates"];
                         // Comment geometries other than Polygon or Point are skipped entirely.
@@ -805,7 +825,8 @@ namespace MelroNor
                 }
 
                 // first JSON ID is first in attributes table not always the first legacy id added to the layer
-                var orderedUniqueFeatureIdStackingIndexList = uniqueFeatureIdStackingIndexList.OrderBy(item => int.Parse(item[1]));
+                // An ingredient with no stacking index sorts last.
+                var orderedUniqueFeatureIdStackingIndexList = uniqueFeatureIdStackingIndexList.OrderBy(item => int.TryParse(item[1], out int stackingIndex) ? stackingIndex : int.MaxValue);
 
                 GroupLayer groupLayer = GetGroupLayer(projectName);
 
@@ -870,7 +891,9 @@ namespace MelroNor
             {
                 // The class is opened only to read its definition, which SchemaBuilder.Delete
                 // needs to identify it.
-                FeatureClassDescription featureClassDescription = new FeatureClassDescription(geodatabase.OpenDataset<FeatureClass>(featureClassName).GetDefinition());
+                FeatureClassDescription featureClassDescription;
+                using (FeatureClass featureClass = geodatabase.OpenDataset<FeatureClass>(featureClassName))
+                    featureClassDescription = new FeatureClassDescription(featureClass.GetDefinition());
                 SchemaBuilder schemaBuilder = new SchemaBuilder(geodatabase);
 
                 schemaBuilder.Delete(featureClassDescription);
@@ -892,9 +915,9 @@ namespace MelroNor
             // returns true and creates the Comments group layer.
             return jsonObject.ContainsKey("comment_threads");
         }
-        public static Dictionary<string, (string, string, string)> ExtractCommentsAndGeometry(string jsonResponse)
+        public static List<KeyValuePair<string, (string, string, string)>> ExtractCommentsAndGeometry(string jsonResponse)
         {
-            var commentsData = new Dictionary<string, (string, string, string)>();
+            var commentsData = new List<KeyValuePair<string, (string, string, string)>>();
             var jsonObject = JObject.Parse(jsonResponse);
 
             var commentThreads = (JArray)jsonObject["comment_threads"];
@@ -902,8 +925,8 @@ namespace MelroNor
             {
                 foreach (var commentThread in commentThreads)
                 {
-                    // A thread without geometry yields an empty string here, and JObject.Parse on
-                    // that value in GetProjectAoiAndFeatures throws.
+                    // A thread without geometry yields an empty string here, and
+                    // GetProjectAoiAndFeatures skips its comments.
                     var geometry = commentThread[("geometry")]?.ToString() ?? "";
                     var title = commentThread[("title")]?.ToString() ?? "";
                     var id = commentThread[("id")]?.ToString() ?? "";
@@ -916,8 +939,9 @@ namespace MelroNor
                             var commentText = comment[("comment")]?.ToString() ?? "";
                             if (!string.IsNullOrEmpty(commentText))
                             {
-                                // Store title and geometry keyed by comment text
-                                commentsData[commentText] = (title, geometry, id);
+                                // Store title and geometry keyed by comment text; the same text in
+                                // two threads gives two entries.
+                                commentsData.Add(new KeyValuePair<string, (string, string, string)>(commentText, (title, geometry, id)));
                             }
                         }
                     }

@@ -374,10 +374,10 @@ namespace MelroNor
             // fetchExploitImagery sends this id, not imageId.
             legacyImageId = idToUse;
             
-            var httpClient = new System.Net.Http.HttpClient();
+            using var httpClient = new System.Net.Http.HttpClient();
             
             var requestUrlWFS = LogInWindowViewModel.BaseURL + "/discovery/v1/search?dorlavan_api_key=" + LogInWindowViewModel.ApiStreamToken;
-            var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post,requestUrlWFS);
+            using var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post,requestUrlWFS);
             
             var content = new System.Net.Http.FormUrlEncodedContent(new List<System.Collections.Generic.KeyValuePair<string, string>>
             {
@@ -385,12 +385,19 @@ namespace MelroNor
                 new System.Collections.Generic.KeyValuePair<string, string>("ids", idToUse)
             });
             request.Content = content;
-            var results = await httpClient.SendAsync(request);
-            
+            System.Net.Http.HttpResponseMessage results;
             try
-            {results.EnsureSuccessStatusCode();}
+            {
+                results = await httpClient.SendAsync(request);
+                results.EnsureSuccessStatusCode();
+            }
             catch(Exception)
-            { MessageBox.Show("GetFeature request failed! featureId: " + imageId); }
+            {
+                MessageBox.Show("GetFeature request failed! featureId: " + imageId);
+                // The caller then closes the form, as for an image the archive does not hold.
+                noImageFound = true;
+                return null;
+            }
             
             var jsonString = await results.Content.ReadAsStringAsync();
             jsonResults = Newtonsoft.Json.JsonConvert.DeserializeObject<dynamic>(jsonString);
@@ -445,6 +452,11 @@ namespace MelroNor
         {
             string resampleAlg = "ortho-with-overviews";
             MapView mapView = MapView.Active;
+            if (mapView == null)
+            {
+                MessageBox.Show("Please open a map view to add the image to");
+                return;
+            }
             // For example, a map whose LatestWkid is 3857 gives "EPSG:3857".
             string resampleCrs = "EPSG:"+MapView.Active.Map.SpatialReference.LatestWkid.ToString();;
             if (RedChannelBand == null || GreenChannelBand == null || BlueChannelBand == null)

@@ -90,9 +90,10 @@ namespace MelroNor
                     archivePngDir = projectPath + @"\Archive_Search_PNG_DIR";
                 }
 
-                // The folder is emptied before each download, so only the latest TIFF is kept
-                // there.
-                await ImageStream.DeleteAndRecreateDirectory(archivePngDir);
+                // The folder is emptied before a download only while no search result TIFF is on
+                // the map, so the layers already loaded keep their files.
+                if (!GetImageryGroupLayer().Layers.OfType<RasterLayer>().Any())
+                    await ImageStream.DeleteAndRecreateDirectory(archivePngDir);
 
                 await DownloadTiffFromService(ImageStream.browseServiceUrl, catIdName, archivePngDir);
             }

@@ -18,7 +18,7 @@ namespace MelroNor
         public static async Task<bool> RunTbxTool(string[] toolParams)
         {
 
-            ArcGIS.Desktop.Framework.Threading.Tasks.ProgressDialog progDlg = new ArcGIS.Desktop.Framework.Threading.Tasks.ProgressDialog("Running Raster Analytics", "Cancel", false);
+            using ArcGIS.Desktop.Framework.Threading.Tasks.ProgressDialog progDlg = new ArcGIS.Desktop.Framework.Threading.Tasks.ProgressDialog("Running Raster Analytics", "Cancel", false);
             progDlg.Show();
 
 
@@ -46,12 +46,19 @@ namespace MelroNor
                  );
 #pragma warning restore CA1416 // Validate platform compatibility
 
-            // Execute the tool by its full path.
-            IGPResult res = await ArcGIS.Desktop.Framework.Threading.Tasks.QueuedTask.Run(
+            // Execute the tool by its full path. The dialog is hidden even when the run throws.
+            IGPResult res;
+            try
+            {
+                res = await ArcGIS.Desktop.Framework.Threading.Tasks.QueuedTask.Run(
 
-                () => Geoprocessing.ExecuteToolAsync(fullToolPath, parameters, environment,
-                new CancelableProgressorSource(progDlg).Progressor, executeFlags));
-            progDlg.Hide();
+                    () => Geoprocessing.ExecuteToolAsync(fullToolPath, parameters, environment,
+                    new CancelableProgressorSource(progDlg).Progressor, executeFlags));
+            }
+            finally
+            {
+                progDlg.Hide();
+            }
 
             // Messages appear only on failure, so the Error style is always the one used.
             if (res.IsFailed)

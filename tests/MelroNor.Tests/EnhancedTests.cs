@@ -35,5 +35,26 @@ namespace MelroNor.Tests
                 RibbonControls.ResetType(combo);
             }
         }
+
+        [Fact]
+        public void ClickingAcompWithNoActiveMapViewRemovesNothingAndThrowsNothing()
+        {
+            Map map = TestMap.Open();
+            Module1.CreateGroupLayer("Enhanced HD");
+            ImageryTypeComboBox combo = RibbonControls.TypeCombo();
+            try
+            {
+                combo.Select(RibbonControls.Item(combo, "Enhanced HD"));
+                MapView.Active = null;
+                // An exception in the click's async void work would bring the test host down.
+                RibbonControls.Click("MelroNor_CheckBoxAcomp");
+
+                Assert.Equal(new[] { "Enhanced HD" }, GroupNames(map));
+            }
+            finally
+            {
+                RibbonControls.ResetType(combo);
+            }
+        }
     }
 }
