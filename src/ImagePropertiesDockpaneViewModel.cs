@@ -102,6 +102,9 @@ namespace MelroNor
         /// </summary>
         public void CheckLayerType(ArcGIS.Desktop.Mapping.Layer selectedLayer)
         {
+            // Any new selection outdates an online fetch still running; an online layer sets its
+            // own identifier again below.
+            _latestOnlineIdentifier = null;
             if (selectedLayer == null)
             {
                 RasterAnalyticsViewModel.ToggleExploitBtnState(false);
@@ -212,7 +215,7 @@ namespace MelroNor
             // item: "name='ABC'" gives "ABC". An item without a quote throws here.
             string[] split = ((string)details["capabilitiesParameters"]["propertySetItems"][1]).Split(new[] { "'" }, StringSplitOptions.None);
             string identifier = split[1];
-            // Set before the first request so that a later call for another layer overwrites it.
+            // Set before the first request so that a later selection of any layer overwrites it.
             // Each call compares against it to tell whether it is still the latest.
             _latestOnlineIdentifier = identifier;
             for (int attempt = 1; attempt <= OnlineFeatureAttempts; attempt++)

@@ -592,7 +592,7 @@ namespace MelroNor
             }
             catch (Exception ex)
             {
-                ArcGIS.Desktop.Framework.Dialogs.MessageBox.Show("Could not reach the login service. Error: \n" + ex.Message, "Login Failed",
+                ArcGIS.Desktop.Framework.Dialogs.MessageBox.Show("Login failed. Error: \n" + ex.Message, "Login Failed",
                                                                 System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
             }
 

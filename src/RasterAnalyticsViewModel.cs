@@ -360,7 +360,16 @@ namespace MelroNor
                 if (idSplit[idSplit.Length-1] != "inv")
                 {
                     var wfsGetFeature = new WFSGetFeature();
-                    var feature = await wfsGetFeature.GetFeatureByFeatureId(imageId);
+                    dynamic feature;
+                    try
+                    {
+                        feature = await wfsGetFeature.GetFeatureByFeatureId(imageId);
+                    }
+                    catch (Exception)
+                    {
+                        // A failed lookup keeps the given id; the band request below reports it.
+                        feature = null;
+                    }
                     if (feature != null)
                     {
                         string legacyIdentifier = feature.properties["legacyIdentifier"]?.ToString() ?? "";
