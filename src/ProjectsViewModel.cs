@@ -108,7 +108,16 @@ namespace MelroNor
             // as dorlavan_api_key, so no Authorization header is sent.
             client.DefaultRequestHeaders.Authorization = null;
             var values = new List<KeyValuePair<string, string>>();
-            HttpResponseMessage response = await client.SendAsync(request);
+            HttpResponseMessage response;
+            try
+            {
+                response = await client.SendAsync(request);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Could not reach the projects API. Error: \n" + ex.Message);
+                return null;
+            }
             try
             {
                 response.EnsureSuccessStatusCode();

@@ -34,7 +34,16 @@ namespace MelroNor
         {
             // Text is still needed after this call for the error message, so it is cleared only
             // after the result is checked.
-            var parsedJsonParts = await GetFeaturesAttributes(Text);
+            (List<string>, double[]) parsedJsonParts;
+            try
+            {
+                parsedJsonParts = await GetFeaturesAttributes(Text);
+            }
+            catch (Exception)
+            {
+                // A request that fails to reach the platform finds no image.
+                parsedJsonParts = (null, null);
+            }
             List<string> catIdName = parsedJsonParts.Item1;
 
             if (catIdName == null)
