@@ -46,7 +46,7 @@ namespace MelroNor.Tests
             {
                 combo.Select(RibbonControls.Item(combo, "Enhanced HD"));
                 MapView.Active = null;
-                // An exception in the click's async void work would bring the test host down.
+                // The click's work must neither throw nor reach the map that is no longer active.
                 RibbonControls.Click("MelroNor_CheckBoxAcomp");
 
                 Assert.Equal(new[] { "Enhanced HD" }, GroupNames(map));
