@@ -213,7 +213,7 @@ namespace MelroNor {
         {
             try
             {
-                CIMInternetServerConnection serverConnection = Module1.CreateIXTALORWmtsServerConnection(BaseURL + "/streaming/v1/ogc/ows?");
+                CIMInternetServerConnection serverConnection = Module1.CreateIXTALORServerConnection(BaseURL + "/streaming/v1/ogc/ows?");
                 var wmsLayerParams = new LayerCreationParams(new CIMWMSServiceConnection()
                 {
                     LayerName = BrcDensityWmsLayerName,

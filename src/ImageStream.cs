@@ -1019,7 +1019,7 @@ namespace MelroNor
                 try
                 {
                     //Hit the server to get available layers are available
-                    CIMInternetServerConnection internetServerConnection = Module1.CreateIXTALORWmtsServerConnection($"{BaseUrl}/streaming/v1/ogc/gwc/service/wmts?request=GetCapabilities");
+                    CIMInternetServerConnection internetServerConnection = Module1.CreateIXTALORServerConnection($"{BaseUrl}/streaming/v1/ogc/gwc/service/wmts?request=GetCapabilities");
                     CIMWMTSServiceConnection connection = new CIMWMTSServiceConnection
                     {
                         ImageFormat = "image/png",
@@ -1199,7 +1199,7 @@ namespace MelroNor
                 try
                 {
                     //Hit the server to get available layers are available
-                    CIMInternetServerConnection internetServerConnection = Module1.CreateIXTALORWmtsServerConnection($"{BaseUrl}/streaming/v1/ogc/ows?request=getcapabilities");
+                    CIMInternetServerConnection internetServerConnection = Module1.CreateIXTALORServerConnection($"{BaseUrl}/streaming/v1/ogc/ows?request=getcapabilities");
                     CIMWMSServiceConnection connection = new CIMWMSServiceConnection
                     {
                         LayerName = serviceLayerName,

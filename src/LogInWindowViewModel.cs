@@ -696,7 +696,7 @@ namespace MelroNor
         {
             try
             {
-                CIMInternetServerConnection ixtalorWmtsConn = Module1.CreateIXTALORWmtsServerConnection(BaseURL + "/streaming/v1/ogc/gwc/service/wmts?request=getcapabilities");
+                CIMInternetServerConnection ixtalorWmtsConn = Module1.CreateIXTALORServerConnection(BaseURL + "/streaming/v1/ogc/gwc/service/wmts?request=getcapabilities");
 
                 var dimensions = new Dictionary<string, object>();
                 dimensions["featureProfile"] = "Global_Currency_Profile";

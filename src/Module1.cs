@@ -84,7 +84,7 @@ namespace MelroNor
         /// Builds a connection to an internet map server at the given url, with the user property
         /// left visible.
         /// </summary>
-        public static CIMInternetServerConnection CreateIXTALORWmtsServerConnection(string url)
+        public static CIMInternetServerConnection CreateIXTALORServerConnection(string url)
         {
             var connection = new CIMInternetServerConnection();
             connection.URL = url;

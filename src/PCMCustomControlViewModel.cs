@@ -309,7 +309,7 @@ namespace MelroNor
 
                     // Create new map layer from a connection string
                     System.Diagnostics.Debug.WriteLine("AddPCMData: serverConnection to URL");
-                    var serverConnection = Module1.CreateIXTALORWmtsServerConnection(BaseURL + "/analytics/v1/vector/change-detection/Dorlavan/ows?request=GetCapabilities\r\n");
+                    var serverConnection = Module1.CreateIXTALORServerConnection(BaseURL + "/analytics/v1/vector/change-detection/Dorlavan/ows?request=GetCapabilities\r\n");
                     var groupLayerYear = "";
                     // The year is the last four characters of the group name, e.g. "CM 2020" gives
                     // "2020" and the server layers "pcm_eo_2020" and "pcm_sar_2020". A name

@@ -851,7 +851,7 @@ namespace MelroNor
 
                     try
                     {
-                        CIMInternetServerConnection ixtalorServer = Module1.CreateIXTALORWmtsServerConnection(
+                        CIMInternetServerConnection ixtalorServer = Module1.CreateIXTALORServerConnection(
                         $"{LogInWindowViewModel.BaseURL}/streaming/v1/ogc/ows?request=getcapabilities");
 
                         var parameters = new LayerCreationParams(new CIMWMSServiceConnection

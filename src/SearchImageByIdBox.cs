@@ -257,7 +257,7 @@ namespace MelroNor
             try
             {
                 // Create the connection path and connection
-                var wmtsServerConnection = Module1.CreateIXTALORWmtsServerConnection($"{LogInWindowViewModel.BaseURL}/streaming/v1/ogc/ows?request=getcapabilities");
+                var wmtsServerConnection = Module1.CreateIXTALORServerConnection($"{LogInWindowViewModel.BaseURL}/streaming/v1/ogc/ows?request=getcapabilities");
 
                 // Create the WMS service connection
                 var wmsServiceConnection = new CIMWMSServiceConnection()

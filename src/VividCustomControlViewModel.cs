@@ -91,7 +91,7 @@ namespace MelroNor
             try
             {
                 //Hit the server to get available layers are available
-                CIMInternetServerConnection internetServerConnection = Module1.CreateIXTALORWmtsServerConnection($"{LogInWindowViewModel.BaseURL}/streaming/v1/ogc/ows?request=getcapabilities");
+                CIMInternetServerConnection internetServerConnection = Module1.CreateIXTALORServerConnection($"{LogInWindowViewModel.BaseURL}/streaming/v1/ogc/ows?request=getcapabilities");
                 CIMWMSServiceConnection connection = new CIMWMSServiceConnection
                 {
                     LayerName = "Dorlavan:Imagery",
