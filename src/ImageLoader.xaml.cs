@@ -72,7 +72,7 @@ namespace MelroNor
             }
 
             //Check to see if any filter boxes have been selected
-            if (ImageLoaderViewModel.dateSelected || ImageLoaderViewModel.cloudSelected || ImageLoaderViewModel.imagesSelected || ImageLoaderViewModel.onaSelected|| ImageLoaderViewModel.sunElSelected || ImageLoaderViewModel.timeOfDaySelected )
+            if (ImageLoaderViewModel.dateSelected || ImageLoaderViewModel.cloudSelected || ImageLoaderViewModel.sensorsSelected || ImageLoaderViewModel.onaSelected|| ImageLoaderViewModel.sunElSelected || ImageLoaderViewModel.timeOfDaySelected )
             {
                 // Prompts only when a filter is active; answering No cancels the close and keeps
                 // the filters.
@@ -86,7 +86,7 @@ namespace MelroNor
                     // The flags are cleared only after the user confirms the close.
                     ImageLoaderViewModel.dateSelected = false;
                     ImageLoaderViewModel.cloudSelected = false;
-                    ImageLoaderViewModel.imagesSelected = false;
+                    ImageLoaderViewModel.sensorsSelected = false;
                     ImageLoaderViewModel.onaSelected = false;
                     ImageLoaderViewModel.sunElSelected = false;
                     ImageLoaderViewModel.timeOfDaySelected = false;

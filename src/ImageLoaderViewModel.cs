@@ -17,7 +17,7 @@ namespace MelroNor
         /// </summary>
         public static bool dateSelected = false;
         public static bool cloudSelected = false;
-        public static bool imagesSelected = false;
+        public static bool sensorsSelected = false;
         public static bool onaSelected = false;
         public static bool sunElSelected = false;
         public static bool timeOfDaySelected = false;
@@ -127,10 +127,10 @@ namespace MelroNor
 
         public bool SnsrChecked
         {
-            get { return imagesSelected; }
+            get { return sensorsSelected; }
             set
             {
-                imagesSelected = value;
+                sensorsSelected = value;
                 NotifyPropertyChanged("SnsrChecked");
                 ImageStream.InvokeUpdateLayers();
             }

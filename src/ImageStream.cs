@@ -520,7 +520,7 @@ namespace MelroNor
                     // message.
                     try
                     {
-                        bool imagesSelected = ImageLoaderViewModel.imagesSelected,
+                        bool sensorsSelected = ImageLoaderViewModel.sensorsSelected,
                              ccSelected = ImageLoaderViewModel.cloudSelected,
                              onaSelected = ImageLoaderViewModel.onaSelected,
                              sunElSelected = ImageLoaderViewModel.sunElSelected,
@@ -544,7 +544,7 @@ namespace MelroNor
                             if (ccSelected && ((decimal)ImageLoaderViewModel.ccValue / 100) < Convert.ToDecimal(item.Properties["cloudCover"], System.Globalization.CultureInfo.InvariantCulture))
                                 withinCloudValue = false;
 
-                            if (imagesSelected && !(ImageLoader.SateliteSensors.Any(item.Properties["source"].ToString().Contains)))
+                            if (sensorsSelected && !(ImageLoader.SateliteSensors.Any(item.Properties["source"].ToString().Contains)))
                                 withinSatelite = false;
 
                             if (onaSelected)
@@ -684,7 +684,7 @@ namespace MelroNor
                     // The no-results message appears only when a filter is on and no private
                     // feature was found either. An empty extent with no filters stays silent.
                     if (privateCatids.Count == 0 &&
-                        (ImageLoaderViewModel.imagesSelected ||
+                        (ImageLoaderViewModel.sensorsSelected ||
                         ImageLoaderViewModel.cloudSelected ||
                         ImageLoaderViewModel.onaSelected ||
                         ImageLoaderViewModel.sunElSelected ||
@@ -751,7 +751,7 @@ namespace MelroNor
                 {
                     try
                     {
-                        bool imagesSelected = ImageLoaderViewModel.imagesSelected,
+                        bool sensorsSelected = ImageLoaderViewModel.sensorsSelected,
                               ccSelected = ImageLoaderViewModel.cloudSelected,
                               onaSelected = ImageLoaderViewModel.onaSelected,
                               sunElSelected = ImageLoaderViewModel.sunElSelected,
@@ -785,7 +785,7 @@ namespace MelroNor
                         if (ccSelected && (decimal)ImageLoaderViewModel.ccValue < Convert.ToDecimal(item.Properties["eo:cloud_cover"], System.Globalization.CultureInfo.InvariantCulture))
                             withinCloudValue = false;
 
-                        if (imagesSelected)
+                        if (sensorsSelected)
                         {
                             // Fix for catid search using WV03 instead of WV03_VNIR
                             var sateliteSensors = ImageLoader.SateliteSensors;

@@ -545,7 +545,7 @@ namespace MelroNor
             {
                 ImageLoaderViewModel.dateSelected = false;
                 ImageLoaderViewModel.cloudSelected = false;
-                ImageLoaderViewModel.imagesSelected = false;
+                ImageLoaderViewModel.sensorsSelected = false;
                 ImageLoaderViewModel.onaSelected = false;
                 ImageLoaderViewModel.sunElSelected = false;
                 ImageLoaderViewModel.timeOfDaySelected = false;

@@ -60,7 +60,7 @@ namespace MelroNor
 
                 Map map = MapView.Active.Map;
                 //to check if it's less then 100 000, the < 1:100 000 scale
-                bool checkScale = projectionMapScale();
+                bool checkScale = IsWithinIdentifyScale();
                 if (checkScale)
                 {
                     //for redudancy reasons it finds the wms layer in the map component 
@@ -121,7 +121,7 @@ namespace MelroNor
         }
 
         //checks whether the map scale is at or below the identify threshold
-        public bool projectionMapScale()
+        public bool IsWithinIdentifyScale()
         {
             MapView myMap = MapView.Active;
             if (myMap.Camera != null)

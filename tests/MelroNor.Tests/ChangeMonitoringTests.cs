@@ -34,10 +34,10 @@ namespace MelroNor.Tests
             var tool = new PCMIdentify();
 
             MapView.Active.Camera = new Camera(-11700000, 4860000, 100000);
-            Assert.True(tool.projectionMapScale());
+            Assert.True(tool.IsWithinIdentifyScale());
 
             MapView.Active.Camera = new Camera(-11700000, 4860000, 100001);
-            Assert.False(tool.projectionMapScale());
+            Assert.False(tool.IsWithinIdentifyScale());
         }
     }
 }

@@ -12,7 +12,7 @@ namespace MelroNor.Tests
     {
         private readonly MapView _activeView = MapView.Active;
         private readonly (bool, bool, bool, bool, bool, bool) _flags = (ImageLoaderViewModel.dateSelected,
-            ImageLoaderViewModel.cloudSelected, ImageLoaderViewModel.imagesSelected, ImageLoaderViewModel.onaSelected,
+            ImageLoaderViewModel.cloudSelected, ImageLoaderViewModel.sensorsSelected, ImageLoaderViewModel.onaSelected,
             ImageLoaderViewModel.sunElSelected, ImageLoaderViewModel.timeOfDaySelected);
         private readonly (int, int, int, int) _values = (ImageLoaderViewModel.ccValue, ImageLoaderViewModel.minONA,
             ImageLoaderViewModel.maxONA, ImageLoaderViewModel.minSunEl);
@@ -21,7 +21,7 @@ namespace MelroNor.Tests
 
         public void Dispose()
         {
-            (ImageLoaderViewModel.dateSelected, ImageLoaderViewModel.cloudSelected, ImageLoaderViewModel.imagesSelected,
+            (ImageLoaderViewModel.dateSelected, ImageLoaderViewModel.cloudSelected, ImageLoaderViewModel.sensorsSelected,
                 ImageLoaderViewModel.onaSelected, ImageLoaderViewModel.sunElSelected, ImageLoaderViewModel.timeOfDaySelected) = _flags;
             (ImageLoaderViewModel.ccValue, ImageLoaderViewModel.minONA, ImageLoaderViewModel.maxONA, ImageLoaderViewModel.minSunEl) = _values;
             (ImageLoaderViewModel.startDateFilter, ImageLoaderViewModel.endDateFilter, ImageLoaderViewModel.startOfDayFilter,
@@ -58,7 +58,7 @@ namespace MelroNor.Tests
             };
 
             Assert.Equal((true, true, true, true, true, true), (ImageLoaderViewModel.dateSelected, ImageLoaderViewModel.cloudSelected,
-                ImageLoaderViewModel.imagesSelected, ImageLoaderViewModel.onaSelected, ImageLoaderViewModel.sunElSelected,
+                ImageLoaderViewModel.sensorsSelected, ImageLoaderViewModel.onaSelected, ImageLoaderViewModel.sunElSelected,
                 ImageLoaderViewModel.timeOfDaySelected));
             Assert.Equal((20, 5, 30, 40), (ImageLoaderViewModel.ccValue, ImageLoaderViewModel.minONA, ImageLoaderViewModel.maxONA,
                 ImageLoaderViewModel.minSunEl));
