@@ -818,15 +818,15 @@ namespace MelroNor
             DateTime utcStart = utcNow.AddHours(-hours);
             // The interval is written oldest/newest. With hours = 24 and now at 12:00 UTC, the
             // range runs from 12:00 the previous day to 12:00 today.
-            string end = utcStart.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
-            string start = utcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
+            string start = utcStart.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
+            string end = utcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
             // The API key is passed in the query string. The bbox value already carries its own
             // "bbox=" prefix.
             return $"{baseUrl}/discovery/v1/search?" +
                    $"&collections=imagery" +
                    $"&limit={PageSize}" +
                    $"&page={page}" +
-                   $"&datetime={end}/{start}" +
+                   $"&datetime={start}/{end}" +
                    $"&dorlavan_api_key={apiToken}" +
                    $"&{bbox}";
         }
@@ -1283,7 +1283,7 @@ namespace MelroNor
             {
                 // The match is on the sanitized FieldName, not the source key. The archive title
                 // is therefore pulled as "image_identifier". Removing the entry from map keeps it
-                // from being added a second time at line 1196.
+                // from being added a second time by AddRange(map) below.
                 int idx = map.FindIndex(p => string.Equals(p.FieldName, fieldName, StringComparison.OrdinalIgnoreCase));
                 if (idx >= 0)
                 {
@@ -1416,10 +1416,9 @@ namespace MelroNor
                 bool success = schemaBuilder.Build();
                 if (!success)
                 {
-                    IReadOnlyList<string> errors = schemaBuilder.ErrorMessages;
                     ShowError(
                         "Unable to create Footprints FeatureClass " + fcName + Environment.NewLine +
-                        string.Join(Environment.NewLine, errors),
+                        string.Join(Environment.NewLine, schemaBuilder.ErrorMessages),
                         "Footprints");
                 }
                 return success;
@@ -1705,8 +1704,7 @@ namespace MelroNor
             {
                 // Reuse the same date conversion used for the date fields, falling
                 // back to MaxValue (oldest class) if the date can't be read.
-                object converted = ConvertToDate(raw);
-                if (converted is DateTime date)
+                if (ConvertToDate(raw) is DateTime date)
                     hoursOld = (DateTime.UtcNow - date).TotalHours;
             }
 
@@ -1859,13 +1857,13 @@ namespace MelroNor
                 case GeoJSON.Net.Geometry.Polygon polygon:
                     // Every ring is added, including interior rings. Each one becomes a separate
                     // part in BuildPolygon.
-                    foreach (LineString exterior in polygon.Coordinates)
-                        rings.Add(exterior.Coordinates);
+                    foreach (LineString ring in polygon.Coordinates)
+                        rings.Add(ring.Coordinates);
                     break;
 
                 case MultiPolygon multiPolygon:
-                    foreach (var exterior in multiPolygon.Coordinates)
-                        foreach (LineString ring in exterior.Coordinates)
+                    foreach (var memberPolygon in multiPolygon.Coordinates)
+                        foreach (LineString ring in memberPolygon.Coordinates)
                             rings.Add(ring.Coordinates);
                     break;
             }
@@ -1961,7 +1959,7 @@ namespace MelroNor
 
         // Removes the footprints layer (and its group layer, if left empty) from
         // the active map so the feature class can be rebuilt cleanly.
-        // fcName is the job type - the display name is derived from it.
+        // fcName is the feature class name - the display name is derived from it.
         private static async Task RemoveFootprintsLayer(string fcName)
         {
             await QueuedTask.Run(() =>
