@@ -280,11 +280,11 @@ namespace MelroNor
                     // Single quotes are doubled to form CQL string literals, so ab'c becomes
                     // 'ab''c'.
                     var cqlFilter = string.Join(",", chunk.Select(id => $"'{id.Replace("'", "''")}'"));
-                    var wfsCallStringBbox = $"{baseUrl}/streaming/v1/ogc/wfs?service=WFS&request=GetFeature" +
-                                            $"&version=2.0.0&typename=Dorlavan:FinishedFeature&outputFormat=application/json" +
-                                            $"&dorlavan_api_key={apiToken}&cql_filter=legacyIdentifier IN ({cqlFilter})";
+                    var wfsCallString = $"{baseUrl}/streaming/v1/ogc/wfs?service=WFS&request=GetFeature" +
+                                        $"&version=2.0.0&typename=Dorlavan:FinishedFeature&outputFormat=application/json" +
+                                        $"&dorlavan_api_key={apiToken}&cql_filter=legacyIdentifier IN ({cqlFilter})";
 
-                    var request = new HttpRequestMessage(HttpMethod.Post, wfsCallStringBbox);
+                    var request = new HttpRequestMessage(HttpMethod.Post, wfsCallString);
                     var response = await client.SendAsync(request);
                     response.EnsureSuccessStatusCode();
 
@@ -303,12 +303,12 @@ namespace MelroNor
                         }
 
                         var legacyId = identifier.ToString();
-                        var catId = new List<string>();
-                        AppendFootprintExtent(catId, feature.Geometry);
+                        var extent = new List<string>();
+                        AppendFootprintExtent(extent, feature.Geometry);
                         // The first feature per id wins. Features whose geometry yields no extent
                         // are left out.
-                        if (catId.Count == 4 && !result.ContainsKey(legacyId))
-                            result[legacyId] = new[] { catId[0], catId[1], catId[2], catId[3] };
+                        if (extent.Count == 4 && !result.ContainsKey(legacyId))
+                            result[legacyId] = new[] { extent[0], extent[1], extent[2], extent[3] };
                     }
                 }
                 catch (Exception)
@@ -398,17 +398,17 @@ namespace MelroNor
                 layerCount == 0)
                 return;
 
-            Envelope gl = await QueuedTask.Run(() =>
+            Envelope extent = await QueuedTask.Run(() =>
             {
                 var outSR = SpatialReferenceBuilder.CreateSpatialReference(4326);
                 return (Envelope)GeometryEngine.Instance.Project(mapView.Extent, outSR);
             });
             // Written in the invariant culture, so the numbers stay valid in the URL under any
             // locale.
-            string modifiedYMin = gl.YMin.ToString(System.Globalization.CultureInfo.InvariantCulture);
-            string modifiedXMin = gl.XMin.ToString(System.Globalization.CultureInfo.InvariantCulture);
-            string modifiedYMax = gl.YMax.ToString(System.Globalization.CultureInfo.InvariantCulture);
-            string modifiedXMax = gl.XMax.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            string yMin = extent.YMin.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            string xMin = extent.XMin.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            string yMax = extent.YMax.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            string xMax = extent.XMax.ToString(System.Globalization.CultureInfo.InvariantCulture);
 
             if (apiToken == null)
                 apiToken = LogInWindowViewModel.ApiStreamToken;
@@ -434,7 +434,7 @@ namespace MelroNor
                 // The discovery search takes bbox in longitude, latitude order:
                 // xMin,yMin,xMax,yMax.
                 string bbox =
-                    $"bbox={modifiedXMin},{modifiedYMin},{modifiedXMax},{modifiedYMax}";
+                    $"bbox={xMin},{yMin},{xMax},{yMax}";
                 await QueuedTask.Run(() => GetArchiveImagesInExtent(bbox, layerCount));
             }
             else if (groupLayerName == "Online Imagery")
@@ -442,7 +442,7 @@ namespace MelroNor
                 // WFS 2.0 with EPSG:4326 takes latitude first, hence y before x here and in the
                 // BBOX filter below.
                 string bbox =
-                    $"bbox={modifiedYMin},{modifiedXMin},{modifiedYMax},{modifiedXMax}";
+                    $"bbox={yMin},{xMin},{yMax},{xMax}";
                 string apiCall =
                     $"{BaseUrl}/streaming/v1/ogc/wfs?service=WFS&request=GetFeature" +
                     $"&version=2.0.0&typename=Dorlavan:FinishedFeature&outputFormat=application/json" +
@@ -453,7 +453,7 @@ namespace MelroNor
             else if (groupLayerName == "Enhanced HD" || groupLayerName == "Enhanced Accuracy")
             {
                 string filter =
-                    $"BBOX(featureGeometry,{modifiedYMin},{modifiedXMin},{modifiedYMax},{modifiedXMax})";
+                    $"BBOX(featureGeometry,{yMin},{xMin},{yMax},{xMax})";
                 string apiCall;
                 // Both queries keep groundSampleDistance under 0.4. Enhanced Accuracy further
                 // restricts results to ancillaryType 'p3dr'.
@@ -625,7 +625,7 @@ namespace MelroNor
                                 // the id used in the CQL filter, [1] the source, [2] the short
                                 // date in the current culture, and [3] the layer name that
                                 // existing map layers are matched on.
-                                List<string> tempCatIds = new List<string>
+                                List<string> catIdRow = new List<string>
                                 {
                                     catIdWithoutCheckbox,
                                     item.Properties["source"].ToString(),
@@ -637,14 +637,14 @@ namespace MelroNor
                                 // StoreImageExtent(Layer, List<string>) reads it. A footprint that
                                 // is not a polygon or multipolygon leaves the row at four entries,
                                 // and no extent is stored for it.
-                                AppendFootprintExtent(tempCatIds, item.Geometry);
+                                AppendFootprintExtent(catIdRow, item.Geometry);
                                 if (isPrivateFeature)
                                 {
-                                    privateCatids.Add(tempCatIds);
+                                    privateCatids.Add(catIdRow);
                                     continue;
                                 }
 
-                                catids.Add(tempCatIds);
+                                catids.Add(catIdRow);
                             }
                         }
 
@@ -938,19 +938,19 @@ namespace MelroNor
                 // Removal is by name only. Any layer in the group whose name is not among the new
                 // rows goes, including one added by hand.
                 List<string> layersToRemoveFromGroupLayer = layersNames.Except(catidsInJsonList).ToList();
-                List<Layer> layersDictToRemove = new List<Layer>();
+                List<Layer> layersToRemove = new List<Layer>();
                 foreach (var layer in groupLayer.Layers)
                 {
                     if (layersToRemoveFromGroupLayer.Contains(layer.Name))
                     {
-                        layersDictToRemove.Add(layer);
+                        layersToRemove.Add(layer);
                     }
                 }
 
-                if (layersDictToRemove.Any())
+                if (layersToRemove.Any())
                 {
                     // Remove the layers 
-                    await QueuedTask.Run(() => groupLayer.RemoveLayers(layersDictToRemove));
+                    await QueuedTask.Run(() => groupLayer.RemoveLayers(layersToRemove));
                 }
 
                 if (catidsToAdd.Any())
@@ -998,16 +998,16 @@ namespace MelroNor
         private static void AddImagesWMTS(List<List<string>> catsToAdd)
         {
             GroupLayer groupLayer = GetImageryGroupLayer();
-            string groupLayerName = "";
+            string serviceLayerName = "";
             // Only the two enhanced groups get a service layer name; any other group leaves it
             // empty.
             if (groupLayer.Name == "Enhanced HD")
             {
-                groupLayerName = "Dorlavan:EnhancedImagery";
+                serviceLayerName = "Dorlavan:EnhancedImagery";
             }
             if (groupLayer.Name == "Enhanced Accuracy")
             {
-                groupLayerName = "Dorlavan:EnhancedAccuracy";
+                serviceLayerName = "Dorlavan:EnhancedAccuracy";
             }
 
             catsToAdd.Reverse();
@@ -1023,7 +1023,7 @@ namespace MelroNor
                     CIMWMTSServiceConnection connection = new CIMWMTSServiceConnection
                     {
                         ImageFormat = "image/png",
-                        LayerName = groupLayerName,
+                        LayerName = serviceLayerName,
                         ServerConnection = internetServerConnection,
                         Style = "_null",
                         TileMatrixSet = null,
@@ -1129,14 +1129,14 @@ namespace MelroNor
 
             // Stale layers are removed first, then only missing names are added, so layers already
             // present are kept unchanged.
-            var layersToRemove = ((CompositeLayer)privateGroup).Layers
+            var layersToRemove = privateGroup.Layers
                 .Where(layer => !layersInExtent.Contains(layer.Name))
                 .ToList();
 
             if (layersToRemove.Any())
                 privateGroup.RemoveLayers(layersToRemove);
 
-            var layersInGroup = ((CompositeLayer)privateGroup).Layers
+            var layersInGroup = privateGroup.Layers
                 .Select(layer => layer.Name)
                 .ToHashSet();
 
@@ -1154,7 +1154,7 @@ namespace MelroNor
             {
                 // Exact, case-sensitive name match. Returns null when there is no active view.
                 return MapView.Active.Map.GetLayersAsFlattenedList().OfType<GroupLayer>()
-                    .FirstOrDefault(gLayer => ((MapMember)gLayer).Name.Equals(PrivateImageryGroupName));
+                    .FirstOrDefault(gLayer => gLayer.Name.Equals(PrivateImageryGroupName));
             }
             catch (Exception)
             {
@@ -1295,8 +1295,8 @@ namespace MelroNor
                 GroupLayer groupLayer = null;
                 // If several groups share the name, the last one in the flattened list wins.
                 // Returns null when there is no active view.
-                List<GroupLayer> newList = MapView.Active.Map.GetLayersAsFlattenedList().OfType<GroupLayer>().ToList();
-                foreach (var layer in newList)
+                List<GroupLayer> groupLayers = MapView.Active.Map.GetLayersAsFlattenedList().OfType<GroupLayer>().ToList();
+                foreach (var layer in groupLayers)
                 {
                     if (layer.Name.Equals(groupLayerName))
                     {

@@ -72,8 +72,7 @@ internal class ImageryTypeComboBox : ComboBox
             return;
         }
 
-        var itemText = item.Text;
-        if (string.IsNullOrEmpty(itemText))
+        if (string.IsNullOrEmpty(item.Text))
         {
             return;
         }
