@@ -25,8 +25,6 @@ using ArcGIS.Desktop.Framework.Dialogs;
 using ArcGIS.Desktop.Framework.Threading.Tasks;
 using ArcGIS.Desktop.Mapping;
 using ArcGIS.Desktop.Mapping.Events;
-using JSC = System.Text.Json.Nodes.JsonObject;
-using JSVC = System.Text.Json.Nodes.JsonValue;
 using MessageBox = ArcGIS.Desktop.Framework.Dialogs.MessageBox;
 
 namespace MelroNor {
@@ -500,7 +498,7 @@ namespace MelroNor {
                 {
                     response.EnsureSuccessStatusCode();
                     JsonNode root = JsonNode.Parse(await response.Content.ReadAsStringAsync());
-                    JsonArray page = (root as JSC)?["features"] as JsonArray;
+                    JsonArray page = (root as JsonObject)?["features"] as JsonArray;
                     int returned = page?.Count ?? 0;
                     if (returned > 0)
                     {
@@ -649,7 +647,7 @@ namespace MelroNor {
         /// </summary>
         private static string GetGeoJsonType(JsonNode geometry)
         {
-            return geometry?["type"] is JSVC typeValue && typeValue.TryGetValue(out string value)
+            return geometry?["type"] is JsonValue typeValue && typeValue.TryGetValue(out string value)
                 ? value
                 : null;
         }
@@ -781,7 +779,7 @@ namespace MelroNor {
                                     Geometry geometry = BuildBrcGeometry(featureNode?["geometry"], geometryType);
                                     if (geometry == null)
                                         continue;
-                                    var properties = featureNode["properties"] as JSC;
+                                    var properties = featureNode["properties"] as JsonObject;
                                     using (var rowBuffer = featureClass.CreateRowBuffer())
                                     {
                                         foreach (BrcField field in fields)
@@ -817,15 +815,15 @@ namespace MelroNor {
                 return null;
             // A JSON string is used as it is, and any other node is converted to its JSON text, so
             // the number 12 becomes "12".
-            string raw = node is JSVC value && value.TryGetValue(out string stringValue) ? stringValue : node.ToJsonString();
+            string raw = node is JsonValue value && value.TryGetValue(out string stringValue) ? stringValue : node.ToJsonString();
             switch (fieldType)
             {
                 case FieldType.Integer:
-                    if (node is JSVC intNode && intNode.TryGetValue(out int intValue))
+                    if (node is JsonValue intNode && intNode.TryGetValue(out int intValue))
                         return intValue;
                     return int.TryParse(raw, NumberStyles.Integer, CultureInfo.InvariantCulture, out int parsedInt) ? (object)parsedInt : null;
                 case FieldType.Double:
-                    if (node is JSVC doubleNode && doubleNode.TryGetValue(out double doubleValue))
+                    if (node is JsonValue doubleNode && doubleNode.TryGetValue(out double doubleValue))
                         return doubleValue;
                     return double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out double parsedDouble) ? (object)parsedDouble : null;
                 case FieldType.Date:
@@ -1046,7 +1044,7 @@ namespace MelroNor {
             return monthDifference < 0 ? 0 : Math.Min(monthDifference, BrcMonthClasses) + 1;
         }
 
-        private static string GetBrcCategory(JSC properties, DateTime nowUtc)
+        private static string GetBrcCategory(JsonObject properties, DateTime nowUtc)
         {
             return GetBrcTypeMonthCategory(properties, nowUtc) ?? BrcOtherLabel;
         }
@@ -1056,7 +1054,7 @@ namespace MelroNor {
         /// when it contains "road", followed by the month class of change_date. Any other
         /// type, or a missing or unparseable date, returns null.
         /// </summary>
-        private static string GetBrcTypeMonthCategory(JSC properties, DateTime nowUtc)
+        private static string GetBrcTypeMonthCategory(JsonObject properties, DateTime nowUtc)
         {
             if (properties == null)
                 return null;

@@ -340,7 +340,6 @@ namespace MelroNor
                         IsVisible = true
                     };
                     System.Diagnostics.Debug.WriteLine("AddCMData: add CM EO and SAR layers to active map '" + groupLayerName + "' group layer");
-                    var mapView = MapView.Active;
                     var wmsEOLyr = LayerFactory.Instance.CreateLayer<WMSLayer>(eoLyrCreationParams, groupLayer);
                     wmsEOLyr.SetVisibility(true);
                     //must turn off caching or we won't fetch the dynamic layer definition from the server
@@ -443,8 +442,8 @@ namespace MelroNor
             }
             else
             {
-                IPlugInWrapper wrapper3 = FrameworkApplication.GetPlugInWrapper("esri_mapping_exploreTool", true);
-                if (wrapper3 is ICommand tool)
+                IPlugInWrapper exploreToolWrapper = FrameworkApplication.GetPlugInWrapper("esri_mapping_exploreTool", true);
+                if (exploreToolWrapper is ICommand tool)
                 {
                     toolactivated = false;
                     tool.Execute(null);
@@ -491,8 +490,6 @@ namespace MelroNor
         {
             await QueuedTask.Run(() =>
             {
-                string layerURL = serviceURL;
-
                 //Check if group exists:
                 var groupLayer = MapView.Active.Map.Layers.OfType<GroupLayer>().FirstOrDefault(g => g.Name == groupLayerName);
                 // PCMBaseLayer has created the group already; only when it is missing is it
@@ -504,7 +501,7 @@ namespace MelroNor
                     groupLayer = LayerFactory.Instance.CreateGroupLayer(MapView.Active.Map, 0, groupLayerName);
 
                 }
-                Layer newLayer = LayerFactory.Instance.CreateLayer(new Uri(layerURL), groupLayer, 0, "");
+                Layer newLayer = LayerFactory.Instance.CreateLayer(new Uri(serviceURL), groupLayer, 0, "");
 
             });
 

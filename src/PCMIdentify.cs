@@ -44,14 +44,12 @@ namespace MelroNor
 
         protected override async Task HandleMouseDownAsync(MapViewMouseButtonEventArgs e)
         {
-            MapView activeMapView = MapView.Active;
-
             // Projects the clicked point to Web Mercator (3857), as the change-detection query
             // expects.
             Envelope geoEnv = await QueuedTask.Run(() =>
             {
-                var mapPoint = MapView.Active.ClientToMap(e.ClientPoint); ;
-                var outSR = SpatialReferenceBuilder.CreateSpatialReference(3857); ;
+                var mapPoint = MapView.Active.ClientToMap(e.ClientPoint);
+                var outSR = SpatialReferenceBuilder.CreateSpatialReference(3857);
 
                 return GeometryEngine.Instance.Project(mapPoint.Extent, outSR) as Envelope;
             });
@@ -60,8 +58,7 @@ namespace MelroNor
 
                 Map map = MapView.Active.Map;
                 //to check if it's less then 100 000, the < 1:100 000 scale
-                bool checkScale = IsWithinIdentifyScale();
-                if (checkScale)
+                if (IsWithinIdentifyScale())
                 {
                     //for redudancy reasons it finds the wms layer in the map component 
                     //and check the url/openshift api
@@ -70,11 +67,9 @@ namespace MelroNor
                         if (wmsLyr.URL.StartsWith(pcmBaseURL))
                         {
                             // Both the WMS sublayer and its parent must be visible.
-                            bool layerVisable = wmsLyr.Layers[0].IsVisible;
-                            if (layerVisable)
+                            if (wmsLyr.Layers[0].IsVisible)
                             {
-                                bool layerVisable3 = wmsLyr.IsVisible;
-                                if (layerVisable3)
+                                if (wmsLyr.IsVisible)
                                 {
 
                                     //define wanted layer
@@ -109,10 +104,6 @@ namespace MelroNor
         /// </summary>
         public async Task callpcmservice(Envelope geoEnv)
         {
-            MapView activeMapView = MapView.Active; // get map
-
-            MapView myMap = MapView.Active;
-
             yPoint = geoEnv.YMin;
             xPoint = geoEnv.XMin;
 
