@@ -337,16 +337,16 @@ namespace MelroNor
                     // after it are neither checked nor deleted.
                     foreach (var api_key in apiKeyLookupDeserial)
                     {
-                        DateTime unixTimeStamp = DateTime.Parse((string)api_key["expiration_date"], System.Globalization.CultureInfo.InvariantCulture);
+                        DateTime expirationDate = DateTime.Parse((string)api_key["expiration_date"], System.Globalization.CultureInfo.InvariantCulture);
 
 
                         if ((string)api_key["type"] == "plugin")
                         {
 
                             //If api key is valid, set token
-                            if (dateTodayUTC < unixTimeStamp)
+                            if (dateTodayUTC < expirationDate)
                             {
-                                TimeSpan duration = unixTimeStamp - dateTodayUTC;
+                                TimeSpan duration = expirationDate - dateTodayUTC;
                                 // A plugin key with under 168 hours (7 days) left is deleted and
                                 // skipped rather than reused. A key expiring in 120 hours is
                                 // removed, and the next plugin key or a newly created one is used
@@ -355,10 +355,10 @@ namespace MelroNor
                                 {
                                     var api_key_del_request = new HttpRequestMessage(HttpMethod.Delete, $"{JWTAcctURL}/api-key/api/v2/api-key");
                                     api_key_del_request.Headers.Add("Authorization", jwt_access_token);
-                                    string api_key_string = (string)api_key["id"];
+                                    string api_key_id = (string)api_key["id"];
                                     // Builds a body of the form {"ids": ["<id>"]} holding the
                                     // single key id to delete.
-                                    string jsonValue = "{ \"ids\": [\"" + api_key_string + "\"] }";
+                                    string jsonValue = "{ \"ids\": [\"" + api_key_id + "\"] }";
                                     api_key_del_request.Content = new StringContent(jsonValue, System.Text.Encoding.UTF8, "application/json");
 
 

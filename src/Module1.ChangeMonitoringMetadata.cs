@@ -33,11 +33,11 @@ namespace MelroNor
             // Converted to text in the invariant culture, so the CQL POINT literal is valid under
             // any locale.
             using HttpClient client = new HttpClient();
-            var modifiednewx = x.ToString(System.Globalization.CultureInfo.InvariantCulture);
-            var modifiednewy = y.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            var xText = x.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            var yText = y.ToString(System.Globalization.CultureInfo.InvariantCulture);
             // The coordinates must already be in EPSG:3857 to match SRSNAME and the
             // change_area_polygon_3857 field.
-            string apiCall = $"{LogInWindowViewModel.BaseURL}/analytics/v1/vector/change-detection/Dorlavan/ows?SERVICE=WFS&REQUEST=GetFeature&VERSION=1.0.0&TYPENAME=Dorlavan:layer_{pcmlayer}&SRSNAME=EPSG:3857&dorlavan_api_key={LogInWindowViewModel.ApiStreamToken}&OUTPUTFORMAT=json&CQL_FILTER=INTERSECTS(change_area_polygon_3857, POINT( {modifiednewx} {modifiednewy}))";
+            string apiCall = $"{LogInWindowViewModel.BaseURL}/analytics/v1/vector/change-detection/Dorlavan/ows?SERVICE=WFS&REQUEST=GetFeature&VERSION=1.0.0&TYPENAME=Dorlavan:layer_{pcmlayer}&SRSNAME=EPSG:3857&dorlavan_api_key={LogInWindowViewModel.ApiStreamToken}&OUTPUTFORMAT=json&CQL_FILTER=INTERSECTS(change_area_polygon_3857, POINT( {xText} {yText}))";
 
             using HttpRequestMessage requestFeatures = new HttpRequestMessage(HttpMethod.Get, apiCall);
             HttpResponseMessage features;
@@ -56,8 +56,8 @@ namespace MelroNor
 
             try
             {
-                string features2 = await features.Content.ReadAsStringAsync();
-                JObject data = (JObject)JsonConvert.DeserializeObject(features2);
+                string featuresJson = await features.Content.ReadAsStringAsync();
+                JObject data = (JObject)JsonConvert.DeserializeObject(featuresJson);
 
                 // Only the first feature's values are read when the point hits several change
                 // polygons; a missing "sensor" means no hit, and nothing is shown.

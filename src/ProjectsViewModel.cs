@@ -131,8 +131,7 @@ namespace MelroNor
             }
 
             //HTTP CONTENT
-            string responseBody = await response.Content.ReadAsStringAsync();
-            return responseBody;
+            return await response.Content.ReadAsStringAsync();
         }
 
         //method for getting the json payload for the project list api call
@@ -167,14 +166,14 @@ namespace MelroNor
                 _projectsTable.Columns.Add("Project ID", typeof(string));
 
                 string updatedApiCallUrl = string.Format($"{apiCallUrl}&page_size={total_count}");
-                var apiResponse2 = await CallProjectsAPI(updatedApiCallUrl);
-                if (apiResponse2 == null)
+                var allProjectsResponse = await CallProjectsAPI(updatedApiCallUrl);
+                if (allProjectsResponse == null)
                 {
                     Mouse.OverrideCursor = null;
                     return;
                 }
 
-                foreach (JObject project in JObject.Parse(apiResponse2)["projects"])
+                foreach (JObject project in JObject.Parse(allProjectsResponse)["projects"])
                 {
                     // Newtonsoft renders a JSON boolean true as "True", so only published projects
                     // are listed.
@@ -224,7 +223,7 @@ namespace MelroNor
                                 featureId?.Value<string>();
 
                                 var stackingIndex = ingredient["stacking_index"];
-                                int? sI = stackingIndex?.Value<int>();
+                                int? stackingIndexValue = stackingIndex?.Value<int>();
 
                                 var metadata = ingredient["metadata"];
                                 string meta = metadata?.Value<string>();
@@ -249,7 +248,7 @@ namespace MelroNor
 
                                 string identifier = $"{source}-{acqDateStr}-{catId}";
 
-                                List<string> featureIdAndDepth = new List<string> { catId, sI.ToString(), identifier };
+                                List<string> featureIdAndDepth = new List<string> { catId, stackingIndexValue.ToString(), identifier };
                                 featureIdStackingIndex.Add(featureIdAndDepth);
                             }
                         }
@@ -299,10 +298,10 @@ namespace MelroNor
                 using (Geodatabase geodatabase = new Geodatabase(connection))
                 {
                     //Delete geodatabase feature class if it already exists in project
-                    bool flag = CheckForFeatureClassInGdb(geodatabase, featureClassName);
+                    bool featureClassExists = CheckForFeatureClassInGdb(geodatabase, featureClassName);
                     // An existing class of the same name is deleted first, so creating it always
                     // starts from an empty class.
-                    if (flag)
+                    if (featureClassExists)
                     {
                         DeleteFeatureClass(geodatabase, featureClassName);
                     }
@@ -310,7 +309,7 @@ namespace MelroNor
                     // written into it.
                     SpatialReference sr = SpatialReferences.WGS84;
                     // Define fields
-                    FieldDescription fieldName = FieldDescription.CreateObjectIDField();
+                    FieldDescription objectIdField = FieldDescription.CreateObjectIDField();
                     // Comment classes carry a "Comment" text field and AOI classes carry a "Name"
                     // text field, both 255 characters long. The insert methods write to these
                     // fields by name.
@@ -318,7 +317,7 @@ namespace MelroNor
                     {
                         FieldDescription fieldAOI = FieldDescription.CreateStringField("Comment", 255);
                         List<FieldDescription> fieldDescriptions = new List<FieldDescription>();
-                        fieldDescriptions.Add(fieldName);
+                        fieldDescriptions.Add(objectIdField);
                         fieldDescriptions.Add(fieldAOI);
 
                         // Define geometry type and spatial reference
@@ -348,7 +347,7 @@ namespace MelroNor
                     {
                         FieldDescription fieldAOI = FieldDescription.CreateStringField("Name", 255);
                         List<FieldDescription> fieldDescriptions = new List<FieldDescription>();
-                        fieldDescriptions.Add(fieldName);
+                        fieldDescriptions.Add(objectIdField);
                         fieldDescriptions.Add(fieldAOI);
 
                         // Define geometry type and spatial reference
@@ -714,34 +713,34 @@ namespace MelroNor
 
                         // The comment thread id must be at least 8 characters long, otherwise
                         // Substring throws. For example, id "a1b2c3d4e5" gives "a1b2c3d4".
-                        var first7 = commentInfo.Value.Item3.Substring(0, 8);
+                        var threadIdPrefix = commentInfo.Value.Item3.Substring(0, 8);
                         var cleanTitle = Regex.Replace(commentInfo.Value.Item1.Trim(), @"[^a-zA-Z0-9 ]", "");
-                        string featureCommentType;
+                        string commentFeatureClassName;
                         //Attempt to match a pattern where a number prefix is followed by the rest of the title.
-                        Match match2 = Regex.Match(cleanTitle, @"^(\d+)\s+(.*)$");
-                        if (match2.Success && match2.Groups.Count > 2)
+                        Match titleMatch = Regex.Match(cleanTitle, @"^(\d+)\s+(.*)$");
+                        if (titleMatch.Success && titleMatch.Groups.Count > 2)
                         {
-                            string numberPrefix = match2.Groups[1].Value;
-                            string restOfTitle = match2.Groups[2].Value;
-                            featureCommentType = $"{restOfTitle.Replace(" ", "_")}_{numberPrefix}";
-                            featureCommentType = $"{featureCommentType}_{first7}_Comment";
+                            string numberPrefix = titleMatch.Groups[1].Value;
+                            string restOfTitle = titleMatch.Groups[2].Value;
+                            commentFeatureClassName = $"{restOfTitle.Replace(" ", "_")}_{numberPrefix}";
+                            commentFeatureClassName = $"{commentFeatureClassName}_{threadIdPrefix}_Comment";
                         }
                         else
                         {
                             //If no number prefix is found, use the entire cleanTitle
-                            featureCommentType = cleanTitle.Replace(" ", "_");
-                            featureCommentType = $"{featureCommentType}_{first7}_Comment";
+                            commentFeatureClassName = cleanTitle.Replace(" ", "_");
+                            commentFeatureClassName = $"{commentFeatureClassName}_{threadIdPrefix}_Comment";
                         }
                         // The first comment that maps to a class name creates the class, which
                         // deletes any existing class of that name. Later comments with the same
                         // name only append a feature to it.
-                        if (uniqueFeatureClassNames.Contains(featureCommentType))
+                        if (uniqueFeatureClassNames.Contains(commentFeatureClassName))
                         {
                             uniqueFeature = false;
                         }
                         else
                         {
-                            uniqueFeatureClassNames.Add(featureCommentType);
+                            uniqueFeatureClassNames.Add(commentFeatureClassName);
                             uniqueFeature = true;
                         }
 
@@ -759,16 +758,16 @@ namespace MelroNor
                             if (uniqueFeature)
                             {
                                 //call create geodatabase and feature class
-                                await CreateFeatureClass(featureCommentType, commentGeomType, projectComment);
+                                await CreateFeatureClass(commentFeatureClassName, commentGeomType, projectComment);
                                 //call add polygon to featureclass
-                                await CreatePolygonFeatureComments(featureCommentType, geometry, comment, commentGeomType);
+                                await CreatePolygonFeatureComments(commentFeatureClassName, geometry, comment, commentGeomType);
                                 //add geodatabase featureclass to map
-                                await AddFeatureClassToMapAndZoom(featureCommentType, projectNameFix, projectComment, commentGeomType);
+                                await AddFeatureClassToMapAndZoom(commentFeatureClassName, projectNameFix, projectComment, commentGeomType);
                             }
                             else
                             {
                                 //add the comment to the existing feature class
-                                await CreatePolygonFeatureComments(featureCommentType, geometry, comment, commentGeomType);
+                                await CreatePolygonFeatureComments(commentFeatureClassName, geometry, comment, commentGeomType);
                             }
                         }
 
@@ -971,9 +970,9 @@ namespace MelroNor
                 // Add coordinates to the polygon points list.
                 foreach (var array in coordinates[0])
                 {
-                    var lonJArray = (JArray)array;
-                    var lon = lonJArray[0].ToObject<double>();
-                    var lat = lonJArray[1].ToObject<double>();
+                    var lonLat = (JArray)array;
+                    var lon = lonLat[0].ToObject<double>();
+                    var lat = lonLat[1].ToObject<double>();
                     polygonPoints.Add(new Coordinate2D(lon, lat));
                 }
 
