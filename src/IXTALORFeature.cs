@@ -120,7 +120,7 @@ namespace MelroNor
                 // dictionary, so a bad string never throws to the caller.
                 string exceptionMessage = "Exception in GetDictionaryFromJsonString(): Error: \n" + ex.Message;
 
-                var mb = MessageBox.Show(exceptionMessage, "Dictionary Error", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+                MessageBox.Show(exceptionMessage, "Dictionary Error", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
 
 
                 return returnDict;

@@ -123,9 +123,9 @@ namespace MelroNor
             {
                 // The connection is read through its JSON form, so the keys are CIM JSON property
                 // names.
-                var jsonParse = JObject.Parse(connection.ToJson());
-                String layerName = (string)jsonParse["layerName"];
-                String source = (string)jsonParse["workspaceConnectionString"];
+                var connectionJson = JObject.Parse(connection.ToJson());
+                String layerName = (string)connectionJson["layerName"];
+                String source = (string)connectionJson["workspaceConnectionString"];
 
                 if (layerName != null)
                 {
@@ -134,20 +134,20 @@ namespace MelroNor
                         RasterAnalyticsViewModel.ToggleExploitBtnState(true);
                         // Not awaited: CheckLayerType returns at once, and the pane updates when
                         // the fetch completes.
-                        GetOnlineImageProperties(jsonParse);
+                        GetOnlineImageProperties(connectionJson);
                         return;
                     }
                     else if (layerName.Equals("Dorlavan:EnhancedImagery"))
                     {
                         RasterAnalyticsViewModel.ToggleExploitBtnState(false);
-                        GetEnhancedImageProperties(jsonParse, false);
+                        GetEnhancedImageProperties(connectionJson, false);
                         return;
                     }
                     else if (layerName.Equals("Dorlavan:EnhancedAccuracy"))
                     {
                         RasterAnalyticsViewModel.ToggleExploitBtnState(false);
 
-                        GetEnhancedImageProperties(jsonParse, true);
+                        GetEnhancedImageProperties(connectionJson, true);
                         return;
                     }
                 }
@@ -160,7 +160,7 @@ namespace MelroNor
                         if (source.Contains("Archive_PNG_DIR") || source.Contains("Archive_Search_PNG_DIR"))
                         {
                             RasterAnalyticsViewModel.ToggleExploitBtnState(true);
-                            GetArchiveImageProperties(jsonParse);
+                            GetArchiveImageProperties(connectionJson);
                             return;
                         }
                     }
@@ -193,7 +193,7 @@ namespace MelroNor
                 // check trims; the untrimmed string is sent.
                 if (identifier.Trim().Length == 16 || identifierParts[identifierParts.Length - 1] == "inv")
                 {
-                    return await featureGetter.GetFeatureByCatId(identifier, incCount: true);
+                    return await featureGetter.GetFeatureByCatId(identifier, streaming: true);
                 }
                 else
                 {
@@ -243,7 +243,7 @@ namespace MelroNor
             }
 
             // Save the feature properties
-            CurrentFeatureProps = GetFeaturePropertiesDictionary((System.Object)feat);
+            CurrentFeatureProps = GetFeaturePropertiesDictionary(feat);
 
             try
             {
@@ -387,7 +387,7 @@ namespace MelroNor
 
             // A single request: no retry and no check for a newer selection, unlike the online
             // path.
-            feat = await featureGetter.GetFeatureByCatId(catId, incCount: true, getInfo: true);
+            feat = await featureGetter.GetFeatureByCatId(catId, streaming: true, enhanced: true);
 
             if (feat == null)
             {
@@ -562,7 +562,7 @@ namespace MelroNor
             try
             {
                 // CloudCover
-                var cc = (float)Math.Round((float)float.Parse(CurrentFeatureProps["eo:cloud_cover"], CultureInfo.InvariantCulture), 1);
+                var cc = (float)Math.Round(float.Parse(CurrentFeatureProps["eo:cloud_cover"], CultureInfo.InvariantCulture), 1);
                 // Stored under the same "cloudCover" key the other paths use. Here the value is
                 // only rounded to one decimal, not multiplied by 100: 12.34 gives 12.3.
                 CurrentFeatureProps.Add("cloudCover", cc.ToString());

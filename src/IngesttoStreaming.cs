@@ -72,8 +72,8 @@ namespace MelroNor
 
             // The selection is read again after the await because it may have changed while the
             // QueuedTask ran.
-            IReadOnlyList<Layer> l2 = mv.GetSelectedLayers();
-            if ((l2 != null) && (l2.Count != 1))
+            IReadOnlyList<Layer> selectedLayers = mv.GetSelectedLayers();
+            if ((selectedLayers != null) && (selectedLayers.Count != 1))
             {
                 MessageBox.Show("Select exactly one Archive Image to Ingest to Streaming");
                 return;

@@ -385,8 +385,8 @@ namespace MelroNor
             
             using var httpClient = new System.Net.Http.HttpClient();
             
-            var requestUrlWFS = LogInWindowViewModel.BaseURL + "/discovery/v1/search?dorlavan_api_key=" + LogInWindowViewModel.ApiStreamToken;
-            using var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post,requestUrlWFS);
+            var requestUrl = LogInWindowViewModel.BaseURL + "/discovery/v1/search?dorlavan_api_key=" + LogInWindowViewModel.ApiStreamToken;
+            using var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post,requestUrl);
             
             var content = new System.Net.Http.FormUrlEncodedContent(new List<System.Collections.Generic.KeyValuePair<string, string>>
             {
@@ -421,9 +421,9 @@ namespace MelroNor
             }   
             // Only the first returned feature is read. Its eo:bands names become bandsList, in
             // response order.
-            var cloudOptId = jsonResults.SelectToken("features")[0];
+            var cloudOptFeature = jsonResults.SelectToken("features")[0];
             
-            Newtonsoft.Json.Linq.JToken cloudOptProperties = cloudOptId["properties"];
+            Newtonsoft.Json.Linq.JToken cloudOptProperties = cloudOptFeature["properties"];
             Newtonsoft.Json.Linq.JToken eoBands = cloudOptProperties["eo:bands"];
             bandsList = new List<string>();
             foreach (Newtonsoft.Json.Linq.JToken item in eoBands)

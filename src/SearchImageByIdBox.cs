@@ -180,7 +180,7 @@ namespace MelroNor
                 if (serviceType == "streaming")
                 {
                     var properties = feature.properties;
-                    string title = properties["legacyIdentifier"]?.ToString() ?? "";
+                    string legacyIdentifier = properties["legacyIdentifier"]?.ToString() ?? "";
                     string dataSource = properties["source"]?.ToString() ?? "";
                     // The date is parsed with the invariant culture but printed in the current
                     // culture's short format, so layer labels can differ between machines.
@@ -188,7 +188,7 @@ namespace MelroNor
                     string featureId = properties["featureId"]?.ToString() ?? "";
                     // Uses featureId for feature-ID searches and legacyIdentifier otherwise. This
                     // must match the field AddImageWMS puts in its cql_filter under the same flag.
-                    string catId = FeatureIDTrue ? featureId : title;
+                    string catId = FeatureIDTrue ? featureId : legacyIdentifier;
 
                     // Add to the list
                     catIdName.Add(catId);
@@ -210,12 +210,12 @@ namespace MelroNor
                     // The first keyword in this list's order that appears in the title wins,
                     // case-insensitively. Reordering the list changes which source is chosen when
                     // a title contains several. If none match, the source stays empty.
-                    var mostTitle = new List<string> { "LG01", "LG02", "LG03", "LG04", "LG05", "LG06", "WV03", "WV02", "WV01", "GE01", "QB02", "WV04", "IK02" }
+                    var titleSensor = new List<string> { "LG01", "LG02", "LG03", "LG04", "LG05", "LG06", "WV03", "WV02", "WV01", "GE01", "QB02", "WV04", "IK02" }
                     .FirstOrDefault(keyword => titleArchive.Contains(keyword, StringComparison.OrdinalIgnoreCase));
 
-                    if (mostTitle != null)
+                    if (titleSensor != null)
                     {
-                        dataSourceArchive = mostTitle.ToString();
+                        dataSourceArchive = titleSensor;
                     }
 
                     string acquisitionDate = DateTime.Parse(propertiesCard["collect_time_start"].ToString(), System.Globalization.CultureInfo.InvariantCulture).Date.ToShortDateString();
@@ -469,13 +469,13 @@ namespace MelroNor
         /// groupLayer must not be null, because its Layers are read directly. Callers create the
         /// group first. When a match is found, the map also zooms to the existing layer.
         /// </summary>
-        public static async Task<bool> IsImageAlreadyLoaded(GroupLayer groupLayer, string catIdToAdd)
+        public static async Task<bool> IsImageAlreadyLoaded(GroupLayer groupLayer, string layerLabel)
         {
             var childLayers = groupLayer.Layers.ToList();
 
             foreach (var layer in childLayers)
             {
-                if (layer.Name == catIdToAdd)
+                if (layer.Name == layerLabel)
                 {
                     // run code on not just UI thread
 

@@ -20,18 +20,18 @@ namespace MelroNor
         private static readonly HttpClient client = new HttpClient();
 
         /// <summary>
-        /// incCount true searches the streaming WFS for the legacy identifier catId, in
-        /// Dorlavan:FinishedFeature, or in Dorlavan:EnhancedImageryFeature when getInfo is true (the
-        /// enhanced record the image properties pane shows). incCount false searches the discovery
+        /// streaming true searches the streaming WFS for the legacy identifier catId, in
+        /// Dorlavan:FinishedFeature, or in Dorlavan:EnhancedImageryFeature when enhanced is true (the
+        /// enhanced record the image properties pane shows). streaming false searches the discovery
         /// catalog's imagery collection by id, whose records carry the archive properties (title,
-        /// collect_time_start, eo:cloud_cover...). getInfo is read only with incCount true.
+        /// collect_time_start, eo:cloud_cover...). enhanced is read only with streaming true.
         /// </summary>
-        public async Task<dynamic> GetFeatureByCatId(string catId, bool incCount, bool getInfo = false)
+        public async Task<dynamic> GetFeatureByCatId(string catId, bool streaming, bool enhanced = false)
         {
             string apiCall;
-            if (incCount)
+            if (streaming)
             {
-                string typeName = getInfo ? "Dorlavan:EnhancedImageryFeature" : "Dorlavan:FinishedFeature";
+                string typeName = enhanced ? "Dorlavan:EnhancedImageryFeature" : "Dorlavan:FinishedFeature";
                 apiCall = StreamingWfsCall(typeName, $"legacyIdentifier='{catId.Replace("'", "''")}'");
             }
             else
