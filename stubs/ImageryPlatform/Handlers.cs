@@ -166,13 +166,18 @@ namespace ImageryPlatform
             List<JObject> all = matches.ToList();
             int startIndex = ParseInt(r["startIndex"], 0, "startIndex");
             int count = ParseInt(r["count"], int.MaxValue, "count");
-            List<JObject> page = all.Skip(startIndex).Take(count).ToList();
+            return FeatureCollection(all.Skip(startIndex).Take(count));
+        }
 
+        /// <summary>A GeoJSON feature collection of copies of the given page of features.</summary>
+        private static Reply FeatureCollection(IEnumerable<JObject> page)
+        {
+            var features = new JArray(page.Select(feature => feature.DeepClone()));
             return Reply.Json(200, new JObject
             {
                 ["type"] = "FeatureCollection",
-                ["features"] = new JArray(page.Select(feature => feature.DeepClone())),
-                ["numberReturned"] = page.Count
+                ["features"] = features,
+                ["numberReturned"] = features.Count
             });
         }
 
@@ -261,14 +266,7 @@ namespace ImageryPlatform
             int page = ParseInt(r["page"], 1, "page");
             if (limit < 1 || page < 1)
                 throw new PlatformException(400, "limit and page start at 1.");
-            List<JObject> returned = all.Skip((page - 1) * limit).Take(limit).ToList();
-
-            return Reply.Json(200, new JObject
-            {
-                ["type"] = "FeatureCollection",
-                ["features"] = new JArray(returned.Select(item => item.DeepClone())),
-                ["numberReturned"] = returned.Count
-            });
+            return FeatureCollection(all.Skip((page - 1) * limit).Take(limit));
         }
 
         /// <summary>A small RGB GeoTIFF of an archive (discovery imagery) image, 404 for another id.</summary>

@@ -31,8 +31,6 @@ namespace ImageryPlatform
             BaseUrl = "http://127.0.0.1:" + port;
         }
 
-        /// <summary>The port the server listens on.</summary>
-
         /// <summary>http://127.0.0.1:PORT, with no trailing slash.</summary>
         public string BaseUrl { get; }
 

@@ -1,4 +1,3 @@
-using ArcGIS.Core.CIM;
 using ArcGIS.Desktop.Mapping;
 using MelroNor;
 using Newtonsoft.Json.Linq;
@@ -68,10 +67,7 @@ namespace MelroNor.Tests
             Assert.Null(SearchImageByIdBox.GetImageryGroupLayer());
 
             GroupLayer group = Module1.CreateGroupLayer(SearchImageByIdBox.searchImageryGroupName);
-            LayerFactory.Instance.CreateLayer<WMSLayer>(new LayerCreationParams(new CIMWMSServiceConnection { LayerName = "Dorlavan:Imagery" })
-            {
-                Name = "WV02-1/1/2025-10300100F1A2B301"
-            }, group);
+            RibbonControls.AddWmsLayer(group, "WV02-1/1/2025-10300100F1A2B301");
 
             Assert.Same(group, SearchImageByIdBox.GetImageryGroupLayer());
             Assert.True(await SearchImageByIdBox.IsImageAlreadyLoaded(group, "WV02-1/1/2025-10300100F1A2B301"));
